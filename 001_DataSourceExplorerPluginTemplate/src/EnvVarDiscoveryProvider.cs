@@ -79,7 +79,7 @@ public sealed class EnvVarDiscoveryProvider : IDataSourceDiscoveryProvider
         // Order matters: "data source=" also matches the SQL Server test below, so SQLite file
         // paths (.db or .sqlite) must be caught first.
         if (s.Contains("data source=") && (s.Contains(".db") || s.Contains(".sqlite")))
-            return DataSourceType.Sqlite;
+            return DataSourceType.SQLite;
 
         if (s.Contains("server=") || s.Contains("data source="))
             return DataSourceType.SqlServer;

@@ -11,7 +11,7 @@ public sealed class SqliteConnector : IDataSourceConnector
 
     public bool CanHandle(DataSourceType type, string connectionString)
     {
-        if (type != DataSourceType.Sqlite)
+        if (type != DataSourceType.SQLite)
         {
             return false;
         }

@@ -35,6 +35,9 @@ namespace DataSourceExplorer
         IBM_i_AS400, IBM_zOS_DB2, VSAM, IMS, CICS,
 
         // Fallback
-        Other
+        Other,
+
+        // ===== Added later: appended so stored numbers stay as they are =====
+        OdbcDsn, OdbcGeneric
     }
 }

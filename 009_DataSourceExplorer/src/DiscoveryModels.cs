@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 namespace DataSourceExplorer {
-    public enum TargetKind { LocalMachine, FolderScan, Azure, Aws, HostOrIp, Custom }
+    public enum TargetKind { LocalMachine, FolderScan, Azure, Aws, HostOrIp, Custom, EnvironmentVariables }
 
     public sealed class DiscoveryRequest
     {

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using ClosedXML.Excel;
-using DataSourceExplorer.Infrastructure;
 
 namespace DataSourceExplorer.Services
 {

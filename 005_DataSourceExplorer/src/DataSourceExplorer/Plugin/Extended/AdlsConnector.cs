@@ -14,7 +14,7 @@ public sealed class AdlsConnector : IDataSourceConnector
     public string Name => StringTable.Text162();
 
     public bool CanHandle(DataSourceType type, string connectionString) =>
-        type == DataSourceType.AzureAdls && !string.IsNullOrWhiteSpace(connectionString);
+        type == DataSourceType.ADLS && !string.IsNullOrWhiteSpace(connectionString);
 
     private static DataLakeServiceClient CreateClient(string c) => new DataLakeServiceClient(c);
 

@@ -13,7 +13,7 @@ public sealed class ArangoDbConnector : IDataSourceConnector
 {
     public string Name => "ArangoDB";
 
-    public bool CanHandle(DataSourceType type, string connectionString) => type == DataSourceType.ArangoDB && !string.IsNullOrWhiteSpace(connectionString);
+    public bool CanHandle(DataSourceType type, string connectionString) => type == DataSourceType.ArangoDb && !string.IsNullOrWhiteSpace(connectionString);
 
     public async Task<bool> TestConnectionAsync(string connectionString)
     {

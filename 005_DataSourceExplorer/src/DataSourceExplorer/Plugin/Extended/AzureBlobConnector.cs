@@ -13,7 +13,7 @@ public sealed class AzureBlobConnector : IDataSourceConnector
     public string Name => StringTable.Text159();
 
     public bool CanHandle(DataSourceType type, string connectionString) =>
-        type == DataSourceType.AzureBlobStorage && !string.IsNullOrWhiteSpace(connectionString);
+        type == DataSourceType.AzureBlob && !string.IsNullOrWhiteSpace(connectionString);
 
     private static BlobServiceClient Create(string c) => new(c);
 

@@ -272,7 +272,7 @@ public sealed class CosmosDbConnector : IDataSourceConnector
                 while (iter.HasMoreResults)
                 {
                     var page = await iter.ReadNextAsync();
-                    foreach (var db in page) notDbs.Rows.Add(db.Id);
+                    foreach (var database in page) notDbs.Rows.Add(database.Id);
                 }
                 return notDbs;
             }

@@ -317,7 +317,7 @@ public sealed class DynamoDbConnector : IDataSourceConnector
 
     private static string AttributeType(AttributeValue value)
     {
-        if (value.NULL)
+        if (value.NULL ?? false)
         {
             return StringTable.Text113();
         }
@@ -371,7 +371,7 @@ public sealed class DynamoDbConnector : IDataSourceConnector
 
     private static object? CreateCellValue(AttributeValue value)
     {
-        if (value.NULL)
+        if (value.NULL ?? false)
         {
             return null;
         }
@@ -438,7 +438,7 @@ public sealed class DynamoDbConnector : IDataSourceConnector
 
     private static bool TryReadBool(AttributeValue value, out bool boolean)
     {
-        boolean = value.BOOL;
+        boolean = value.BOOL ?? false;
 
         // The property is looked up by a name from the string table; when it exists as a bool, its
         // value decides the result, and any failure reading it falls back to BOOL.
@@ -454,7 +454,7 @@ public sealed class DynamoDbConnector : IDataSourceConnector
             }
         }
 
-        return value.BOOL;
+        return value.BOOL ?? false;
     }
 
     /// <inheritdoc/>

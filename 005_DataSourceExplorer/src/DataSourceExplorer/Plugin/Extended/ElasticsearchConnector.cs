@@ -336,3 +336,20 @@ public sealed class ElasticsearchConnector : IDataSourceConnector
             ? "SELECT * FROM _all LIMIT 25;"
             : $"SELECT * FROM {table.Name} LIMIT 25;";
 }
+
+/// <summary>
+/// The _search body {"size":n,"query":{...}}: Pair holds the size and the query.
+/// </summary>
+internal sealed record Pair<TSize, TQuery>(
+    [property: System.Text.Json.Serialization.JsonPropertyName("size")] TSize Size,
+    [property: System.Text.Json.Serialization.JsonPropertyName("query")] TQuery Query);
+
+/// <summary>
+/// A query that matches every document: {"match_all":{...}}.
+/// </summary>
+internal sealed record Box<T>([property: System.Text.Json.Serialization.JsonPropertyName("match_all")] T MatchAll);
+
+/// <summary>
+/// The empty options object of match_all: {}.
+/// </summary>
+internal sealed record Sentinel;

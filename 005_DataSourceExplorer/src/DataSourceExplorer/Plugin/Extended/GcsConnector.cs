@@ -16,7 +16,7 @@ public sealed class GcsConnector : IDataSourceConnector
     public string Name => "Google Cloud Storage";
 
     public bool CanHandle(DataSourceType type, string connectionString)
-        => type == DataSourceType.GcsBucket && !string.IsNullOrWhiteSpace(connectionString);
+        => type == DataSourceType.Gcs && !string.IsNullOrWhiteSpace(connectionString);
 
     /// <summary>
     /// Credentials come from the key file named in the connection string when it exists; otherwise

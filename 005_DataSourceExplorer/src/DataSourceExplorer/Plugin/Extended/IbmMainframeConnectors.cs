@@ -40,7 +40,7 @@ namespace DataSourceExplorer.Plugin.Extended
 
     public sealed class IbmIAs400Connector : MainframeOdbcConnectorBase
     {
-        protected override DataSourceType Handles => DataSourceType.IbmIAs400;
+        protected override DataSourceType Handles => DataSourceType.IBM_i_AS400;
         public override string Name => "IBM iSeries / IAS400 (DB2)";
 
         public override async Task<IReadOnlyList<ColumnInfo>> ListColumnsAsync(string connectionString, TableInfo table)
@@ -61,7 +61,7 @@ namespace DataSourceExplorer.Plugin.Extended
 
     public sealed class IbmZosDb2Connector : MainframeOdbcConnectorBase
     {
-        protected override DataSourceType Handles => DataSourceType.IbmZosDb2;
+        protected override DataSourceType Handles => DataSourceType.IBM_zOS_DB2;
         public override string Name => "IBM z/OS Db2 via ODBC";
 
         public override string GetSampleQuery(TableInfo table) =>

@@ -139,7 +139,7 @@ public sealed class S3Connector : IDataSourceConnector
                     {
                         ["key"] = obj.Key,
                         ["size"] = obj.Size,
-                        ["last_modified_utc"] = obj.LastModified.ToUniversalTime(),
+                        ["last_modified_utc"] = obj.LastModified?.ToUniversalTime(),
                         ["etag"] = obj.ETag,
                     });
 
@@ -149,7 +149,7 @@ public sealed class S3Connector : IDataSourceConnector
                 }
 
                 // A page that is not truncated is the last one, so paging stops here.
-                if (!resp.IsTruncated)
+                if (resp.IsTruncated != true)
                     break;
 
                 continuation = resp.NextContinuationToken;

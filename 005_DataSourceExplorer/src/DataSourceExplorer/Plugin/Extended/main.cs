@@ -120,21 +120,21 @@ namespace DataSourceExplorer.Plugin.Extended
     /// </summary>
     public sealed class VsamConnector : MainframeAdapterConnectorBase
     {
-        protected override DataSourceType Handles => DataSourceType.Vsam;
+        protected override DataSourceType Handles => DataSourceType.VSAM;
 
         public override string Name => StringTable.lx();
     }
 
     public sealed class ImsConnector : MainframeAdapterConnectorBase
     {
-        protected override DataSourceType Handles => DataSourceType.Ims;
+        protected override DataSourceType Handles => DataSourceType.IMS;
 
         public override string Name => StringTable.lY();
     }
 
     public sealed class CicsConnector : MainframeAdapterConnectorBase
     {
-        protected override DataSourceType Handles => DataSourceType.Cics;
+        protected override DataSourceType Handles => DataSourceType.CICS;
 
         public override string Name => StringTable.ly();
     }

@@ -1,5 +1,4 @@
 using System;
-using DataSourceExplorer.Core.Interfaces;
 using DataSourceExplorer.Plugin.Extended;
 
 namespace DataSourceExplorer.Plugin.Extended;

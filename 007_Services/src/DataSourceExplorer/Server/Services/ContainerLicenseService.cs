@@ -55,8 +55,8 @@ public sealed class ContainerLicenseService
             // Only "ai" (any case) selects the AI edition; any other value verifies against
             // Standard.
             var edition = (_configuration["DSE_PRODUCT_EDITION"] ?? "standard").Trim().Equals("ai", StringComparison.OrdinalIgnoreCase)
-                ? LicenseEdition.AI : LicenseEdition.Standard;
-            var result = LicenseTokenUtility.Verify(token, publicKey, machineCode, DateTimeOffset.UtcNow, edition, LicenseRuntime.ContainerEngine);
+                ? LicenseEdition.Ai : LicenseEdition.Standard;
+            var result = LicenseTokenUtility.Verify(token, publicKey, machineCode, DateTimeOffset.UtcNow, edition, LicenseRuntime.Container);
             if (!result.IsValid) return invalid(result.ErrorMessage);
             return new ContainerLicenseStatus(true, "active", "DSE license verified.", result.Payload);
         }
