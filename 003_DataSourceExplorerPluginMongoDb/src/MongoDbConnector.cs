@@ -246,7 +246,7 @@ public sealed class MongoDbConnector : IDataSourceConnector
     /// </summary>
     public string GetSampleQuery(TableInfo table)
     {
-        if (table is null) return "db.listDatabaseNames()";
+        if (table is null) return "listDatabaseNames()";
         if (!string.IsNullOrWhiteSpace(table.Schema))
         {
             return $"db.{table.Schema}.{table.Name}.find({{ }}).limit(50)";

@@ -44,6 +44,12 @@ public class ContainerEngineTests
         var response = await client.SendAsync(right);
         Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
         Assert.Equal("invalid", (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("state").GetString());
+        client.DefaultRequestHeaders.Add(DseContainerProtocol.ApiKeyHeader, "secret-key");
+        foreach (var path in new[] { DseContainerProtocol.TestConnectionPath, DseContainerProtocol.TablesPath, DseContainerProtocol.ColumnsPath, DseContainerProtocol.SampleQueryPath, DseContainerProtocol.QueryPath })
+        {
+            var post = await client.PostAsJsonAsync(path, new DseQueryRequest { Type = DataSourceType.Redis, ConnectionString = "127.0.0.1:6379", Sql = "KEYS *" });
+            Assert.Equal(HttpStatusCode.Forbidden, post.StatusCode);
+        }
     }
 
     [Fact]
@@ -51,13 +57,15 @@ public class ContainerEngineTests
     {
         var folder = Directory.CreateTempSubdirectory("dse-plugins").FullName;
         File.Copy(typeof(MongoDbConnector).Assembly.Location, Path.Combine(folder, "DataSourceExplorer.Plugin.MongoDb.dll"));
+        // The template plugin holds a discovery provider only, which the engine does not scan for.
+        File.Copy(typeof(Plugin.Template.EnvVarDiscoveryProvider).Assembly.Location, Path.Combine(folder, "DataSourceExplorer.Plugin.Template.dll"));
         File.WriteAllText(Path.Combine(folder, "broken.dll"), "not an assembly");
 
         // The external plugin loads in its own context yet shares the host's contracts.
         var external = ConnectorPluginLoader.LoadFromFolder(folder);
         var loaded = Assert.Single(external.Connectors);
         Assert.NotEqual(AssemblyLoadContext.Default, AssemblyLoadContext.GetLoadContext(loaded.GetType().Assembly));
-        Assert.Contains(external.Errors, e => e.StartsWith("broken.dll"));
+        Assert.StartsWith("broken.dll", Assert.Single(external.Errors));
 
         var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["DSE_EXTERNAL_PLUGINS_DIR"] = folder }).Build();
         var host = new DseConnectorHost(config, NullLogger<DseConnectorHost>.Instance);

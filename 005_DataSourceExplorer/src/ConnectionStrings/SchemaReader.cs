@@ -68,7 +68,7 @@ internal static class SchemaReader
 
                 // Drivers name the schema column differently, so the first non-blank of these
                 // three is used.
-                var schemaName = GetSchemaValue(row, "TABLE_SCHEMA", "TABLE_OWNER", "TABLE_QUALIFIER");
+                var schemaName = GetSchemaValue(row, "TABLE_SCHEM", "TABLE_OWNER", "TABLE_QUALIFIER");
                 var typeName = GetSchemaValue(row, "TABLE_TYPE");
                 // Rows with no type are treated as ordinary tables.
                 if (string.IsNullOrWhiteSpace(typeName))
@@ -146,7 +146,7 @@ internal static class SchemaReader
                     continue;
                 }
 
-                var schemaName = GetSchemaValue(row, "TABLE_SCHEMA", "TABLE_OWNER", "TABLE_QUALIFIER");
+                var schemaName = GetSchemaValue(row, "TABLE_SCHEM", "TABLE_OWNER", "TABLE_QUALIFIER");
                 // The schema is checked only when both sides have one, so drivers without schemas
                 // still match.
                 if (!string.IsNullOrWhiteSpace(table.Schema) && !string.IsNullOrWhiteSpace(schemaName) &&

@@ -427,7 +427,7 @@ namespace DataSourceExplorer.Services
             try
             {
                 // Try to filter by table where supported; fall back to client-side filtering.
-                schema = conn.GetSchema("Columns", new[] { null, table.Schema, table.Name, null });
+                schema = conn.GetSchema("Columns", new[] { null, string.IsNullOrEmpty(table.Schema) ? null : table.Schema, table.Name, null });
             }
             catch
             {

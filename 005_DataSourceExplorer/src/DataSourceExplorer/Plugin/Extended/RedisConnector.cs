@@ -84,7 +84,7 @@ public sealed class RedisConnector : IDataSourceConnector
 
         // The page size never exceeds 250; with LIMIT 1000 the keys come in pages of 250, and Take
         // stops paging at the limit.
-        foreach (var key in server.Keys(db, pageSize: Math.Min(limit, 250)).Take(limit))
+        foreach (var key in server.Keys(db, match.Groups[1].Value, pageSize: Math.Min(limit, 250)).Take(limit))
         {
             var keyText = key.ToString();
             var type = await database.KeyTypeAsync(key);
