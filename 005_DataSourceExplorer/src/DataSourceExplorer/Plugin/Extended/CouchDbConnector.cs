@@ -156,8 +156,9 @@ public sealed class CouchDbConnector : IDataSourceConnector
                     limit = Math.Clamp(parsedLimit, 1, 5000);
                 }
 
-                var path = $"{Uri.EscapeDataString(db)}/_find?limit={limit}";
-                using var response = await client.GetAsync(path);
+                // Mango queries are POSTed with the selector and the limit in the body.
+                var body = "{\"selector\":" + find.Groups["selector"].Value + ",\"limit\":" + limit + "}";
+                using var response = await client.PostAsync($"{Uri.EscapeDataString(db)}/_find", new StringContent(body, System.Text.Encoding.UTF8, "application/json"));
                 response.EnsureSuccessStatusCode();
                 var json = await response.Content.ReadAsStringAsync();
                 using var doc = JsonDocument.Parse(json);
@@ -169,9 +170,9 @@ public sealed class CouchDbConnector : IDataSourceConnector
                 var rows = new List<JsonElement>();
                 foreach (var item in docs.EnumerateArray())
                 {
-                    if (item.TryGetProperty("document", out var inner) && inner.ValueKind == JsonValueKind.Object)
+                    if (item.ValueKind == JsonValueKind.Object)
                     {
-                        rows.Add(inner);
+                        rows.Add(item);
                     }
                 }
 

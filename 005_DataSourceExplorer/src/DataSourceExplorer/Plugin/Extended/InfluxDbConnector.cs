@@ -144,8 +144,8 @@ public sealed class InfluxDbConnector : IDataSourceConnector
             using var client = new InfluxDBClient(url, token);
             var queryApi = client.GetQueryApi();
 
-            var fieldsFlux = "import \"influxdata/influxdb/schema\"\nschema.fieldKeys(bucket: \"" + EscapeFluxString(bucket) + "\", measurement: \"" + EscapeFluxString(measurement) + "\")";
-            var tagsFlux = "import \"influxdata/influxdb/schema\"\nschema.tagKeys(bucket: \"" + EscapeFluxString(bucket) + "\", measurement: \"" + EscapeFluxString(measurement) + "\")";
+            var fieldsFlux = "import \"influxdata/influxdb/schema\"\nschema.measurementFieldKeys(bucket: \"" + EscapeFluxString(bucket) + "\", measurement: \"" + EscapeFluxString(measurement) + "\")";
+            var tagsFlux = "import \"influxdata/influxdb/schema\"\nschema.measurementTagKeys(bucket: \"" + EscapeFluxString(bucket) + "\", measurement: \"" + EscapeFluxString(measurement) + "\")";
             var fields = await GetDistinctValues(queryApi, fieldsFlux, org, "_value");
             var tags = await GetDistinctValues(queryApi, tagsFlux, org, "_value");
 
@@ -268,7 +268,7 @@ public sealed class InfluxDbConnector : IDataSourceConnector
     {
         if (table is null) return "db.status()";
         if (!string.IsNullOrWhiteSpace(table.Schema) && string.Equals(table.Kind, "Measurement", StringComparison.OrdinalIgnoreCase))
-            return $"from(bucket: \"{table.Schema}\") |> filter(fn: (r) => r._measurement == \"{table.Name}\")";
+            return $"from(bucket: \"{table.Schema}\") |> range(start: -365d) |> filter(fn: (r) => r._measurement == \"{table.Name}\")";
         return "db.fields(\"" + table.Name + "\")";
     }
 }

@@ -102,7 +102,7 @@ public sealed class S3Connector : IDataSourceConnector
             var name = m.Groups["bucket"].Value;
             var count = 100;
             if (m.Groups["limit"].Success && int.TryParse(m.Groups["limit"].Value, out var l)) count = Math.Clamp(l, 1, 5000);
-            q = $"objects {name} limit {count}";
+            q = $"objects {name}{(m.Groups["prefix"].Success ? " prefix " + m.Groups["prefix"].Value : "")} limit {count}";
         }
 
         var parsed = Regex.Match(q, @"^objects\s+(?<bucket>[^\s]+)(?:\s+(?:prefix)\s+(?<prefix>[^\s]+))?(?:\s+limit\s+(?<limit>\d+))?$", RegexOptions.IgnoreCase);
