@@ -38,6 +38,38 @@ namespace DataSourceExplorer
         Other,
 
         // ===== Added later: appended so stored numbers stay as they are =====
-        OdbcDsn, OdbcGeneric
+        OdbcDsn, OdbcGeneric,
+        Access, AmazonAthena, AnthropicApi, AwsAccount, AwsAurora, AwsOracle, AwsRds, Azure,
+        AzureOpenAiApi, AzureSqlMiServicePrincipal, AzureSubscription, Bigtable, Cache, Chroma, ClickHouse, CockroachDb,
+        ComdbDB, CouchbaseColumnar, Csv, CsvLink, Cubrid, Custom, DBase, Database,
+        Dataverse, DocumentDb, Doris, Dragonfly, Drill, Druid, DuckDb, Exadata,
+        Exasol, Excel, Firebird5, Firestore, FlatFile, FoxPro, Ftp, Galera,
+        GcpAlloydb, GcpCloudSql, GcpProject, Generic, GenomeEndpoint, GenomeOmnipotentConnector, GitHubSource, GoogleGeminiApi,
+        GraphQl, GraphQlGateway, Greenplum, Grpc, GrpcGateway, Hazelcast, HbaseEnsemble, Hexastore,
+        HiveSpark, Html, Impala, ImpalaHive, InformixOne, InformixThree, Ingres, Interbase,
+        Json, Kafka, KeyDb, LiteFs, MSSQLServerOdbc, Materialize, MaxDb, MemSql,
+        Memcached, Memory, Mongodbatlas, Mongodbsrv, None, Notice, OData, OceanBase,
+        OleDb, Oodbutter, OpenAiApi, OracleAutonomous, OracleCloud, OracleUnifiedDirectory, Parquet, Percona,
+        Pervasive, Pinot, Planetscale, Presto, Prometheus, Provider, QuickBooks, RabbitMq,
+        RavenDb, RestApi, S3CompatibleObjectStore, SAPHANA_2, SSAS, SapBw, SapErp, ScyllaDb,
+        Sftp, Soap, Solr, Spark, SparkSql, SqlAnywhere, SqlServerBroker, SqlServerEntraClientSecret,
+        SqlServerEntraDeviceCode, SqlServerEntraInteractive, SqlServerEntraServicePrincipalCertificate, SqlServerPowerShell, SqlServerWindowsAuth, StarRocks, TarantoolDB, Text,
+        Tidb, Timescaledb, Valkey, VectorDB, Vertica, Vitess, Windows, Xml,
+        akumuli, arranudb, aster, cognidb, cratedb, csvradar, minisql, reddb,
+
+        // ===== Other spellings the desktop app uses: aliases, equal to the member they name =====
+        AmazonRedshift = Redshift, AmazonS3 = S3, AwsS3 = S3, ArangoDB = ArangoDb, arangodb = ArangoDb,
+        AwsDynamodb = DynamoDb, DynamoDB = DynamoDb, AzureBlobStorage = AzureBlob, AzureCosmosDb = CosmosDb, Cosmos = CosmosDb,
+        CosmosDB = CosmosDb, Cosmosdb = CosmosDb, CosmosDbNoSql = CosmosDb, AzureDataLake = ADLS, AzureSql = AzureSqlDatabase,
+        Bigquery = BigQuery, GoogleBigQuery = BigQuery, CouchDB = CouchDb, couchbase = Couchbase, DB2 = Db2,
+        DatabricksSQL = Databricks, Dynamics365 = Dynamics365Crm, Dynamics = Dynamics365Crm, ElasticSearch = Elasticsearch, GoogleCloudStorage = Gcs,
+        GcpGcs = Gcs, Hana = SAPHana, SapHana = SAPHana, SAPHANA = SAPHana, Ibm_Informix = Informix,
+        InfluxDB = InfluxDb, Influxdb = InfluxDb, IbmI = IBM_i_AS400, ESERIES = IBM_i_AS400, MSSQLServer = SqlServer,
+        SQLServer = SqlServer, Mssql = SqlServer, mssql = SqlServer, MariaDB = MariaDb, MongoDB = MongoDb,
+        Mongodb = MongoDb, MySQL = MySql, Mysql = MySql, PostgreSQL = PostgreSql, Postgres = PostgreSql,
+        Postgresql = PostgreSql, Progress = ProgressOpenEdge, SqLite = SQLite, Sqlite = SQLite, Sybase = SybaseAse,
+        OracleDatabase = Oracle, Odbc = OdbcGeneric, ODBC = OdbcGeneric, CockroachDB = CockroachDb, GraphQL = GraphQl,
+        MemSQL = MemSql, Memsql = MemSql, Scylladb = ScyllaDb, timescaledb = Timescaledb, TimeScale = Timescaledb,
+        ApacheKafka = Kafka, MsAccess = Access, CsvFile = Csv, ExcelFile = Excel, ExcelWorkbook = Excel
     }
 }

@@ -1,7 +1,15 @@
 using System.Collections.Generic;
 
 namespace DataSourceExplorer {
-    public enum TargetKind { LocalMachine, FolderScan, Azure, Aws, HostOrIp, Custom, EnvironmentVariables }
+    public enum TargetKind
+    {
+        LocalMachine, FolderScan, Azure, Aws, HostOrIp, Custom, EnvironmentVariables,
+        Access, Auto, Domain, Excel, File, IPv4Network, RemoteSqlServer, Server, SqlServerInstance, Ssis, Tableau, WindowsServer,
+
+        // Other names the desktop app and its discovery providers use for the kinds above.
+        Local = LocalMachine, DetectLocal = LocalMachine, Directory = FolderScan, FileSystem = FolderScan,
+        Host = HostOrIp, HostFirst = HostOrIp, Ip = HostOrIp, Target = HostOrIp
+    }
 
     public sealed class DiscoveryRequest
     {
@@ -19,6 +27,7 @@ namespace DataSourceExplorer {
     public sealed class TargetKindOption
     {
         public TargetKind Kind { get; init; }
+        public TargetKind Value => Kind;
         public required string Display { get; init; }     
         public override string ToString() => Display;
     }

@@ -11,9 +11,9 @@ namespace AppUpdates
     /// </summary>
     internal static class BadgeStyle
     {
-        public static string TargetSystemText(string? targetSystem) => DataSourceRegistry.j(targetSystem);
+        public static string TargetSystemText(string? targetSystem) => DataSourceRegistry.GetBadge(targetSystem);
 
-        public static string ObjectTypeText(string? objectType) => DataSourceRegistry.K(objectType);
+        public static string ObjectTypeText(string? objectType) => DataSourceRegistry.GetObjectTypeLabel(objectType);
 
         /// <summary>
         /// Each known system gets a fixed background; the default comes from the application

@@ -261,16 +261,17 @@ namespace AppUpdates
         {
             var name = GetName(targetSystem);
 
+            // Ed() is written through ODBC too, but keeps its second type, so it is checked first.
+            if (name.Equals(Localization.ResourceStrings.Ed(), System.StringComparison.OrdinalIgnoreCase))
+            {
+                return new[] { Localization.ResourceStrings.CP(), Localization.ResourceStrings.cc() };
+            }
+
             // Relational targets, native or ODBC, are limited to CP() even where their presets
             // list more types.
             if (nativeDatabaseTargets.Contains(name) || odbcDatabaseTargets.Contains(name))
             {
                 return new[] { Localization.ResourceStrings.CP() };
-            }
-
-            if (name.Equals(Localization.ResourceStrings.Ed(), System.StringComparison.OrdinalIgnoreCase))
-            {
-                return new[] { Localization.ResourceStrings.CP(), Localization.ResourceStrings.cc() };
             }
 
             if (name.Equals(Localization.ResourceStrings.EE(), System.StringComparison.OrdinalIgnoreCase))

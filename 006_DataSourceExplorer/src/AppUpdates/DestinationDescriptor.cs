@@ -9,3 +9,17 @@ internal sealed record DestinationDescriptor(
     DestinationWriterTechnology Technology,
     string Capabilities,
     string ConnectionHint);
+
+/// <summary>
+/// How a destination is written: a native driver, ODBC, a REST API, an object store, files, or a
+/// gateway.
+/// </summary>
+internal enum DestinationWriterTechnology
+{
+    Native,
+    Odbc,
+    RestApi,
+    ObjectStore,
+    File,
+    Gateway
+}

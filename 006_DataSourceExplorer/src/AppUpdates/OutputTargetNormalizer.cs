@@ -31,10 +31,10 @@ namespace AppUpdates
                 TargetSystem = string.IsNullOrWhiteSpace(source.TargetSystem) ? "Warehouse" : source.TargetSystem,
                 Objects = new ObservableCollection<OutputTargetObjectDefinition>(),
                 NormalizationMode = string.IsNullOrWhiteSpace(source.NormalizationMode) ? "Balanced" : source.NormalizationMode,
-                Relationships = new ObservableCollection<OutputTargetRelationshipDefinition>((source.Relationships ?? new ObservableCollection<OutputTargetRelationshipDefinition>()).Select(a => a.DeepClone()))
+                Relationships = new ObservableCollection<OutputTargetRelationshipDefinition>((source.Relationships ?? new ObservableCollection<OutputTargetRelationshipDefinition>()).Where(a => a != null).Select(a => a.DeepClone()))
             };
-            // Null objects and null mappings are dropped rather than copied, so the result never
-            // contains null entries.
+            // Null relationships, objects and mappings are dropped rather than copied, so the result
+            // never contains null entries.
             foreach (OutputTargetObjectDefinition? o in source.Objects ?? new ObservableCollection<OutputTargetObjectDefinition>())
             {
                 if (o == null)
@@ -97,7 +97,7 @@ namespace AppUpdates
         internal static string ResolveObjectType(string targetSystem, string objectType)
         {
             string text = (objectType ?? string.Empty).Trim();
-            ConnectorProfile? schemaForTargetSystem = DataSourceRegistry.GetSchemaForTargetSystem(targetSystem);
+            ConnectorProfile? schemaForTargetSystem = DataSourceRegistry.FindPreset(targetSystem);
             if (schemaForTargetSystem == null)
             {
                 return (string.IsNullOrWhiteSpace(text) ? "Table" : text);

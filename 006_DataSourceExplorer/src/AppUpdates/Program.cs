@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using System.IO.Compression;
 using System.Net;
@@ -226,7 +227,7 @@ internal static class ChartSvgExporter
                     continue;
                 }
 
-                var currentCategories = GetSeriesCategories(nestedSeries.Element(C + "cat") ?? nestedSeries.Element(C + "yVal"), workbook);
+                var currentCategories = GetSeriesCategories(nestedSeries.Element(C + "cat") ?? nestedSeries.Element(C + "xVal"), workbook);
                 // The longest category list seen across all series is kept as the shared axis.
                 if (currentCategories.Count > categories.Count)
                 {
@@ -334,9 +335,9 @@ internal static class ChartSvgExporter
         // visible baseline.
         var minimum = values.Count == 0 ? 0 : Math.Min(0, values.Min());
         var maximum = values.Count == 0 ? 1 : Math.Max(0, values.Max());
-        // The range is at least 1 so an all-zero chart never divides by zero. With every value 0,
-        // min 0 and max 0 give range 1.
-        var range = Math.Max(1, maximum - minimum);
+        // An all-zero chart gets range 1 so it never divides by zero. With every value 0, min 0 and
+        // max 0 give range 1.
+        var range = maximum > minimum ? maximum - minimum : 1;
         // This is the y position of the value 0. With max 50 and min -25, range is 75 and zero =
         // 28 + 50/75*376 ≈ 278.67, so positive bars grow up from there and negative bars hang
         // below it.
@@ -360,7 +361,7 @@ internal static class ChartSvgExporter
         {
             var y = 28 + (height / 5.0) * tick;
             // Six ticks split the range into five equal steps from max down to min.
-            var tickValue = maximum - ((maximum - minimum) / 5.0) * tick;
+            var tickValue = maximum - (range / 5.0) * tick;
             builder.Append($"  <line stroke=\"#28434f\" stroke-width=\"1\" x1=\"{Num(74)}\" y1=\"{Num(y)}\" x2=\"{Num(912)}\" y2=\"{Num(y)}\" />\n");
             builder.Append($"  <text x=\"{Num(64)}\" y=\"{Num(y + 4)}\" text-anchor=\"end\" fill=\"#9fb5c5\" font-family=\"Consolas, Menlo, monospace\" font-size=\"12\">{EscapeHtml(tickValue.ToString("0.##", CultureInfo.InvariantCulture))}</text>\n");
         }
@@ -412,7 +413,7 @@ internal static class ChartSvgExporter
         var values = document.Series.SelectMany(s => s.Values).Where(v => v.HasValue).Select(v => v!.Value).ToList();
         var minimum = values.Count == 0 ? 0 : Math.Min(0, values.Min());
         var maximum = values.Count == 0 ? 1 : Math.Max(0, values.Max());
-        var range = Math.Max(1, maximum - minimum);
+        var range = maximum > minimum ? maximum - minimum : 1;
 
         var categories = document.Categories.Count > 0
             ? document.Categories.ToList()
@@ -429,7 +430,7 @@ internal static class ChartSvgExporter
         for (var tick = 0; tick <= 5; tick++)
         {
             var y = 28 + (height / 5.0) * tick;
-            var tickValue = maximum - ((maximum - minimum) / 5.0) * tick;
+            var tickValue = maximum - (range / 5.0) * tick;
             builder.Append($"  <line stroke=\"#28434f\" stroke-width=\"1\" x1=\"{Num(74)}\" y1=\"{Num(y)}\" x2=\"{Num(912)}\" y2=\"{Num(y)}\" />\n");
             builder.Append($"  <text x=\"{Num(64)}\" y=\"{Num(y + 4)}\" text-anchor=\"end\" fill=\"#9fb5c5\" font-family=\"Consolas, Menlo, monospace\" font-size=\"12\">{EscapeHtml(tickValue.ToString("0.##", CultureInfo.InvariantCulture))}</text>\n");
         }
@@ -568,14 +569,11 @@ internal static class ChartSvgExporter
         }
     }
 
-    private static string GetSeriesName(XElement container, XLWorkbook? workbook)
+    private static string? GetSeriesName(XElement container, XLWorkbook? workbook)
     {
-        // The name is tried from tx, then strRef, then the series idx value. An empty string is
-        // returned when none is found.
+        // The name is tried from tx, then strRef. Null is returned when neither gives one.
         return ReadChartLabel(container.Element(C + "tx"), workbook)
-            ?? ReadChartLabel(container.Element(C + "strRef"), workbook)
-            ?? container.Element(C + "idx")?.Attribute("val")?.Value
-                ?? string.Empty;
+            ?? ReadChartLabel(container.Element(C + "strRef"), workbook);
     }
 
     /// <summary>
@@ -634,8 +632,8 @@ internal static class ChartSvgExporter
             return null;
         }
 
-        // The first v or x14 t descendant with text wins over cached points and cell references.
-        var direct = element.Descendants().FirstOrDefault(e => e.Name == X14 + "t" || e.Name == C + "v")?.Value;
+        // The first v or rich-text t descendant with text wins over cached points and cell references.
+        var direct = element.Descendants().FirstOrDefault(e => e.Name == A + "t" || e.Name == C + "v")?.Value;
         if (!string.IsNullOrWhiteSpace(direct))
         {
             return direct.Trim();
@@ -960,6 +958,9 @@ internal static class ChartSvgExporter
 
     private static string Describe(double cx, double cy, double r, double startAngle, double endAngle)
     {
+        // A whole circle has identical arc end points, which draw nothing, so it is two half arcs.
+        if (endAngle - startAngle >= 360)
+            return $"M {Num(cx - r)} {Num(cy)} A {Num(r)} {Num(r)} 0 1 0 {Num(cx + r)} {Num(cy)} A {Num(r)} {Num(r)} 0 1 0 {Num(cx - r)} {Num(cy)} Z";
         var start = PointOnCircle(cx, cy, r, startAngle);
         var end = PointOnCircle(cx, cy, r, endAngle);
         // The wedge is drawn from the centre out to the end point and then arcs back to the start
@@ -977,5 +978,5 @@ internal static class ChartSvgExporter
     }
 
     private static readonly XNamespace C = "http://schemas.openxmlformats.org/drawingml/2006/chart";
-    private static readonly XNamespace X14 = "http://schemas.microsoft.com/office/drawing/2007/8/2/chart";
+    private static readonly XNamespace A = "http://schemas.openxmlformats.org/drawingml/2006/main";
 }

@@ -74,7 +74,7 @@ namespace DataSourceExplorer
             ? Name
             : $"{Name} [{TargetSystem}]";
 
-        public string TargetSystemBadge => DataSourceRegistry.GetBadgeFor(TargetSystem);
+        public string TargetSystemBadge => DataSourceRegistry.GetBadge(TargetSystem);
 
         /// <summary>
         /// Objects and relationships are copied into new collections of cloned items, so edits to
@@ -133,7 +133,7 @@ namespace DataSourceExplorer
 
         public string DisplayLabel => $"{Name} ({ObjectType})";
 
-        public string ObjectTypeBadge => DataSourceRegistry.GetObjectBadgeFor(ObjectType);
+        public string ObjectTypeBadge => DataSourceRegistry.GetObjectTypeLabel(ObjectType);
 
         /// <summary>
         /// Mappings are cloned one by one so the copy can be edited without touching the mappings
