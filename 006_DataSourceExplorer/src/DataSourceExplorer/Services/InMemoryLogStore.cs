@@ -1,0 +1,36 @@
+using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
+
+namespace DataSourceExplorer.Services;
+
+/// <summary>
+/// Log lines kept for the log window. Lines from any thread wait in a queue until the UI thread
+/// calls <see cref="FlushPending"/>, which moves them into <see cref="Entries"/>.
+/// </summary>
+public sealed class InMemoryLogStore
+{
+    private const int MaxEntries = 5000;
+    private readonly ConcurrentQueue<string> _pending = new();
+
+    public static InMemoryLogStore Instance { get; } = new();
+
+    public ObservableCollection<string> Entries { get; } = new();
+
+    public void Add(string line)
+    {
+        _pending.Enqueue(line);
+        // Without a reader the queue keeps only the newest lines.
+        while (_pending.Count > MaxEntries && _pending.TryDequeue(out _))
+        {
+        }
+    }
+
+    public void FlushPending()
+    {
+        while (_pending.TryDequeue(out var line))
+        {
+            Entries.Add(line);
+            if (Entries.Count > MaxEntries) Entries.RemoveAt(0);
+        }
+    }
+}
