@@ -1,0 +1,158 @@
+using System.Collections.ObjectModel;
+
+namespace DataSourceExplorer;
+
+/// <summary>
+/// A tree node over a <see cref="DataSourceNode"/>. Child view models are made from the model's
+/// children the first time they are needed (expanding, reading Children, or adding), so large
+/// trees are built only as far as they are shown.
+/// </summary>
+public sealed class DataSourceNodeViewModel : ViewModelBase
+{
+    private readonly ObservableCollection<DataSourceNodeViewModel> children = new();
+    private bool childrenMaterialized;
+    private DataSourceType type;
+    private bool isExpanded;
+    private bool isSelected;
+    private string? localEndpointStatus;
+    private string? localEndpointStatusDetail;
+    private DateTimeOffset? localEndpointLastCheckedUtc;
+
+    public DataSourceNodeViewModel(DataSourceNode model, DataSourceNodeViewModel? parent)
+    {
+        Model = model;
+        Parent = parent;
+        type = model.Type;
+    }
+
+    public DataSourceNode Model { get; }
+
+    public DataSourceNodeViewModel? Parent { get; }
+
+    public ObservableCollection<DataSourceNodeViewModel> Children
+    {
+        get
+        {
+            EnsureChildrenMaterialized();
+            return children;
+        }
+    }
+
+    public string DisplayName => Model.DisplayName;
+
+    /// <summary>Starts as the model's type; a later classification (detection) can change it.</summary>
+    public DataSourceType Type => type;
+
+    public string Kind => Model.Kind;
+
+    public string Subtitle => Model.Subtitle;
+
+    public string? ConnectionString
+    {
+        get => Model.ConnectionString;
+        set
+        {
+            if (Model.ConnectionString == value) return;
+            Model.ConnectionString = value;
+            Raise();
+            Raise(nameof(HasConnection));
+        }
+    }
+
+    public bool HasConnection => !string.IsNullOrWhiteSpace(Model.ConnectionString);
+
+    public bool IsDataSource => Kind == NodeKinds.DataSource;
+    public bool IsTable => Kind == NodeKinds.Table;
+    public bool IsGraph => Kind == NodeKinds.Graph;
+    public bool IsColumn => Kind == NodeKinds.Column;
+    public bool IsPlaceholder => Kind == NodeKinds.Placeholder;
+
+    public bool IsCustomDataSource =>
+        Model.Properties.TryGetValue(AppTextKeys.IsCustom, out var value) && bool.TryParse(value, out var isCustom) && isCustom;
+
+    public bool IsExpanded
+    {
+        get => isExpanded;
+        set
+        {
+            if (value) EnsureChildrenMaterialized();
+            Set(ref isExpanded, value);
+        }
+    }
+
+    public bool IsSelected
+    {
+        get => isSelected;
+        set => Set(ref isSelected, value);
+    }
+
+    public string? LocalEndpointStatus => localEndpointStatus;
+    public string? LocalEndpointStatusDetail => localEndpointStatusDetail;
+    public DateTimeOffset? LocalEndpointLastCheckedUtc => localEndpointLastCheckedUtc;
+    public bool HasLocalEndpointStatus => !string.IsNullOrWhiteSpace(localEndpointStatus);
+    public bool HasLocalEndpointLastChecked => localEndpointLastCheckedUtc.HasValue;
+
+    public void EnsureChildrenMaterialized()
+    {
+        if (childrenMaterialized) return;
+        childrenMaterialized = true;
+        foreach (var child in Model.Children) children.Add(new DataSourceNodeViewModel(child, this));
+    }
+
+    public void AddChild(DataSourceNode child)
+    {
+        EnsureChildrenMaterialized();
+        Model.Children.Add(child);
+        children.Add(new DataSourceNodeViewModel(child, this));
+    }
+
+    public void SetChildren(IEnumerable<DataSourceNode> newChildren)
+    {
+        var list = newChildren.ToList();
+        Model.Children.Clear();
+        Model.Children.AddRange(list);
+        childrenMaterialized = false;
+        children.Clear();
+        EnsureChildrenMaterialized();
+    }
+
+    public void UpdateDisplayName(string displayName)
+    {
+        Model.DisplayName = displayName;
+        Raise(nameof(DisplayName));
+    }
+
+    public void UpdateClassification(DataSourceType newType, string subtitle, string description)
+    {
+        type = newType;
+        Model.Subtitle = subtitle;
+        Model.Description = description;
+        Raise(nameof(Type));
+        Raise(nameof(Subtitle));
+    }
+
+    public void SetLocalEndpointStatus(string status, string? detail, DateTimeOffset checkedAt)
+    {
+        localEndpointStatus = status;
+        localEndpointStatusDetail = detail;
+        localEndpointLastCheckedUtc = checkedAt.ToUniversalTime();
+        RaiseEndpointStatus();
+    }
+
+    public void ClearLocalEndpointStatus()
+    {
+        localEndpointStatus = null;
+        localEndpointStatusDetail = null;
+        localEndpointLastCheckedUtc = null;
+        RaiseEndpointStatus();
+    }
+
+    private void RaiseEndpointStatus()
+    {
+        Raise(nameof(LocalEndpointStatus));
+        Raise(nameof(LocalEndpointStatusDetail));
+        Raise(nameof(LocalEndpointLastCheckedUtc));
+        Raise(nameof(HasLocalEndpointStatus));
+        Raise(nameof(HasLocalEndpointLastChecked));
+    }
+}
