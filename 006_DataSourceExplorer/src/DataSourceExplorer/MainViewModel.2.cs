@@ -74,7 +74,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 // preference is not written back.
                 if (!isApplyingOutputTargets)
                 {
-                    StartupOptions.UiLanguage.SaveUiLanguage(value.Culture);
+                    AppUpdates.UiLanguage.SaveUiLanguage(value.Culture);
                 }
 
                 Raise(nameof(CurrentFlowDirection));
@@ -91,12 +91,12 @@ public sealed partial class MainViewModel : ViewModelBase
 
     public string SelectedLanguageCulture
     {
-        get => StartupOptions.UiLanguage.MatchCultureLanguage(selectedLanguage?.Culture ?? LocalizationManager.Instance.Culture.Name);
+        get => AppUpdates.UiLanguage.MatchCultureLanguage(selectedLanguage?.Culture ?? LocalizationManager.Instance.Culture.Name);
         set
         {
-            var normalized = StartupOptions.UiLanguage.MatchCultureLanguage(value);
+            var normalized = AppUpdates.UiLanguage.MatchCultureLanguage(value);
             var match = Languages.FirstOrDefault(item =>
-                string.Equals(StartupOptions.UiLanguage.MatchCultureLanguage(item.Culture), normalized, StringComparison.OrdinalIgnoreCase));
+                string.Equals(AppUpdates.UiLanguage.MatchCultureLanguage(item.Culture), normalized, StringComparison.OrdinalIgnoreCase));
 
             if (match is not null && !ReferenceEquals(selectedLanguage, match))
             {
@@ -107,9 +107,9 @@ public sealed partial class MainViewModel : ViewModelBase
 
     public void SynchronizeLanguageSelectionToApplicationPreference()
     {
-        var normalized = StartupOptions.UiLanguage.MatchCultureLanguage(StartupOptions.UiLanguage.GetUiLanguage());
+        var normalized = AppUpdates.UiLanguage.MatchCultureLanguage(AppUpdates.UiLanguage.GetUiLanguage());
         var match = Languages.FirstOrDefault(item =>
-            string.Equals(StartupOptions.UiLanguage.MatchCultureLanguage(item.Culture), normalized, StringComparison.OrdinalIgnoreCase));
+            string.Equals(AppUpdates.UiLanguage.MatchCultureLanguage(item.Culture), normalized, StringComparison.OrdinalIgnoreCase));
 
         // Falls back to the first listed language when the saved preference does not match any
         // option; this throws if Languages is empty.

@@ -390,12 +390,12 @@ public sealed partial class MainViewModel : ViewModelBase
 
     private static DataSourceType ParseDataSourceType2(string sourceTypeName)
     {
-        return global::StartupOptions.DataSourceRegistry.c(sourceTypeName);
+        return global::AppUpdates.DataSourceRegistry.GetDataSourceType(sourceTypeName);
     }
 
     private static bool IsRegisteredDataSource(string sourceTypeName)
     {
-        return global::StartupOptions.DataSourceRegistry.D(sourceTypeName);
+        return global::AppUpdates.DataSourceRegistry.Exists(sourceTypeName);
     }
 
     private static bool HasKnownPrefix(string? connectionString)

@@ -204,7 +204,7 @@ public sealed partial class MainViewModel : ViewModelBase
             new LanguageOption { Culture = SupportedLanguages.Culture5, Display = SupportedLanguages.Display5 },
             new LanguageOption { Culture = SupportedLanguages.Culture6, Display = SupportedLanguages.Display6 }
         };
-        var uiCulture = StartupOptions.UiLanguage.MatchCultureLanguage(LocalizationManager.Instance.Culture.Name);
+        var uiCulture = AppUpdates.UiLanguage.MatchCultureLanguage(LocalizationManager.Instance.Culture.Name);
         // The culture is matched without regard to case. When no supported language matches, the
         // first entry in the list is used.
         selectedLanguage = Languages.FirstOrDefault(x => string.Equals(x.Culture, uiCulture, StringComparison.OrdinalIgnoreCase)) ?? Languages[0];

@@ -33,8 +33,8 @@ namespace DataSourceExplorer
             // and the named grid parts are ready by then.
             Loaded += (_, __) =>
             {
-                StartupOptions.LayoutSettingsStore.ApplyMainColumns(MainLayoutGrid);
-                StartupOptions.LayoutSettingsStore.ApplyDetailsRows(ObjectsDetailsGrid);
+                AppUpdates.LayoutSettingsStore.ApplyMainColumns(MainLayoutGrid);
+                AppUpdates.LayoutSettingsStore.ApplyDetailsRows(ObjectsDetailsGrid);
                 HookCatalogSchemaSelectionSync();
                 HookOutputDataColumnsSync();
                 HookMainViewModelPropertyChanged();
@@ -48,7 +48,7 @@ namespace DataSourceExplorer
                     vm.SynchronizeLanguageSelectionToApplicationPreference();
                     // The guard keeps Get Started to a single showing per window, even if Loaded
                     // fires again.
-                    if (!_startupGetStartedShown && StartupOptions.LayoutSettingsStore.ReadShowGetStarted())
+                    if (!_startupGetStartedShown && AppUpdates.LayoutSettingsStore.ReadShowGetStarted())
                     {
                         _startupGetStartedShown = true;
                         // The window is first left to finish rendering at ApplicationIdle, then
@@ -171,12 +171,12 @@ namespace DataSourceExplorer
 
         private void ObjectsDetailsSplitter_DragCompleted(object sender, DragCompletedEventArgs e)
         {
-            StartupOptions.LayoutSettingsStore.SaveDetailsRows(ObjectsDetailsGrid);
+            AppUpdates.LayoutSettingsStore.SaveDetailsRows(ObjectsDetailsGrid);
         }
 
         private void MainColumnsSplitter_DragCompleted(object sender, DragCompletedEventArgs e)
         {
-            StartupOptions.LayoutSettingsStore.SaveMainColumns(MainLayoutGrid);
+            AppUpdates.LayoutSettingsStore.SaveMainColumns(MainLayoutGrid);
         }
 
         private void OutputColumnsPanelSplitter_DragCompleted(object sender, DragCompletedEventArgs e)
