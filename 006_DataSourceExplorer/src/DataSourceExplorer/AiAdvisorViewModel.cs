@@ -367,9 +367,9 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
 
                 // The reason falls back to a localized text naming the canonical platform when the
                 // recommendation has none.
-                if (value is not null && _applyDeployableRouteSuggestion is not null && DataSourceRegistry.IsKnownPlatform(value.TargetSystem))
+                if (value is not null && _applyDeployableRouteSuggestion is not null && DataSourceRegistry.Exists(value.TargetSystem))
                 {
-                    var normalized = DataSourceRegistry.GetCanonicalName(value.TargetSystem);
+                    var normalized = DataSourceRegistry.GetName(value.TargetSystem);
                     var deployableReason = string.IsNullOrWhiteSpace(value.Reason)
                         ? string.Format(LocalizationManager.Instance[LocalizationKeys.AiAdvisorRouteToDeployablesFallback], normalized)
                         : value.Reason;
@@ -436,7 +436,7 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
             if (SelectedDestination is null)
                 return false;
 
-            var targetSystem = DataSourceRegistry.NormalizeTargetSystem(SelectedDestination.TargetSystem);
+            var targetSystem = DataSourceRegistry.GetName(SelectedDestination.TargetSystem);
             return targetSystem.Equals(PlatformNames.SqlServer, StringComparison.OrdinalIgnoreCase)
                 || targetSystem.Equals(PlatformNames.MySqlMariaDb, StringComparison.OrdinalIgnoreCase);
         }
@@ -450,7 +450,7 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
     /// </summary>
     public bool CanCreateDraftTargets => !IsBusy && SelectedDestination is not null && _lastResult?.ObjectCount > 0;
     private bool CanCreateDraftTargetsNow() => CanCreateDraftTargets;
-    public bool CanSendBestRouteToDeployables => !IsBusy && _applyDeployableRouteSuggestion is not null && SelectedDestination is not null && DataSourceRegistry.IsKnownPlatform(SelectedDestination.TargetSystem);
+    public bool CanSendBestRouteToDeployables => !IsBusy && _applyDeployableRouteSuggestion is not null && SelectedDestination is not null && DataSourceRegistry.Exists(SelectedDestination.TargetSystem);
     private bool CanSendBestRouteToDeployablesNow() => CanSendBestRouteToDeployables;
 
     public ICommand TestAiCommand { get; }
@@ -618,7 +618,7 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
         // one whose target is a known platform is selected, or the first overall if none is known.
         foreach (var d in result.Architecture.Destinations.OrderBy(d => d.Rank).ThenByDescending(d => d.Score))
             Destinations.Add(d);
-        SelectedDestination = Destinations.FirstOrDefault(d => DataSourceRegistry.IsKnownPlatform(d.TargetSystem))
+        SelectedDestination = Destinations.FirstOrDefault(d => DataSourceRegistry.Exists(d.TargetSystem))
                               ?? Destinations.FirstOrDefault();
 
         StatsText = $"{result.SourceCount} · {result.ObjectCount} · {result.FieldCount}";
@@ -764,10 +764,10 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
             return;
 
         var destination = SelectedDestination;
-        if (!DataSourceRegistry.IsKnownPlatform(destination.TargetSystem))
+        if (!DataSourceRegistry.Exists(destination.TargetSystem))
             return;
 
-        var canonicalName = DataSourceRegistry.GetCanonicalName(destination.TargetSystem);
+        var canonicalName = DataSourceRegistry.GetName(destination.TargetSystem);
         var reason = string.IsNullOrWhiteSpace(destination.Reason)
             ? string.Format(LocalizationManager.Instance[LocalizationKeys.AiAdvisorRouteToDeployablesFallback], canonicalName)
             : destination.Reason;
@@ -1063,7 +1063,7 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
     }
 
     private static string ResolveTargetObjectType(string? targetSystem)
-        => DataSourceRegistry.GetObjectTypeName(targetSystem);
+        => DataSourceRegistry.GetDefaultObjectType(targetSystem);
 
     /// <summary>
     /// Groups profiled objects into clusters with a union-find over overlaps scored at least 0.68.

@@ -27,7 +27,7 @@ public sealed class DeployableDestinationPresetOption(
 
     public bool IsExecutable => DataSourceRegistry.IsExecutableDeploymentTarget(TargetSystem);
 
-    public string WriterTechnologyLabel => DataSourceRegistry.GetWriterTechnologyLabel(TargetSystem);
+    public string WriterTechnologyLabel => DataSourceRegistry.GetTechnologyLabel(TargetSystem);
 
     /// <summary>
     /// Joins the localized prefix and writer label with ": ".

@@ -131,9 +131,9 @@ public sealed class GenerateDeployablesViewModel : ViewModelBase
             AvailableDestinationPresets.Add(new DeployableDestinationPresetOption(
                 preset.Name,
                 preset.Category,
-                DataSourceRegistry.GetObjectTypesFor(preset.Name).FirstOrDefault() ?? preset.DefaultObjectType,
+                DataSourceRegistry.GetObjectTypes(preset.Name).FirstOrDefault() ?? preset.DefaultObjectType,
                 preset.Badge,
-                DataSourceRegistry.GetObjectTypesFor(preset.Name)));
+                DataSourceRegistry.GetObjectTypes(preset.Name)));
         }
 
         SelectedDeployableTargets.CollectionChanged += DeployableTargetsChanged;
@@ -789,7 +789,7 @@ public sealed class GenerateDeployablesViewModel : ViewModelBase
 
     private DeployableDestinationPresetOption? ResolvePresetForTargetSystem(string? targetSystem)
     {
-        var normalized = DataSourceRegistry.NormalizeTargetSystem(targetSystem);
+        var normalized = DataSourceRegistry.GetName(targetSystem);
         return AvailableDestinationPresets.FirstOrDefault(preset =>
             string.Equals(preset.TargetSystem, normalized, StringComparison.OrdinalIgnoreCase));
     }
@@ -821,7 +821,7 @@ public sealed class GenerateDeployablesViewModel : ViewModelBase
     private string RecommendTargetSystemFromPackage()
     {
         var targetSystems = SelectedDeployableTargets
-            .Select(target => DataSourceRegistry.NormalizeTargetSystem(target.TargetSystem))
+            .Select(target => DataSourceRegistry.GetName(target.TargetSystem))
             .Where(targetSystem => !string.IsNullOrWhiteSpace(targetSystem))
             .ToList();
         if (targetSystems.Count == 0)

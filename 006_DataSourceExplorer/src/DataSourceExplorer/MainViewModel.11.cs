@@ -170,7 +170,7 @@ public sealed partial class MainViewModel : ViewModelBase
             var destinationFingerprint = string.Empty;
             if (generateVm.DestinationRoutingEnabled)
             {
-                if (!global::AppUpdates.DataSourceRegistry.IsSupported(generateVm.DestinationTargetSystem))
+                if (!global::AppUpdates.DataSourceRegistry.Exists(generateVm.DestinationTargetSystem))
                 {
                     throw new InvalidOperationException(LocalizationManager.Instance[ResourceStrings.TargetDestinationValidationError()]);
                 }

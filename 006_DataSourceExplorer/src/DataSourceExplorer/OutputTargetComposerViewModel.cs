@@ -97,7 +97,7 @@ public sealed class OutputTargetComposerViewModel : ViewModelBase
             {
                 if (selectedTarget != null && !string.IsNullOrWhiteSpace(selectedTarget.TargetSystem))
                 {
-                    var targetSystemPreset = DataSourceRegistry.ResolveByTargetSystem(selectedTarget.TargetSystem);
+                    var targetSystemPreset = DataSourceRegistry.FindPreset(selectedTarget.TargetSystem);
                     SelectedTargetSystemPreset = string.IsNullOrWhiteSpace(targetSystemPreset?.Name)
                         ? selectedTarget.TargetSystem
                         : targetSystemPreset.Name;
@@ -136,7 +136,7 @@ public sealed class OutputTargetComposerViewModel : ViewModelBase
             {
                 if (selectedTargetObject != null && !string.IsNullOrWhiteSpace(selectedTargetObject.ObjectType))
                 {
-                    SelectedObjectTypePreset = DataSourceRegistry.IsValidObjectType(
+                    SelectedObjectTypePreset = DataSourceRegistry.SupportsObjectType(
                         SelectedTarget?.TargetSystem,
                         selectedTargetObject.ObjectType)
                         ? selectedTargetObject.ObjectType
@@ -391,7 +391,7 @@ public sealed class OutputTargetComposerViewModel : ViewModelBase
             : objectType;
         // A requested type that the target's system does not support is silently replaced by that
         // system's default type.
-        var actualObjectType = DataSourceRegistry.IsValidObjectType(SelectedTarget.TargetSystem, requestedObjectType)
+        var actualObjectType = DataSourceRegistry.SupportsObjectType(SelectedTarget.TargetSystem, requestedObjectType)
             ? requestedObjectType
             : fallbackObjectType;
 
@@ -586,7 +586,7 @@ public sealed class OutputTargetComposerViewModel : ViewModelBase
                 source.SourceTableKind,
                 AppSettings.AiGeneratedNeutralDocumentKind,
                 StringComparison.OrdinalIgnoreCase);
-        if (sourceKindIsDocument && DataSourceRegistry.IsValidObjectType(SelectedTarget?.TargetSystem, DataFileOutputWriter.DataObjectType))
+        if (sourceKindIsDocument && DataSourceRegistry.SupportsObjectType(SelectedTarget?.TargetSystem, DataFileOutputWriter.DataObjectType))
         {
             targetObject.ObjectType = DataFileOutputWriter.DataObjectType;
             SelectedObjectTypePreset = DataFileOutputWriter.DataObjectType;
@@ -711,7 +711,7 @@ public sealed class OutputTargetComposerViewModel : ViewModelBase
             var targetLabel = string.IsNullOrWhiteSpace(target.Name) ? Text(AppSettings.OutputTargetDefaultName) : target.Name;
             // Target names need to be unique only within one normalized target system; the same
             // name under different systems is allowed.
-            var targetKey = DataSourceRegistry.NormalizeTargetSystem(target.TargetSystem) + AppSettings.Pipe + (target.Name ?? string.Empty).Trim();
+            var targetKey = DataSourceRegistry.GetName(target.TargetSystem) + AppSettings.Pipe + (target.Name ?? string.Empty).Trim();
             if (!targetNames.Add(targetKey))
             {
                 yield return string.Format(Text(AppSettings.OutputValidationDuplicateTargetName), targetLabel);
@@ -805,7 +805,7 @@ public sealed class OutputTargetComposerViewModel : ViewModelBase
             // names stay and appear as validation issues.
             if ((target.Name ?? string.Empty).Trim().StartsWith(AppSettings.DefaultTargetNamePrefix, StringComparison.OrdinalIgnoreCase))
             {
-                var key = DataSourceRegistry.NormalizeTargetSystem(target.TargetSystem) + AppSettings.Pipe + (target.Name ?? string.Empty).Trim();
+                var key = DataSourceRegistry.GetName(target.TargetSystem) + AppSettings.Pipe + (target.Name ?? string.Empty).Trim();
                 if (!seenNames.Add(key))
                 {
                     Targets.RemoveAt(i);
@@ -922,7 +922,7 @@ public sealed class OutputTargetComposerViewModel : ViewModelBase
     private void UpdateObjectTypePresets(string targetSystem)
     {
         var previousObjectType = SelectedObjectTypePreset;
-        var availableObjectTypes = DataSourceRegistry.GetSupportedObjectTypes(targetSystem);
+        var availableObjectTypes = DataSourceRegistry.GetAllowedObjectTypes(targetSystem);
 
         ObjectTypePresets.Clear();
         foreach (var objectType in availableObjectTypes)
