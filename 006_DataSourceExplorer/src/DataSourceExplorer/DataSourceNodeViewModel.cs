@@ -147,6 +147,20 @@ public sealed class DataSourceNodeViewModel : ViewModelBase
         RaiseEndpointStatus();
     }
 
+    /// <summary>
+    /// After a language change: the texts shown for this node and its loaded children are derived
+    /// through converters, so their properties are raised again for the converters to rerun.
+    /// </summary>
+    public void RefreshLocalizedPresentationRecursive()
+    {
+        Raise(nameof(DisplayName));
+        Raise(nameof(Subtitle));
+        Raise(nameof(Type));
+        RaiseEndpointStatus();
+        if (!childrenMaterialized) return;
+        foreach (var child in children) child.RefreshLocalizedPresentationRecursive();
+    }
+
     private void RaiseEndpointStatus()
     {
         Raise(nameof(LocalEndpointStatus));
