@@ -55,7 +55,7 @@ namespace DataSourceExplorer
         Sftp, Soap, Solr, Spark, SparkSql, SqlAnywhere, SqlServerBroker, SqlServerEntraClientSecret,
         SqlServerEntraDeviceCode, SqlServerEntraInteractive, SqlServerEntraServicePrincipalCertificate, SqlServerPowerShell, SqlServerWindowsAuth, StarRocks, TarantoolDB, Text,
         Tidb, Timescaledb, Valkey, VectorDB, Vertica, Vitess, Windows, Xml,
-        akumuli, arranudb, aster, cognidb, cratedb, csvradar, minisql, reddb,
+        akumuli, arranudb, aster, cognidb, cratedb, csvradar, minisql, reddb, File, Server,
 
         // ===== Other spellings the desktop app uses: aliases, equal to the member they name =====
         AmazonRedshift = Redshift, AmazonS3 = S3, AwsS3 = S3, ArangoDB = ArangoDb, arangodb = ArangoDb,
