@@ -22,6 +22,47 @@ namespace AppUpdates
         }
 
         /// <summary>
+        /// Destination write modes: ReplaceClear empties each destination object before writing;
+        /// Route writes every object through its own destination route.
+        /// </summary>
+        public const string WriteModeReplaceClear = "ReplaceClear";
+        public const string WriteModeRoute = "Route";
+
+        public static IReadOnlyList<string> GetSupportedWriteModes(string? targetSystem) => new[] { WriteModeReplaceClear, WriteModeRoute };
+
+        /// <summary>
+        /// The generic preset: a target that names no particular database. It is also the default
+        /// target system of new output targets.
+        /// </summary>
+        public static string NoDatabaseName => Localization.ResourceStrings.Dz();
+        public static string DefaultTargetSystem => NoDatabaseName;
+
+        /// <summary>
+        /// Recommended deployable destinations: a relational server for packages of mostly
+        /// relational and warehouse sources, a document store for the rest.
+        /// </summary>
+        public static string DefaultRecommendedTargetSystem => Localization.ResourceStrings.eD();
+        public static string AlternateRecommendedTargetSystem => Localization.ResourceStrings.Fg();
+
+        /// <summary>The object type a destination takes when its target allows none: the default type.</summary>
+        public static string ExecuteTypeValue => Localization.ResourceStrings.CP();
+
+        /// <summary>
+        /// Categories as the preset table names them: relational databases, warehouses, business
+        /// applications, NoSQL stores (document, key-value and search) and local files. Embedded
+        /// databases are listed among the relational ones, so that category has no preset.
+        /// </summary>
+        public static string CategoryRelational => Localization.ResourceStrings.eb();
+        public static string CategoryWarehouse => Localization.ResourceStrings.eH();
+        public static string CategoryCloud => Localization.ResourceStrings.dK();
+        public const string CategoryEmbedded = "Embedded";
+        public static string CategoryDocument => Localization.ResourceStrings.FH();
+        public static string CategoryKeyValue => Localization.ResourceStrings.FH();
+        public static string CategorySearch => Localization.ResourceStrings.FH();
+        public static string CategoryLocal => Localization.ResourceStrings.fi();
+        public static string CategoryFile => Localization.ResourceStrings.fi();
+
+        /// <summary>
         /// Presets appear in the order of the table below.
         /// </summary>
         public static IReadOnlyList<ConnectorProfile> Presets => presets;

@@ -828,7 +828,7 @@ public sealed class GenerateDeployablesViewModel : ViewModelBase
             return DataSourceRegistry.DefaultRecommendedTargetSystem;
 
         if (targetSystems.All(targetSystem => string.Equals(targetSystem, targetSystems[0], StringComparison.OrdinalIgnoreCase)) &&
-            DataSourceRegistry.IsDestinationTargetSystem(targetSystems[0]))
+            DataSourceRegistry.Exists(targetSystems[0]))
         {
             return targetSystems[0];
         }
