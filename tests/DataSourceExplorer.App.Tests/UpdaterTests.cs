@@ -10,6 +10,7 @@ namespace DataSourceExplorer.App.Tests;
 /// The update flow against a release feed served on loopback. The settings folder is moved to a
 /// temp folder for these tests (they run one after another in this class).
 /// </summary>
+[Collection("Settings folder")]
 public sealed class UpdaterTests : IDisposable
 {
     private readonly HttpListener listener = new();

@@ -75,12 +75,12 @@ public sealed class ContainerEngineSettings
             return false;
         }
 
-        if (mode == ("all" + "Remote"))
+        if (mode == "allremote")
         {
             return true;
         }
 
-        if (mode == ("selected" + "Types"))
+        if (mode == "selectedtypes")
         {
             return this.RemoteDataSourceTypes.Any(value => Enum.TryParse<DataSourceType>(value, true, out var parsed) && parsed == type);
         }
