@@ -145,7 +145,7 @@ public partial class App : Application
                     return;
                 }
 
-                SettingsWindow settings = new(showAboutTab: true, autoStartUpdateVersion: info.Version)
+                SettingsWindow settings = new(checkForVersionsOnLoad: true, preferredVersion: info.Version)
                 {
                     Owner = owner
                 };
