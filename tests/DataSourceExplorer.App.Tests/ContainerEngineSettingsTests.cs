@@ -1,4 +1,5 @@
 using DataSourceExplorer.Configuration;
+using DataSourceExplorer.Services;
 
 namespace DataSourceExplorer.App.Tests;
 

@@ -6,7 +6,7 @@ namespace DataSourceExplorer.Configuration;
 /// <summary>
 /// The container engine settings (container-engine.json beside the app's other settings). An
 /// installer that sets up the engine leaves its settings as container-engine.installed.json, which
-/// <see cref="ContainerRuntimeBootstrapService"/> adopts at the next start.
+/// Services.ContainerRuntimeBootstrapService adopts at the next start.
 /// </summary>
 public static class ContainerEngineSettingsStore
 {
@@ -26,30 +26,6 @@ public static class ContainerEngineSettingsStore
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
             return new ContainerEngineSettings();
-        }
-    }
-}
-
-public static class ContainerRuntimeBootstrapService
-{
-    /// <summary>
-    /// Adopts the settings an engine installer left, once: they become the engine settings and the
-    /// installer's file is removed. False when there is nothing to adopt or it cannot be read; it
-    /// never throws, since the app starts either way.
-    /// </summary>
-    public static bool TryFinalizeInstalledRuntime()
-    {
-        try
-        {
-            var installed = ContainerEngineSettingsStore.InstalledSettingsFile;
-            if (!File.Exists(installed)) return false;
-            if (JsonSerializer.Deserialize<ContainerEngineSettings>(File.ReadAllText(installed)) is null) return false;
-            File.Move(installed, ContainerEngineSettingsStore.SettingsFile, overwrite: true);
-            return true;
-        }
-        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
-        {
-            return false;
         }
     }
 }
