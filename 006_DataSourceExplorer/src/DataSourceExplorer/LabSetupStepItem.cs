@@ -53,6 +53,7 @@ namespace DataSourceExplorer
             LabSetupStepStatus.Passed => "✅",
             LabSetupStepStatus.Failed => "❌",
             LabSetupStepStatus.Skipped => "⚠️",
+            LabSetupStepStatus.Warning => "⚠️",
             _ => "•"
         };
 
@@ -66,6 +67,7 @@ namespace DataSourceExplorer
             LabSetupStepStatus.Passed => LocalizationManager.Instance["LabPass"],
             LabSetupStepStatus.Failed => LocalizationManager.Instance["LabFail"],
             LabSetupStepStatus.Skipped => LocalizationManager.Instance["LabSkip"],
+            LabSetupStepStatus.Warning => LocalizationManager.Instance["LabWarning"],
             _ => LocalizationManager.Instance["LabPending"]
         };
 
