@@ -270,7 +270,7 @@ public sealed partial class LabSetupAssistantViewModel : ViewModelBase
             }
             else
             {
-                await ClearStepsAsync();
+                await RunLocalChecksAsync();
             }
             // The final summary depends only on failedStepCount. Warnings and skipped steps still
             // produce the success text.
