@@ -28,8 +28,8 @@ public sealed class DataIntelligenceProfiler
         // name and connection fingerprint are collapsed to the first one seen. Deduplication
         // happens before the 48-source cap.
         var selectedSources = (roots ?? [])
-            .SelectMany(x => Flatten(x!.Model))
-            .Where(x => string.Equals(x.Kind, DataSourceNodeKinds.Source, StringComparison.OrdinalIgnoreCase))
+            .SelectMany(x => x is null ? [] : Flatten(x.Model))
+            .Where(x => string.Equals(x.Kind, NodeKinds.DataSource, StringComparison.OrdinalIgnoreCase))
             .Where(x => x.Type != DataSourceType.None)
             .GroupBy(x => BuildTargetKey(x), StringComparer.OrdinalIgnoreCase)
             .Select(x => x.First())
@@ -171,7 +171,7 @@ public sealed class DataIntelligenceProfiler
     {
         foreach (var child in Flatten(source))
         {
-            if (!string.Equals(child.Kind, DataSourceNodeKinds.SourceObject, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(child.Kind, NodeKinds.Table, StringComparison.OrdinalIgnoreCase))
                 continue;
 
             // A missing or null "Schema" property becomes an empty string.
@@ -182,7 +182,7 @@ public sealed class DataIntelligenceProfiler
             // Flatten includes nested descendants, so fields under deeper child nodes are gathered
             // too, still capped at 96.
             var fields = Flatten(child)
-                .Where(x => string.Equals(x.Kind, DataSourceNodeKinds.SourceField, StringComparison.OrdinalIgnoreCase))
+                .Where(x => string.Equals(x.Kind, NodeKinds.Column, StringComparison.OrdinalIgnoreCase))
                 .Take(MaxFieldsPerObject)
                 .Select(field => new AiFieldProfile
                 {

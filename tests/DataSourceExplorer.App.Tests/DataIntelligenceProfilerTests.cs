@@ -1,0 +1,40 @@
+using DataSourceExplorer.AI;
+using DataSourceExplorer.Services;
+
+namespace DataSourceExplorer.App.Tests;
+
+/// <summary>The AI advisor's own analysis, which needs no AI provider, over two folders of CSV files.</summary>
+public class DataIntelligenceProfilerTests
+{
+    private static DataSourceNodeViewModel Folder(string name, params (string File, string Header)[] files)
+    {
+        var folder = Directory.CreateTempSubdirectory("dse-ai").FullName;
+        foreach (var (file, header) in files) File.WriteAllText(Path.Combine(folder, file), header + "\n");
+        return new DataSourceNodeViewModel(new DataSourceNode { DisplayName = name, Type = DataSourceType.FileSystem, ConnectionString = "folder:" + folder }, null);
+    }
+
+    [Fact]
+    public async Task Sources_are_profiled_through_their_connectors_and_overlapping_objects_found()
+    {
+        var crm = Folder("CRM", ("customers.csv", "id,name,email"), ("orders.csv", "order_id,customer_id,total"));
+        var shop = Folder("Shop", ("customer.csv", "id,name,phone"));
+        var progress = new List<int>();
+
+        var result = await new DataIntelligenceProfiler(new ConnectorRegistry())
+            .AnalyzeAsync([crm, shop, null], new Progress<int>(progress.Add).AsAiProgress());
+
+        Assert.Equal((2, 3, 9), (result.SourceCount, result.ObjectCount, result.FieldCount));
+        Assert.Equal("File System (recursive object browser)", result.Sources[0].ConnectorName);
+        var overlap = Assert.Single(result.Overlaps);
+        Assert.Equal(("CRM", "customers.csv", "Shop", "customer.csv"), (overlap.SourceA, overlap.ObjectA, overlap.SourceB, overlap.ObjectB));
+        Assert.InRange(overlap.Score, 0.54, 1);
+        Assert.Equal("Lakehouse", result.Architecture.LogicalModel);
+        Assert.Equal([1, 2], result.Architecture.Destinations.Select(d => d.Rank));
+        Assert.Contains(result.MigrationSteps, s => s.StartsWith("Resolve 1 highest-confidence overlap"));
+    }
+}
+
+internal static class ProgressExtensions
+{
+    public static IProgress<AiProgress> AsAiProgress(this IProgress<int> percent) => new Progress<AiProgress>(p => percent.Report(p.Percent));
+}
