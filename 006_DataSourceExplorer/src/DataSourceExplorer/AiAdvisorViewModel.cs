@@ -140,8 +140,8 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
     /// badge instead of the plain local badge.
     /// </summary>
     public string ProviderBadgeText => _selectedProviderKind == AiProviderKind.Local
-        ? (IsOnlineProvider ? LocalizationKeys.AiAdvisorProviderLocalCompat : LocalizationKeys.AiAdvisorProviderLocal)
-        : (IsOnlineProvider ? LocalizationKeys.AiAdvisorProviderOnlinePrefixKey : LocalizationKeys.AiAdvisorProviderCompatibleOnlinePrefixKey) + LocalizationKeys.AiAdvisorProviderUsingPrefix + SelectedProvider.DisplayName;
+        ? (IsOnlineProvider ? LocalizationManager.Instance[LocalizationKeys.AiAdvisorProviderLocalCompat] : LocalizationManager.Instance[LocalizationKeys.AiAdvisorProviderLocal])
+        : (IsOnlineProvider ? LocalizationManager.Instance[LocalizationKeys.AiAdvisorProviderOnlinePrefixKey] : LocalizationManager.Instance[LocalizationKeys.AiAdvisorProviderCompatibleOnlinePrefixKey]) + LocalizationManager.Instance[LocalizationKeys.AiAdvisorProviderUsingPrefix] + SelectedProvider.DisplayName;
 
     public string ProviderPrivacyText => IsOnlineProvider
         ? LocalizationManager.Instance[LocalizationKeys.AiAdvisorPrivacyOnline]
@@ -626,14 +626,13 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
         ConfidenceText = result.Architecture.Confidence.ToString("P0");
         ArchitectureReasoning = result.Architecture.Reasoning;
 
-        // These format strings are keys used directly as formats and are not looked up through
-        // LocalizationManager. Only the first confirmed overlap's score is shown, which matches
-        // the profiler's ordering of overlaps.
+        // Only the first confirmed overlap's score is shown, which matches the profiler's ordering
+        // of overlaps.
         var overlapSummary = result.Overlaps.Count > 0
-            ? string.Format(LocalizationKeys.AiAdvisorPossibleDuplicateSummaryFormat, result.Overlaps.Count, result.Overlaps[0].Score.ToString("P0"))
+            ? string.Format(LocalizationManager.Instance[LocalizationKeys.AiAdvisorPossibleDuplicateSummaryFormat], result.Overlaps.Count, result.Overlaps[0].Score.ToString("P0"))
             : result.OverlapCandidates.Count > 0
-                ? string.Format(LocalizationKeys.AiAdvisorNoStrongOverlapsButCandidatesFormat, result.OverlapCandidates.Count)
-                : LocalizationKeys.AiAdvisorNoStrongOverlapsFound;
+                ? string.Format(LocalizationManager.Instance[LocalizationKeys.AiAdvisorNoStrongOverlapsButCandidatesFormat], result.OverlapCandidates.Count)
+                : LocalizationManager.Instance[LocalizationKeys.AiAdvisorNoStrongOverlapsFound];
 
         SummaryText = $"Inspected {result.SourceCount} sources with {result.ObjectCount} objects and {result.FieldCount} fields. {overlapSummary} Deterministic fit: {result.Architecture.LogicalModel}, confidence {result.Architecture.Confidence:P0}.";
         MigrationPlanDisplayText = BuildMigrationStepsText(result.MigrationSteps);
@@ -711,8 +710,8 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
             return;
         var dialog = new SaveFileDialog
         {
-            Title = LocalizationKeys.AiAdvisorExportReportDialogTitle,
-            Filter = LocalizationKeys.AiAdvisorExportReportMarkdownFilter,
+            Title = LocalizationManager.Instance[LocalizationKeys.AiAdvisorExportReportDialogTitle],
+            Filter = LocalizationManager.Instance[LocalizationKeys.AiAdvisorExportReportMarkdownFilter],
             FileName = $"DataSourceExplorer_AI_Report_{DateTime.Now:yyyyMMdd_HHmmss}.md"
         };
 
@@ -1138,7 +1137,7 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
         {
             var outputTarget = new OutputTargetDefinition
             {
-                Name = LocalizationKeys.AiAdvisorDraftTargetNamePrefix + target.TargetSystem,
+                Name = LocalizationManager.Instance[LocalizationKeys.AiAdvisorDraftTargetNamePrefix] + target.TargetSystem,
                 TargetSystem = target.TargetSystem
             };
 
@@ -1270,7 +1269,7 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
         return unique;
     }
 
-    private static string SanitizeIdentifier(string value)
+    private static string NormalizeFieldName(string value)
         => SanitizeIdentifier(value, AiDefaultNames.UnnamedObject);
 
     /// <summary>
@@ -1306,7 +1305,7 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
             .ToList();
 
         return buffer.Count == 0
-            ? LocalizationKeys.AiAdvisorNoMigrationStepsReturned
+            ? LocalizationManager.Instance[LocalizationKeys.AiAdvisorNoMigrationStepsReturned]
             : string.Join(Environment.NewLine, buffer.Select((step, index) => (index + 1) + ". " + step));
     }
 
@@ -1317,7 +1316,7 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
     private static string BuildNarrativeText(AiNarrativeResult? narrative)
     {
         if (narrative is null)
-            return LocalizationKeys.AiAdvisorNoAiNarrativeReturned;
+            return LocalizationManager.Instance[LocalizationKeys.AiAdvisorNoAiNarrativeReturned];
 
         var builder = new StringBuilder();
 
@@ -1327,18 +1326,18 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
             builder.AppendLine();
         }
 
-        AppendNarrativeSection(builder, LocalizationKeys.AiAdvisorNarrativeRepetitionInsightsHeader, narrative.RepetitionInsights);
+        AppendNarrativeSection(builder, LocalizationManager.Instance[LocalizationKeys.AiAdvisorNarrativeRepetitionInsightsHeader], narrative.RepetitionInsights);
 
         if (!string.IsNullOrWhiteSpace(narrative.LogicalModelReasoning))
         {
-            builder.AppendLine(LocalizationKeys.AiAdvisorNarrativeLogicalModelReasoningHeader);
+            builder.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorNarrativeLogicalModelReasoningHeader]);
             builder.AppendLine(narrative.LogicalModelReasoning.Trim());
             builder.AppendLine();
         }
 
-        AppendNarrativeSection(builder, LocalizationKeys.AiAdvisorNarrativeWhySelectedDestinationsHeader, narrative.DestinationReasoning);
-        AppendNarrativeSection(builder, LocalizationKeys.AiAdvisorNarrativeRisksToReviewHeader, narrative.Risks);
-        AppendNarrativeSection(builder, LocalizationKeys.AiAdvisorNarrativeMigrationStepsHeader, narrative.MigrationSteps);
+        AppendNarrativeSection(builder, LocalizationManager.Instance[LocalizationKeys.AiAdvisorNarrativeWhySelectedDestinationsHeader], narrative.DestinationReasoning);
+        AppendNarrativeSection(builder, LocalizationManager.Instance[LocalizationKeys.AiAdvisorNarrativeRisksToReviewHeader], narrative.Risks);
+        AppendNarrativeSection(builder, LocalizationManager.Instance[LocalizationKeys.AiAdvisorNarrativeMigrationStepsHeader], narrative.MigrationSteps);
 
         return builder.ToString().Trim();
     }
@@ -1353,7 +1352,7 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
 
         builder.AppendLine(heading);
         foreach (var item in buffer)
-            builder.AppendLine(LocalizationKeys.AiAdvisorBulletCharDash + item.Trim());
+            builder.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorBulletCharDash] + item.Trim());
         builder.AppendLine();
     }
 
@@ -1364,29 +1363,29 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
     private static string BuildReport(AiAnalysisResult result)
     {
         var sb = new StringBuilder();
-        sb.AppendLine(LocalizationKeys.AiAdvisorReportExportTitle);
-        sb.AppendLine(LocalizationKeys.AiAdvisorReportGeneratedAtPrefix + $"{result.GeneratedAt:u}");
-        sb.AppendLine(LocalizationKeys.AiAdvisorReportOfflineLocalNote);
+        sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportExportTitle]);
+        sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportGeneratedAtPrefix] + $"{result.GeneratedAt:u}");
+        sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportOfflineLocalNote]);
         sb.AppendLine();
-        sb.AppendLine(LocalizationKeys.AiAdvisorReportSourcesPrefix + $"{result.SourceCount}");
-        sb.AppendLine(LocalizationKeys.AiAdvisorReportObjectsPrefix + $"{result.ObjectCount}");
-        sb.AppendLine(LocalizationKeys.AiAdvisorReportFieldsPrefix + $"{result.FieldCount}");
-        sb.AppendLine(LocalizationKeys.AiAdvisorReportOverlapsConfirmedPrefix + $"{result.Overlaps.Count}");
+        sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportSourcesPrefix] + $"{result.SourceCount}");
+        sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportObjectsPrefix] + $"{result.ObjectCount}");
+        sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportFieldsPrefix] + $"{result.FieldCount}");
+        sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportOverlapsConfirmedPrefix] + $"{result.Overlaps.Count}");
         // The "including candidates" count takes the larger of the two lists, since candidates may
         // not contain every confirmed overlap.
-        sb.AppendLine(LocalizationKeys.AiAdvisorReportOverlapsIncludingCandidatesPrefix + $"{Math.Max(result.OverlapCandidates.Count, result.Overlaps.Count)}");
+        sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportOverlapsIncludingCandidatesPrefix] + $"{Math.Max(result.OverlapCandidates.Count, result.Overlaps.Count)}");
         sb.AppendLine();
-        sb.AppendLine(LocalizationKeys.AiAdvisorReportSourceProfilesHeader);
+        sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportSourceProfilesHeader]);
         foreach (var source in result.Sources)
-            sb.AppendLine(LocalizationKeys.AiAdvisorBulletCharDash + $"{source.SourceName} / {source.SourceType}: {source.Objects.Count} objects, {source.FieldCount} fields, {source.ProfileNote}");
+            sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorBulletCharDash] + $"{source.SourceName} / {source.SourceType}: {source.Objects.Count} objects, {source.FieldCount} fields, {source.ProfileNote}");
         sb.AppendLine();
-        sb.AppendLine(LocalizationKeys.AiAdvisorReportOverlapFindingsHeader);
+        sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportOverlapFindingsHeader]);
         if (result.Overlaps.Count == 0)
         {
-            sb.AppendLine(LocalizationKeys.AiAdvisorReportNoStrongOverlaps);
+            sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportNoStrongOverlaps]);
             if (result.OverlapCandidates.Count > 0)
             {
-                sb.AppendLine(LocalizationKeys.AiAdvisorReportClosestPossibleOverlapsHeader);
+                sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportClosestPossibleOverlapsHeader]);
                 foreach (var overlap in result.OverlapCandidates.Take(20))
                     sb.AppendLine($"- candidate {overlap.Score:P0}: {overlap.SourceA}.{overlap.ObjectA} with {overlap.SourceB}.{overlap.ObjectB} ({overlap.Reason})");
             }
@@ -1397,26 +1396,26 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
                 sb.AppendLine($"- {overlap.Score:P0}: {overlap.SourceA}.{overlap.ObjectA} with {overlap.SourceB}.{overlap.ObjectB} ({overlap.Reason})");
         }
         sb.AppendLine();
-        sb.AppendLine(LocalizationKeys.AiAdvisorReportLogicalModelHeader);
+        sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportLogicalModelHeader]);
         sb.AppendLine($"{result.Architecture.LogicalModel} · {result.Architecture.Confidence:P0}");
         sb.AppendLine(result.Architecture.Reasoning);
         sb.AppendLine();
-        sb.AppendLine(LocalizationKeys.AiAdvisorReportRecommendedDestinationsHeader);
+        sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportRecommendedDestinationsHeader]);
         foreach (var destination in result.Architecture.Destinations)
             sb.AppendLine($"{destination.Rank}. {destination.TargetSystem} - {destination.Role} - {destination.Score:P0}: {destination.Reason}");
         sb.AppendLine();
-        sb.AppendLine(LocalizationKeys.AiAdvisorReportMigrationPlanHeader);
+        sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportMigrationPlanHeader]);
         foreach (var s in result.MigrationSteps.Select((step, index) => (index + 1) + ". " + step))
             sb.AppendLine(s);
         sb.AppendLine();
         if (result.AiNarrative is not null)
         {
-            sb.AppendLine(LocalizationKeys.AiAdvisorReportOnlineConsultantNarrativeHeader);
+            sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportOnlineConsultantNarrativeHeader]);
             sb.AppendLine(BuildNarrativeText(result.AiNarrative));
             sb.AppendLine();
         }
-        sb.AppendLine(LocalizationKeys.AiAdvisorReportPrivacyNoteHeader);
-        sb.AppendLine(LocalizationKeys.AiAdvisorReportPrivacyNoteBody);
+        sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportPrivacyNoteHeader]);
+        sb.AppendLine(LocalizationManager.Instance[LocalizationKeys.AiAdvisorReportPrivacyNoteBody]);
         return sb.ToString();
     }
 

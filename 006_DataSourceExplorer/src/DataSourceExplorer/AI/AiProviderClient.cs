@@ -68,7 +68,7 @@ public sealed class AiProviderClient
             AiProviderKind.Anthropic => await ListAnthropicModelsAsync(baseUri, connection.ApiKey, cancellationToken).ConfigureAwait(false),
             AiProviderKind.GoogleGemini => await ListGeminiModelsAsync(baseUri, connection.ApiKey, cancellationToken).ConfigureAwait(false),
             AiProviderKind.OpenAICompatible => await ListOpenAICompatibleModelsAsync(baseUri, connection.ApiKey, bearer: false, cancellationToken).ConfigureAwait(false),
-            AiProviderKind.Ollama => await ListOllamaModelsAsync(baseUri, cancellationToken).ConfigureAwait(false),
+            AiProviderKind.Ollama or AiProviderKind.Local => await ListOllamaModelsAsync(baseUri, cancellationToken).ConfigureAwait(false),
             _ => Array.Empty<string>()
         };
     }
@@ -133,7 +133,7 @@ public sealed class AiProviderClient
                 maxOutputTokens,
                 bearer: false,
                 cancellationToken).ConfigureAwait(false),
-            AiProviderKind.Ollama => await CompleteOllamaAsync(
+            AiProviderKind.Ollama or AiProviderKind.Local => await CompleteOllamaAsync(
                 baseUri,
                 connection.Model,
                 systemPrompt,
