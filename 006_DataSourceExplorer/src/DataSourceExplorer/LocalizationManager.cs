@@ -103,3 +103,10 @@ public sealed class LocalizationManager : INotifyPropertyChanged
     private void OnPropertyChanged([CallerMemberName] string? name = null)
         => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }
+
+/// <summary>The property names LocalizationManager raises when the language changes.</summary>
+public static class Loc
+{
+    public const string CurrentCulture = nameof(LocalizationManager.Culture);
+    public const string Item = "Item[]";
+}

@@ -68,3 +68,16 @@ public sealed class SpeechNarrationResult
 }
 
 public sealed record WindowsVoiceInfo(string DisplayName, string LanguageTag, string Id, string Gender);
+
+public enum NarrationState
+{
+    Idle,
+    Unavailable,
+    NoMatchingVoice,
+    Synthesizing,
+    Playing,
+    Paused,
+    Stopped,
+    Completed,
+    Failed
+}
