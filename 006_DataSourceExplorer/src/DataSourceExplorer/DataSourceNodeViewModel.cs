@@ -61,6 +61,11 @@ public sealed class DataSourceNodeViewModel : ViewModelBase
 
     public bool HasConnection => !string.IsNullOrWhiteSpace(Model.ConnectionString);
 
+    /// <summary>The help topic F1 and the support chat open for this node: mainframe sources have their own.</summary>
+    public string HelpTopicId => Type is DataSourceType.IBM_i_AS400 or DataSourceType.IBM_zOS_DB2 or DataSourceType.VSAM or DataSourceType.IMS or DataSourceType.CICS
+        ? Services.HelpContentService.MainframeTopicId
+        : IsTable || IsColumn ? Services.HelpContentService.SmartBrowseTopicId : Services.HelpContentService.ConnectTopicId;
+
     public bool IsDataSource => Kind == NodeKinds.DataSource;
     public bool IsTable => Kind == NodeKinds.Table;
     public bool IsGraph => Kind == NodeKinds.Graph;
