@@ -244,6 +244,32 @@ namespace AppUpdates
             }
         }
 
+        /// <summary>
+        /// A generated package writes straight into native, ODBC and file destinations; the other
+        /// technologies get a draft route only.
+        /// </summary>
+        public static bool IsExecutableDeploymentTarget(string targetSystem)
+        {
+            return GetProfile(targetSystem).Technology is DestinationWriterTechnology.Native or DestinationWriterTechnology.Odbc or DestinationWriterTechnology.File;
+        }
+
+        public static string GetGenerationMethodLabel(string targetSystem)
+        {
+            return LocalizationManager.Instance["DeployExport.GenerationMethod." + GetProfile(targetSystem).Technology];
+        }
+
+        /// <summary>Native and file writers are certified; ODBC depends on the driver; the rest are drafts.</summary>
+        public static string GetCertificationLevelLabel(string targetSystem)
+        {
+            var level = GetProfile(targetSystem).Technology switch
+            {
+                DestinationWriterTechnology.Native or DestinationWriterTechnology.File => "Certified",
+                DestinationWriterTechnology.Odbc => "DriverDependent",
+                _ => "Draft"
+            };
+            return LocalizationManager.Instance["DeployExport.CertificationLevel." + level];
+        }
+
         public static string GetTechnologyHelp(string targetSystem)
         {
             switch (GetProfile(targetSystem).Technology)

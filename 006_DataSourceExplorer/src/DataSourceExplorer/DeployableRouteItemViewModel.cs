@@ -7,6 +7,14 @@ namespace DataSourceExplorer;
 
 public sealed class DeployableRouteItemViewModel : ViewModelBase
 {
+    /// <summary>The object name a route falls back to when neither the target nor its system gives one.</summary>
+    public const string DefaultDestinationObjectName = "Output";
+    /// <summary>The key field a reference without one points at.</summary>
+    public const string IdField = "Id";
+    /// <summary>Without a destination preset the package keeps a local copy of each object as a table.</summary>
+    public const string LocalCopyObjectType = "Table";
+    public const string LocalCopyTargetSystem = "Local";
+
     private readonly DeployableTargetSelectionViewModel _source;
     private readonly OutputTargetObjectDefinition? _sourceObject;
     private string _destinationObjectName;
@@ -40,12 +48,12 @@ public sealed class DeployableRouteItemViewModel : ViewModelBase
     public string SourceObjectName => SourceObject?.Name ?? string.Empty;
 
     /// <summary>
-    /// An object name of "Orders" on target "t1" gives "t1|Orders". Without an object name the key
+    /// An object name of "Orders" on target "t1" gives "t1::Orders". Without an object name the key
     /// is only the target id.
     /// </summary>
     public string SourceRouteKey => string.IsNullOrWhiteSpace(SourceObjectName)
         ? SourceTargetId
-        : SourceTargetId + "|" + SourceObjectName;
+        : SourceTargetId + "::" + SourceObjectName;
 
     public string SourceTargetSystem => Source.Target.TargetSystem;
 

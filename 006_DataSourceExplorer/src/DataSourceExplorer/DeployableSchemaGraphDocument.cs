@@ -5,3 +5,13 @@ public sealed class DeployableSchemaGraphDocument
 {
     public string Subtitle { get; init; } = string.Empty;
 }
+
+/// <summary>One source object selected into a deployable run's schema catalog.</summary>
+internal sealed class DeployableSchemaSelectionModel
+{
+}
+
+/// <summary>A deployable run's summary, read back from its output folder.</summary>
+internal sealed class DeployableRunSummaryModel
+{
+}
