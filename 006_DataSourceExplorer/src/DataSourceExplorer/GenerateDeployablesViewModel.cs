@@ -940,12 +940,12 @@ public sealed class GenerateDeployablesViewModel : ViewModelBase
             foreach (var sourceObject in sourceObjects)
             {
                 var routeKey = $"{target.Target.Id}::{sourceObject.Name}";
-                // The default name is computed, and reserved in usedNames, even when an existing
-                // item's name is used instead. A reserved default can therefore push a later item
-                // to a suffix.
+                // The default name is computed and reserved in usedNames; an existing item that
+                // keeps its own name gives its default back first, so a rebuild does not rename it.
                 var defaultName = GetDefaultRouteObjectName(target, sourceObject, usedNames);
                 if (existingByRouteKey.TryGetValue(routeKey, out var existing))
                 {
+                    usedNames.Remove(defaultName);
                     // A kept name still goes through EnsureUnique, so a renamed item that now
                     // clashes with an earlier one gets a numeric suffix.
                     var existingName = EnsureUnique(string.IsNullOrWhiteSpace(existing.DestinationObjectName) ? defaultName : existing.DestinationObjectName, usedNames);

@@ -1,0 +1,25 @@
+namespace DataSourceExplorer.App.Tests;
+
+/// <summary>The deployables dialog's route into a destination, as the user edits it.</summary>
+public class DeployablesDialogTests
+{
+    [Fact]
+    public void Route_object_names_survive_a_change_of_destination_preset()
+    {
+        var target = new OutputTargetDefinition { Name = "Sales" };
+        var orders = new OutputTargetObjectDefinition { Name = "Orders" };
+        orders.Mappings.Add(new OutputTargetFieldMapping { SourceFieldOrDocument = "id", TargetField = "id" });
+        target.Objects.Add(orders);
+
+        var dialog = new GenerateDeployablesViewModel();
+        dialog.SetOutputTargets([target]);
+        dialog.UseSavedOutputTarget = true;
+        var route = Assert.Single(dialog.DestinationRouteItems);
+        Assert.Equal("Orders", route.DestinationObjectName);
+        route.DestinationObjectName = "SalesOrders";
+
+        dialog.SelectedDestinationPreset = dialog.AvailableDestinationPresets.First(p => p != dialog.SelectedDestinationPreset);
+
+        Assert.Equal("SalesOrders", Assert.Single(dialog.DestinationRouteItems).DestinationObjectName);
+    }
+}
