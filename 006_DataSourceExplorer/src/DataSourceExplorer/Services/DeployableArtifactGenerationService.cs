@@ -3,7 +3,11 @@ namespace DataSourceExplorer.Services;
 /// <summary>
 /// Progress report for deployable generation.
 /// </summary>
-public sealed record DeployableGenerationProgress(int Step, int TotalSteps, string Message, string? OutputLine = null);
+public sealed record DeployableGenerationProgress(int Step, int TotalSteps, string Message, string? OutputLine = null)
+{
+    public int CompletedSteps => Step;
+    public int Percent => TotalSteps <= 0 ? 0 : Math.Clamp(Step * 100 / TotalSteps, 0, 100);
+}
 
 /// <summary>
 /// Deployable generation request options.

@@ -1,0 +1,74 @@
+using System.Diagnostics;
+using DataSourceExplorer.Services;
+using Microsoft.Data.Sqlite;
+
+namespace DataSourceExplorer.App.Tests;
+
+/// <summary>A deployable set generated for a SQLite source, its package run, and its deployment to a path.</summary>
+public class DeployableGeneratorTests
+{
+    private static (int ExitCode, string Output) RunPackage(string packageFolder, string resultsFolder)
+    {
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(packageFolder, "Extractor.dll")]) { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Environment["DSE_RESULTS_DIR"] = resultsFolder;
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output);
+    }
+
+    [Fact]
+    public async Task The_package_extracts_capped_rows_resumes_from_its_checkpoint_and_deploys_to_a_path()
+    {
+        var work = Directory.CreateTempSubdirectory("dse-deployables").FullName;
+        var database = Path.Combine(work, "shop.db");
+        using (var connection = new SqliteConnection("Data Source=" + database))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "CREATE TABLE orders (id INTEGER PRIMARY KEY, customer TEXT, total REAL); " +
+                                  "INSERT INTO orders (customer, total) VALUES ('Ann', 10.5), ('Bo, Jr.', 20), ('Cy', 30), ('Di', 40), ('Ed', 50);";
+            command.ExecuteNonQuery();
+        }
+        SqliteConnection.ClearAllPools();
+        var request = new GenerateDeployablesRequest
+        {
+            OutputFolder = work,
+            TargetWindows = true,
+            TargetLinux = true,
+            GenerateExcel = false,
+            IncludeConnectionStrings = true,
+            MaxRowsPerObject = 3,
+            EnableResumeFromCheckpoint = true,
+            ConnectionStringsByName = new(StringComparer.OrdinalIgnoreCase) { ["Shop"] = "Data Source=" + database }
+        };
+        var entries = new List<CatalogSelectionItem> { new() { DataSourceName = "Shop", DataSourceType = "SQLite", TableKind = "Table", Name = "orders", Fields = ["customer", "total"] } };
+        var progress = new List<DeployableGenerationProgress>();
+
+        var result = await new DeployableGenerator().GenerateAsync(request, entries, null, new SyncProgress(progress.Add));
+
+        Assert.All(new[] { result.ReadmePath, result.PreflightLogPath, result.SchemaCatalogPath }, path => Assert.True(File.Exists(path)));
+        Assert.Contains("Shop (SQLite) orders: 2 field(s); connection string included", File.ReadAllText(result.PreflightLogPath));
+        Assert.Equal(100, progress[^1].Percent);
+        var linux = Assert.Single(result.Artifacts, a => a.OutputPath.EndsWith("linux-x64"));
+
+        var results = Path.Combine(work, "results");
+        var first = RunPackage(linux.OutputPath, results);
+        Assert.True(first.ExitCode == 0, first.Output);
+        Assert.Equal(["customer,total", "Ann,10.5", "\"Bo, Jr.\",20", "Cy,30"], File.ReadAllLines(Path.Combine(results, "Shop_orders.csv")));
+        Assert.Contains("\"Rows\": 3", File.ReadAllText(Path.Combine(results, "lineage.json")));
+        var second = RunPackage(linux.OutputPath, results);
+        Assert.Equal(0, second.ExitCode);
+        Assert.Contains("Skipped Shop//orders", second.Output);
+
+        var target = Path.Combine(work, "deployed");
+        var deployment = await DeployableDeploymentService.DeployAsync(result, new DeployableDeploymentOptions { Enabled = true, DeployWindows = true, WindowsPath = target }, null);
+        Assert.True(deployment.Success, string.Join("; ", deployment.Messages));
+        Assert.True(File.Exists(Path.Combine(target, Path.GetFileName(result.RootPath), "win-x64", "Extractor.exe")));
+    }
+
+    private sealed class SyncProgress(Action<DeployableGenerationProgress> report) : IProgress<DeployableGenerationProgress>
+    {
+        public void Report(DeployableGenerationProgress value) => report(value);
+    }
+}
