@@ -119,6 +119,12 @@ public sealed class PublishProgressViewModel : ViewModelBase
     }
 
     /// <summary>
+    /// The generator's progress report; its percent is the completed steps over the total, which
+    /// ProgressValue already shows.
+    /// </summary>
+    public void Update(int percent, string message, int completedSteps, int totalSteps) => SetStep(completedSteps, totalSteps, message);
+
+    /// <summary>
     /// Guard keeps a second click from raising CancelRequested twice; once set, IsCancelling also
     /// disables the command.
     /// </summary>
