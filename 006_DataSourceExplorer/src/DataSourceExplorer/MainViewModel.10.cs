@@ -11,7 +11,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using DataSourceExplorer.Services;
 using ClosedXML.Excel;
-using LicenseManager = DataSourceExplorer.Licensing.LicenseManager;
 using ResourceStrings = Localization.ResourceStrings;
 
 namespace DataSourceExplorer;

@@ -77,7 +77,7 @@ public sealed partial class MainViewModel
     /// <summary>
     /// IsLoopbackOnly is meaningful only when InspectionSucceeded is true.
     /// </summary>
-    private sealed record EndpointInspection(
+    private sealed partial record EndpointInspection(
         bool InspectionSucceeded,
         bool IsListening,
         bool IsLoopbackOnly);

@@ -489,36 +489,6 @@ public sealed partial class MainViewModel : ViewModelBase
 
     public bool HasSelectedRow => SelectedPreviewRow != null;
 
-    private async Task LoadTableDataAsync(TableInfo table)
-    {
-        try
-        {
-            // Nothing is loaded when no provider resolves for the selected node.
-            var src = ResolveProvider(SelectedNode);
-            if (src == null)
-                return;
-
-            // ConfigureAwait(false) lets the code after the await run off the UI thread. The
-            // collection updates are therefore marshalled back through the Dispatcher.
-            var cols = await src.GetColumnsAsync(table).ConfigureAwait(false);
-
-            await Dispatcher.InvokeAsync(() =>
-            {
-                // Table may have changed while awaiting
-                if (!ReferenceEquals(SelectedTable, table))
-                    return;
-
-                SelectedTableColumns.Clear();
-                foreach (var c in cols)
-                    SelectedTableColumns.Add(c);
-            });
-        }
-        catch (Exception ex)
-        {
-            DataSourceExplorer.Services.AppLog.Error("DataSourceExplorer", ex, LocalizationKeys.ModelColumnLoadFailed);
-        }
-    }
-
     // Currently selected node
     public DataSourceNodeViewModel? SelectedNode
     {
