@@ -41,6 +41,7 @@ public sealed class DeployableGenerator
         {
             DataSourceName = entry.DataSourceName ?? string.Empty,
             DataSourceType = entry.DataSourceType ?? string.Empty,
+            Provider = ExtractorProvider(entry.DataSourceType),
             ConnectionString = request.IncludeConnectionStrings && request.ConnectionStringsByName.TryGetValue(entry.DataSourceName ?? string.Empty, out var cs) ? cs : null,
             TableKind = entry.TableKind ?? string.Empty,
             Schema = entry.Schema ?? string.Empty,
@@ -134,6 +135,22 @@ public sealed class DeployableGenerator
             Artifacts = artifacts
         };
     }
+
+    /// <summary>
+    /// The reader the extractor uses for a source type. The type is matched as the enum value, so
+    /// every spelling of it (SQLServer, Mssql, Odbc, ...) reaches the same reader.
+    /// </summary>
+    private static string ExtractorProvider(string? dataSourceType) =>
+        !Enum.TryParse<DataSourceType>(dataSourceType, ignoreCase: true, out var type) ? string.Empty : type switch
+        {
+            DataSourceType.SQLite => "sqlite",
+            DataSourceType.PostgreSql => "postgresql",
+            DataSourceType.MySql or DataSourceType.MariaDb => "mysql",
+            DataSourceType.SqlServer or DataSourceType.AzureSqlDatabase or DataSourceType.AzureSqlManagedInstance => "sqlserver",
+            DataSourceType.OdbcGeneric or DataSourceType.OdbcDsn => "odbc",
+            DataSourceType.FileSystem => "filesystem",
+            _ => string.Empty
+        };
 
     private static string ReadTemplate(string name)
     {

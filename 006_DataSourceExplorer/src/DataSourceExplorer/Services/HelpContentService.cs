@@ -27,7 +27,7 @@ public sealed class HelpContentService
     public string HelpRootFolder { get; } = Path.Combine(AppContext.BaseDirectory, "HelpContent");
 
     /// <summary>The topic's file in the culture's folder, then the two-letter folder, then English.</summary>
-    public string? GetTopicFilePath(string topicId, CultureInfo culture)
+    private string? GetTopicFilePath(string topicId, CultureInfo culture)
     {
         foreach (var language in new[] { culture.Name, culture.TwoLetterISOLanguageName, "en" })
         {

@@ -34,5 +34,5 @@ public sealed class LabGuideContentService
 
     /// <summary>The first level-one heading, or "Lab guide".</summary>
     public static string ExtractTitle(string? markdown) =>
-        (markdown ?? string.Empty).Split('\n').Select(line => line.Trim()).FirstOrDefault(line => line.StartsWith("# ", StringComparison.Ordinal))?[2..].Trim() ?? "Lab guide";
+        HelpContentService.ExtractTitle(markdown) is { Length: > 0 } title ? title : "Lab guide";
 }
