@@ -38,7 +38,7 @@ public sealed class RemoteDseConnector : IDataSourceConnector, IDisposable
         // request.
         if (!string.IsNullOrWhiteSpace(_settings.ApiKey))
         {
-            _httpClient.DefaultRequestHeaders.TryAddWithoutValidation("X-API-Key", _settings.ApiKey);
+            _httpClient.DefaultRequestHeaders.TryAddWithoutValidation(DseContainerProtocol.ApiKeyHeader, _settings.ApiKey);
         }
     }
 
@@ -67,7 +67,7 @@ public sealed class RemoteDseConnector : IDataSourceConnector, IDisposable
     public async Task<bool> TestConnectionAsync(string connectionString)
     {
         var type = ResolveType(connectionString);
-        var response = await PostAsync<DseConnectorRequest, DseTestConnectionResponse>("api/dse/v1/connections/test", new DseConnectorRequest
+        var response = await PostAsync<DseConnectorRequest, DseTestConnectionResponse>(DseContainerProtocol.TestConnectionPath, new DseConnectorRequest
         {
             Type = type,
             ConnectionString = PrepareConnectionStringForContainer(type, connectionString)
@@ -78,7 +78,7 @@ public sealed class RemoteDseConnector : IDataSourceConnector, IDisposable
     public async Task<IReadOnlyList<TableInfo>> ListTablesAsync(string connectionString)
     {
         var type = ResolveType(connectionString);
-        var response = await PostAsync<DseConnectorRequest, DseTablesResponse>("api/dse/v1/schema/tables", new DseConnectorRequest
+        var response = await PostAsync<DseConnectorRequest, DseTablesResponse>(DseContainerProtocol.TablesPath, new DseConnectorRequest
         {
             Type = type,
             ConnectionString = PrepareConnectionStringForContainer(type, connectionString)
@@ -89,7 +89,7 @@ public sealed class RemoteDseConnector : IDataSourceConnector, IDisposable
     public async Task<IReadOnlyList<ColumnInfo>> ListColumnsAsync(string connectionString, TableInfo table)
     {
         var type = ResolveType(connectionString);
-        var response = await PostAsync<DseColumnsRequest, DseColumnsResponse>("api/dse/v1/schema/columns", new DseColumnsRequest
+        var response = await PostAsync<DseColumnsRequest, DseColumnsResponse>(DseContainerProtocol.ColumnsPath, new DseColumnsRequest
         {
             Type = type,
             ConnectionString = PrepareConnectionStringForContainer(type, connectionString),
@@ -101,7 +101,7 @@ public sealed class RemoteDseConnector : IDataSourceConnector, IDisposable
     public async Task<DataTable> QueryAsync(string connectionString, string sql)
     {
         var type = ResolveType(connectionString);
-        var response = await PostAsync<DseQueryRequest, DseQueryResponse>("api/dse/v1/query", new DseQueryRequest
+        var response = await PostAsync<DseQueryRequest, DseQueryResponse>(DseContainerProtocol.QueryPath, new DseQueryRequest
         {
             Type = type,
             ConnectionString = PrepareConnectionStringForContainer(type, connectionString),
@@ -143,7 +143,7 @@ public sealed class RemoteDseConnector : IDataSourceConnector, IDisposable
         {
             // This blocks on the async call because the method is synchronous. Any failure,
             // including a timeout or an unavailable engine, falls back to the generic query below.
-            var response = PostAsync<DseSampleQueryRequest, DseSampleQueryResponse>("api/dse/v1/sample-query", new DseSampleQueryRequest
+            var response = PostAsync<DseSampleQueryRequest, DseSampleQueryResponse>(DseContainerProtocol.SampleQueryPath, new DseSampleQueryRequest
             {
                 Type = type,
                 ConnectionString = PrepareConnectionStringForContainer(type, connectionString),
@@ -159,7 +159,7 @@ public sealed class RemoteDseConnector : IDataSourceConnector, IDisposable
 
     public async Task<DseContainerHealthResponse?> GetHealthAsync()
     {
-        using var response = await _httpClient.GetAsync("api/dse/health").ConfigureAwait(false);
+        using var response = await _httpClient.GetAsync(DseContainerProtocol.HealthPath).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
         {
             return null;
