@@ -45,3 +45,27 @@ public class DiscoveryTests
         Assert.Equal(DataSourceType.None, Assert.Single(nodes).Type);
     }
 }
+
+/// <summary>Plugins loaded from the plugin folder join discovery; a disabled one is listed but not loaded.</summary>
+public class PluginLoaderTests
+{
+    [Fact]
+    public async Task The_template_plugin_discovers_environment_connections_until_it_is_disabled()
+    {
+        var folder = Directory.CreateTempSubdirectory("dse-plugins").FullName;
+        PluginSettingsStore.SettingsPath = Path.Combine(folder, "settings", "plugins.json");
+        File.Copy(typeof(DataSourceExplorer.Plugin.Template.EnvVarDiscoveryProvider).Assembly.Location, Path.Combine(folder, "DataSourceExplorer.Plugin.Template.dll"));
+        Environment.SetEnvironmentVariable("DSE_CONN_Shop", "Server=127.0.0.1;Database=shop");
+
+        var catalog = PluginLoader.Load(folder);
+        var entry = Assert.Single(catalog.Plugins);
+        Assert.True(entry.IsLoaded);
+        var nodes = await new DiscoveryOrchestrator(catalog.DiscoveryProviders).DiscoverAsync(new DiscoveryRequest { Kind = TargetKind.EnvironmentVariables, Target = "" });
+        Assert.Contains(Assert.Single(nodes).Children, node => node.DisplayName == "Shop" && node.ConnectionString == "Server=127.0.0.1;Database=shop");
+
+        PluginSettingsStore.SetEnabled(entry.FileName, false);
+        var reloaded = PluginLoader.Load(folder);
+        Assert.Equal(1, reloaded.DisabledCount);
+        Assert.Empty(reloaded.DiscoveryProviders);
+    }
+}

@@ -335,6 +335,7 @@ public sealed partial class MainViewModel : ViewModelBase
         TargetKinds.Add(new TargetKindOption { Kind = TargetKind.Host, Display = LocalizationManager.Instance["TargetKind_Host"] });
         TargetKinds.Add(new TargetKindOption { Kind = TargetKind.Domain, Display = LocalizationManager.Instance["TargetKind_Domain"] });
         TargetKinds.Add(new TargetKindOption { Kind = TargetKind.IPv4Network, Display = LocalizationManager.Instance["TargetKind_IPv4Network"] });
+        TargetKinds.Add(new TargetKindOption { Kind = TargetKind.EnvironmentVariables, Display = LocalizationManager.Instance["TargetKind_EnvironmentVariables"] });
         // The existing selection is kept when it is not null, so after a language change it may
         // still point to an option from the old, cleared list.
         SelectedTargetKind ??= TargetKinds.First();
