@@ -69,3 +69,26 @@ public class PluginLoaderTests
         Assert.Empty(reloaded.DiscoveryProviders);
     }
 }
+
+/// <summary>A custom source's type detected from its connection text.</summary>
+public class EndpointDetectorTests
+{
+    [Fact]
+    public async Task Detection_tells_the_servers_by_their_handshakes_and_files_by_their_extension()
+    {
+        var mariaDb = await EndpointDetector.DetectAsync("127.0.0.1:3306", null);
+        Assert.Equal(DataSourceType.MariaDb, mariaDb.Type);
+        Assert.StartsWith("Server=127.0.0.1;Port=3306", mariaDb.SuggestedConnectionString);
+
+        var postgres = await EndpointDetector.DetectAsync("Host=127.0.0.1;Port=5432;Username=dse", DataSourceType.PostgreSql);
+        Assert.Equal((DataSourceType.PostgreSql, true, 5432), (postgres.DetectedType, postgres.Reachable, postgres.Port));
+        Assert.Null(postgres.SuggestedConnectionString);
+
+        var file = Path.Combine(Directory.CreateTempSubdirectory("dse-detect").FullName, "shop.sqlite");
+        File.WriteAllText(file, "");
+        Assert.Equal("Data Source=" + file, (await EndpointDetector.DetectAsync(file, null)).SuggestedConnectionString);
+
+        var closed = await EndpointDetector.DetectAsync("127.0.0.1:1", DataSourceType.Redis);
+        Assert.Equal((DataSourceType.Redis, DataSourceType.Unknown, false), (closed.Type, closed.DetectedType, closed.Reachable));
+    }
+}
