@@ -56,6 +56,7 @@ namespace DataSourceExplorer
         SqlServerEntraDeviceCode, SqlServerEntraInteractive, SqlServerEntraServicePrincipalCertificate, SqlServerPowerShell, SqlServerWindowsAuth, StarRocks, TarantoolDB, Text,
         Tidb, Timescaledb, Valkey, VectorDB, Vertica, Vitess, Windows, Xml,
         akumuli, arranudb, aster, cognidb, cratedb, csvradar, minisql, reddb, File, Server,
+        Ibm_Informix,
 
         // ===== Other spellings the desktop app uses: aliases, equal to the member they name =====
         AmazonRedshift = Redshift, AmazonS3 = S3, AwsS3 = S3, ArangoDB = ArangoDb, arangodb = ArangoDb,
@@ -63,7 +64,7 @@ namespace DataSourceExplorer
         CosmosDB = CosmosDb, Cosmosdb = CosmosDb, CosmosDbNoSql = CosmosDb, AzureDataLake = ADLS, AzureSql = AzureSqlDatabase,
         Bigquery = BigQuery, GoogleBigQuery = BigQuery, CouchDB = CouchDb, couchbase = Couchbase, DB2 = Db2,
         DatabricksSQL = Databricks, Dynamics365 = Dynamics365Crm, Dynamics = Dynamics365Crm, ElasticSearch = Elasticsearch, GoogleCloudStorage = Gcs,
-        GcpGcs = Gcs, Hana = SAPHana, SapHana = SAPHana, SAPHANA = SAPHana, Ibm_Informix = Informix,
+        GcpGcs = Gcs, Hana = SAPHana, SapHana = SAPHana, SAPHANA = SAPHana,
         InfluxDB = InfluxDb, Influxdb = InfluxDb, IbmI = IBM_i_AS400, ESERIES = IBM_i_AS400, MSSQLServer = SqlServer,
         SQLServer = SqlServer, Mssql = SqlServer, mssql = SqlServer, MariaDB = MariaDb, MongoDB = MongoDb,
         Mongodb = MongoDb, MySQL = MySql, Mysql = MySql, PostgreSQL = PostgreSql, Postgres = PostgreSql,

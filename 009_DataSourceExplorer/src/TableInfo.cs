@@ -8,5 +8,7 @@ namespace DataSourceExplorer
         /// Kind defaults to "TABLE" when a connector sets nothing.
         /// </summary>
         public string Kind   { get; init; } = "TABLE"; // TABLE/VIEW/SYNONYM
+        /// <summary>The object a member belongs to (a Db2 program or file), when the connector says.</summary>
+        public string? Parent { get; init; }
     }
 }

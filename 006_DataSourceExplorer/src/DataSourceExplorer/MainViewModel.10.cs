@@ -102,7 +102,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
         // GetTables runs on a worker thread so a slow metadata query does not block the UI. The
         // tree is then built back on the calling context after the await.
-        var tables = await Task.Run(() => factory.GetTables());
+        var tables = await Task.Run(() => factory.ListTablesAsync(connectionString));
 
         var root = new DataSourceNode
         {

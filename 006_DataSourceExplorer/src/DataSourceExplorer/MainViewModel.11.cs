@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Security;
 using System.Windows;
 using System.Windows.Threading;
-using DataSourceExplorer.Connectors;
 using DataSourceExplorer.Services;
 using DataSourceExplorer.Views;
 using Localization;
@@ -73,12 +72,13 @@ public sealed partial class MainViewModel : ViewModelBase
 
         try
         {
+            GenerateDeployablesJobConfigurationStore.Save(generateVm);
             var selectedOutputTargets = generateVm.GetSelectedOutputTargetsSnapshot();
             // Saved targets are used only if the option is on and at least one target is actually
             // selected. Otherwise the catalog selection is used.
             var useSavedOutputTargets = generateVm.UseSavedOutputTarget && selectedOutputTargets.Count > 0;
             var selectedEntries = useSavedOutputTargets
-                ? SumNodeCounts(selectedOutputTargets)
+                ? selectedOutputTargets.SelectMany(BuildCatalogSelection).ToList()
                 : GetCatalogSelection();
             if (selectedEntries.Count == 0)
             {
@@ -387,7 +387,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // The table list is cleared before the background fetch starts, so stale tables are not
         // shown while loading. If the fetch throws, the list stays empty.
         Tables.ResetWith(Array.Empty<TableInfo>());
-        var items = await Task.Run(() => (IReadOnlyList<TableInfo>)connector.GetTables());
+        var items = await Task.Run(() => connector.ListTablesAsync(source.ConnectionString));
         Tables.ResetWith(items);
         StatusText = string.Format(LocalizationManager.Instance[ResourceStrings.ItemsLoaded()], Tables.Count);
         await LoadChildrenAsync(source, true);
@@ -432,7 +432,7 @@ public sealed partial class MainViewModel : ViewModelBase
         IReadOnlyList<ColumnInfo> columns = Array.Empty<ColumnInfo>();
         try
         {
-            columns = await Task.Run(async () => await connector.GetColumnsAsync(connectionString, table));
+            columns = await Task.Run(async () => await connector.ListColumnsAsync(connectionString, table));
             // A newer selection started while columns were loading. Return here so the column list
             // and cache are not filled with another table's columns.
             if (previewOperationId != selectedRowIndex)
@@ -480,7 +480,7 @@ public sealed partial class MainViewModel : ViewModelBase
             var queryText = sourceType == DataSourceType.Html || sourceType == DataSourceType.CsvLink
                 ? GetSampleQueryFor(connector, connectionString, sourceType, table)
                 : BuildSampleQuery(connector, connectionString, sourceType, table, columns);
-            var data = await Task.Run(async () => await connector.ExecuteQueryAsync(connectionString, queryText));
+            var data = await Task.Run(async () => await connector.QueryAsync(connectionString, queryText));
 
             // The query result may arrive after the user has moved on, so it is discarded rather
             // than shown.

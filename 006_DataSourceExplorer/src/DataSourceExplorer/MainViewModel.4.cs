@@ -178,13 +178,13 @@ public sealed partial class MainViewModel : ViewModelBase
             OutputDataColumns.Clear();
 
             // Orders 0..5 must stay contiguous and unique, because the move logic depends on that.
-            OutputDataColumns.Add(new OutputDataColumnConfig { Key = "Timestamp", DisplayName = LocalizationManager.Instance["Output.Output.Timestamp"], IsVisible = true, Order = 0 });
-            OutputDataColumns.Add(new OutputDataColumnConfig { Key = "DataSourceName", DisplayName = LocalizationManager.Instance["Output.Output.DataSourceName"], IsVisible = true, Order = 1 });
-            OutputDataColumns.Add(new OutputDataColumnConfig { Key = "DataSourceType", DisplayName = LocalizationManager.Instance["Output.Output.DataSourceType"], IsVisible = true, Order = 2 });
+            OutputDataColumns.Add(new OutputDataColumnConfig { Key = "ColumnName", DisplayName = LocalizationManager.Instance["Output.Output.ColumnName"], IsVisible = true, Order = 0 });
+            OutputDataColumns.Add(new OutputDataColumnConfig { Key = "Type", DisplayName = LocalizationManager.Instance["Output.Output.Type"], IsVisible = true, Order = 1 });
+            OutputDataColumns.Add(new OutputDataColumnConfig { Key = "SourceName", DisplayName = LocalizationManager.Instance["Output.Output.SourceName"], IsVisible = true, Order = 2 });
 
             OutputDataColumns.Add(new OutputDataColumnConfig { Key = "Table", DisplayName = LocalizationManager.Instance["Output.Output.Table"], IsVisible = true, Order = 3 });
-            OutputDataColumns.Add(new OutputDataColumnConfig { Key = "SelectedFieldOrDocument", DisplayName = LocalizationManager.Instance["Output.Output.SelectedFieldOrDocument"], IsVisible = true, Order = 4 });
-            OutputDataColumns.Add(new OutputDataColumnConfig { Key = "Query", DisplayName = LocalizationManager.Instance["Output.Output.Query"], IsVisible = true, Order = 5 });
+            OutputDataColumns.Add(new OutputDataColumnConfig { Key = "Row", DisplayName = LocalizationManager.Instance["Output.Output.Row"], IsVisible = true, Order = 4 });
+            OutputDataColumns.Add(new OutputDataColumnConfig { Key = "Value", DisplayName = LocalizationManager.Instance["Output.Output.Value"], IsVisible = true, Order = 5 });
 
             // The first column is preselected so the move commands have a target right away.
             SelectedOutputDataColumn = OutputDataColumns.FirstOrDefault();

@@ -38,7 +38,7 @@ public sealed partial class MainViewModel : ViewModelBase
                     // The table name is concatenated unquoted below, so a name that fails the
                     // pattern skips this branch and falls through to the generic sample query
                     // after the switch.
-                    if (!MatchesNamePattern(table.Name))
+                    if (!IsSafeIdentifier(table.Name))
                     {
                         break;
                     }
@@ -62,7 +62,7 @@ public sealed partial class MainViewModel : ViewModelBase
                     // is dropped rather than escaped; case-insensitive Distinct stops the same
                     // column appearing twice.
                     List<string> cleaned = columns
-                        .Where(MatchesNamePattern)
+                        .Where(IsSafeIdentifier)
                         .Distinct(StringComparer.OrdinalIgnoreCase)
                         .ToList();
 
@@ -98,7 +98,7 @@ public sealed partial class MainViewModel : ViewModelBase
                         : Localization.ResourceStrings.acG() + quotedColumns + Localization.ResourceStrings.acg() + table.Name + Localization.ResourceStrings.acH() + rowLimit;
 
                 case DataSourceType.MariaDb:
-                    if (!IsSafeName(table.Name))
+                    if (!IsSafeIdentifier(table.Name))
                     {
                         break;
                     }
@@ -134,7 +134,7 @@ public sealed partial class MainViewModel : ViewModelBase
                     });
 
                     List<string> allowedColumns = columns
-                        .Where(IsSafeName)
+                        .Where(IsSafeIdentifier)
                         .Distinct(StringComparer.OrdinalIgnoreCase)
                         .ToList();
 
@@ -382,10 +382,10 @@ public sealed partial class MainViewModel : ViewModelBase
         // The non-null assertion only silences the compiler; a null connectionString still reaches
         // the preparation call.
         string? sourceConnectionString = await PrepareSourceConnectionStringForOperationAsync(connectionString!, type).ConfigureAwait(false);
-        IDataSourceConnector conn = ConnectorFactory.Create(type, sourceConnectionString);
+        IDataSourceConnector conn = connectorRegistry.Resolve(type, sourceConnectionString!) ?? throw new InvalidOperationException(Localize(Localization.ResourceStrings.ConnectorNotAvailable()));
 
-        bool ok = conn.TestConnection(sourceConnectionString, out string msg);
-        return (ok, msg);
+        bool ok = await conn.TestConnectionAsync(sourceConnectionString!).ConfigureAwait(false);
+        return (ok, conn.Name);
     }
 
     private static DataSourceType ParseDataSourceType2(string sourceTypeName)

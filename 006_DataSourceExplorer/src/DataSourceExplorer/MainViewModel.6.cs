@@ -158,7 +158,7 @@ public sealed partial class MainViewModel : ViewModelBase
     /// in the order given by their <see cref="OutputDataColumnConfig.Order"/>, with the
     /// configured header captions.
     /// </summary>
-    private DataTable BuildOutputDataTable()
+    internal DataTable BuildOutputDataTable()
     {
         var visibleColumns = OutputDataColumns
             .Where(c => c.IsVisible)
@@ -184,18 +184,9 @@ public sealed partial class MainViewModel : ViewModelBase
             for (var i = 0; i < visibleColumns.Count; i++)
             {
                 var key = visibleColumns[i].Key;
-                // Cells are written by position, matching the header order built above. Only the
-                // listed keys carry data, and any other key exports as an empty cell.
-                newRow[i] = key switch
-                {
-                    OutputColumnKeys.Sample => GetCellValueOrNull(row, OutputColumnKeys.Sample),
-                    OutputColumnKeys.TypicalValues => GetCellValueOrNull(row, OutputColumnKeys.TypicalValuesColumn),
-                    OutputColumnKeys.AllRowsTypicalValues => GetCellValueOrNull(row, OutputColumnKeys.AllRowsTypicalValues),
-                    OutputColumnKeys.DistinctCount => GetCellValueOrNull(row, OutputColumnKeys.DistinctCount),
-                    OutputColumnKeys.NullCount => GetCellValueOrNull(row, OutputColumnKeys.NullCount),
-                    OutputColumnKeys.MaxLength => GetCellValueOrNull(row, OutputColumnKeys.MaxLength),
-                    _ => string.Empty
-                };
+                // Cells are written by position, matching the header order built above; a key the
+                // rows lack exports as an empty cell.
+                newRow[i] = GetCellValueOrNull(row, key);
             }
 
             table.Rows.Add(newRow);
@@ -264,7 +255,7 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Builds a table from the catalog rows.</summary>
-    private DataTable BuildCatalogTable()
+    internal DataTable BuildCatalogTable()
     {
         var dt = new DataTable("DataCatalog");
         dt.Columns.Add(AppTextKeys.MvmColSourceType);
@@ -864,7 +855,7 @@ public sealed partial class MainViewModel : ViewModelBase
     private List<DataSourceExplorer.Services.CatalogSelectionItem> GetCatalogSelection()
     {
         return catalogSelections
-            .Select(kv => new CatalogSelectionItem(kv.Key.DataSourceName, kv.Key.SourceType, kv.Key.SchemaName, kv.Key.TableName, kv.Value.ToList()))
+            .Select(kv => new CatalogSelectionItem { DataSourceName = kv.Key.DataSourceName, DataSourceType = kv.Key.DataSourceType.ToString(), TableKind = kv.Key.TableKind, Schema = kv.Key.Schema, Name = kv.Key.Name, Fields = kv.Value.ToList() })
             .ToList();
     }
 }

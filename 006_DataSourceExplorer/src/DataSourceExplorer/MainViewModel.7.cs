@@ -8,6 +8,10 @@ public sealed partial class MainViewModel
 {
     public sealed partial class LocalEndpointRefreshIntervalOption
     {
+        private readonly string displayText = string.Empty;
+
+        public int Seconds { get; init; }
+
         public required string Display
         {
             get => displayText;

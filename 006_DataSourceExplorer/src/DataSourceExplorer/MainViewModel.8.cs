@@ -1,6 +1,4 @@
 using DataSourceExplorer.Engine;
-using DataSourceExplorer.Engine.DataSources;
-using DataSourceExplorer.Engine.OutputTargets;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Data.Common;

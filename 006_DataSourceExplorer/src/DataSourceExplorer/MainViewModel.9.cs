@@ -60,7 +60,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 node.ConnectionString = result.SuggestedConnectionString;
             }
 
-            ApplyDatabaseDiscoveryResult(node, result, dataSourceType);
+            ApplyDetectionToNode(node, result, dataSourceType);
             StatusText = result.Type == DataSourceType.Unknown
                 ? LocalizeFormat("No known database detected: {0}", node.DisplayName)
                 : LocalizeFormat("Loaded {0}: {1}", node.DisplayName, result.Type);
@@ -169,7 +169,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // The connector runs on the thread pool so a slow or synchronous driver does not block the
         // UI thread; the continuation returns to the dispatcher because no ConfigureAwait(false)
         // is used.
-        var columns = await Task.Run(() => connector.GetColumnsAsync(connectionString, table));
+        var columns = await Task.Run(() => connector.ListColumnsAsync(connectionString, table));
 
         var group = new DataSourceNode
         {

@@ -415,7 +415,7 @@ namespace DataSourceExplorer
                     DataSourceName = kvp.Key.Name,
                     TableKind = kvp.Key.Kind,
                     Schema = kvp.Key.Schema,
-                    TableName = kvp.Key.Table
+                    Name = kvp.Key.Table
                 })
                 .ToList();
         }
@@ -788,7 +788,7 @@ namespace DataSourceExplorer
                 if (listeners.Count == 0)
                 {
                     return new EndpointInspection(
-                        ProbeCompleted: true,
+                        InspectionSucceeded: true,
                         IsListening: false,
                         IsLoopbackOnly: false);
                 }
@@ -797,16 +797,16 @@ namespace DataSourceExplorer
                 // address.
                 var loopbackOnly = listeners.All(a => IPAddress.IsLoopback(a));
                 return new EndpointInspection(
-                    ProbeCompleted: true,
+                    InspectionSucceeded: true,
                     IsListening: true,
                     IsLoopbackOnly: loopbackOnly);
             }
             catch
             {
-                // If enumerating listeners fails, ProbeCompleted is false, so callers can tell
+                // If enumerating listeners fails, InspectionSucceeded is false, so callers can tell
                 // "unknown" from "not listening".
                 return new EndpointInspection(
-                    ProbeCompleted: false,
+                    InspectionSucceeded: false,
                     IsListening: false,
                     IsLoopbackOnly: false);
             }

@@ -9,7 +9,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using DataSourceExplorer.Models;
 using DataSourceExplorer.Services;
 using DataSourceExplorer.Views;
 
@@ -273,7 +272,7 @@ namespace DataSourceExplorer
             try
             {
                 if (OutputDataTabItem?.IsSelected == true && DataContext is MainViewModel vm)
-                    await vm.EnsureOutputDataLoadedAsync(applyDefaultLimit: true);
+                    await vm.EnsureOutputDataLoadedAsync();
             }
             catch (Exception ex)
             {

@@ -960,6 +960,13 @@ public sealed class OutputTargetComposerViewModel : ViewModelBase
         return false;
     }
 
+    /// <summary>An empty field name, or the name given to a field that had none ("Field", "Field_2", ...).</summary>
+    private static bool LooksLikeDefaultTargetFieldName(string value)
+    {
+        return string.IsNullOrWhiteSpace(value)
+            || Regex.IsMatch(value, AppSettings.DefaultObjectNamePrefixPattern + Regex.Escape(AppSettings.DefaultExtractedObjectName) + AppSettings.DefaultObjectNameDigitSuffixPattern, RegexOptions.IgnoreCase);
+    }
+
     private static string GetUniqueName(OutputTargetDefinition target, string objectType, int index)
     {
         // Only letters and digits of the type are used, and a prefix starting with a digit gets

@@ -3,6 +3,8 @@ using System.ComponentModel;
 
 namespace DataSourceExplorer;
 
+/// <summary>DataContract so that a persisted view model (an output target's field mapping) may derive from it.</summary>
+[System.Runtime.Serialization.DataContract]
 public abstract class ViewModelBase : INotifyPropertyChanged
 {
     public event PropertyChangedEventHandler? PropertyChanged;

@@ -129,3 +129,12 @@ public sealed class SupportHelpSearchService
     public string BuildAiContext(IReadOnlyList<HelpSearchHit> hits) =>
         string.Join("\n\n", hits.Select(hit => "## " + hit.Title + "\n" + (hit.Markdown.Length > 2000 ? hit.Markdown[..2000] : hit.Markdown)));
 }
+
+/// <summary>The help topic F1 opens when nothing focused names one.</summary>
+public static class HelpRouter
+{
+    public static class TopicIds
+    {
+        public const string Index = HelpContentService.WelcomeTopicId;
+    }
+}

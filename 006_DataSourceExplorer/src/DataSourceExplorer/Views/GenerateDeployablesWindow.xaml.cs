@@ -1,6 +1,4 @@
 using System.Windows;
-using AppUpdates;
-using DataSourceExplorer.Services;
 
 namespace DataSourceExplorer.Views;
 
@@ -26,18 +24,16 @@ public partial class GenerateDeployablesWindow : Window
             viewModel.DestinationPassword = DestinationPasswordBox.Password;
     }
 
-    /// <summary>Tests the destination through the connector the destination's type resolves to.</summary>
+    /// <summary>Tests the destination, from its connection string or its parts, through the main window's destination test.</summary>
     private async void TestDestinationConnection_Click(object sender, RoutedEventArgs e)
     {
-        if (ViewModel is not { SelectedDestinationPreset: { } preset } viewModel)
+        if (ViewModel is not { SelectedDestinationPreset: { } preset } viewModel || Owner?.DataContext is not MainViewModel main)
             return;
-        var connectionString = viewModel.DestinationConnectionString;
         await viewModel.SetDestinationConnectionTestResultAsync(async () =>
         {
-            var connector = new ConnectorRegistry().Resolve(DataSourceRegistry.GetDataSourceType(preset.TargetSystem), connectionString);
-            if (connector is null)
-                return (false, "No connector handles this destination.");
-            return (await connector.TestConnectionAsync(connectionString), null);
+            var (success, message) = await main.TestTargetDestinationConnectionAsync(preset.TargetSystem, viewModel.DestinationConnectionString, null,
+                viewModel.DestinationHost, viewModel.DestinationPort, viewModel.DestinationDatabase, viewModel.DestinationUsername, viewModel.DestinationPassword);
+            return (success, success ? null : message);
         });
     }
 }
