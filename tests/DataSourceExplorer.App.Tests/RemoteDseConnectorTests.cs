@@ -1,5 +1,6 @@
 using DataSourceExplorer.Configuration;
 using DataSourceExplorer.Services;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace DataSourceExplorer.App.Tests;
@@ -12,11 +13,12 @@ public class RemoteDseConnectorTests
     {
         using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
         {
+            b.UseUrls("http://127.0.0.1:0");
             b.UseSetting("DSE_API_KEY", "secret-key");
             b.UseSetting("DSE_AUDIT_LOG_FILE", Path.Combine(Path.GetTempPath(), "dse-tests", "audit.log"));
             b.UseSetting("DSE_EXTERNAL_PLUGINS_DIR", Path.Combine(Path.GetTempPath(), "dse-tests", "no-plugins"));
         });
-        factory.UseKestrel(0);
+        factory.UseKestrel();
         factory.StartServer();
         var baseUrl = factory.ClientOptions.BaseAddress.ToString();
 
