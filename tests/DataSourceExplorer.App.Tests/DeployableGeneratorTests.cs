@@ -4,9 +4,11 @@ using Microsoft.Data.Sqlite;
 
 namespace DataSourceExplorer.App.Tests;
 
-/// <summary>A deployable set generated for a SQLite source, its package run, and its deployment to a path.</summary>
+/// <summary>A deployable set generated for a SQLite source routed into PostgreSQL, its package run, and its deployment to a path.</summary>
 public class DeployableGeneratorTests
 {
+    private static readonly string Postgres = Environment.GetEnvironmentVariable("DSE_TEST_POSTGRES") ?? "Host=127.0.0.1;Port=5432;Username=dse;Password=dse;Database=dse";
+
     private static (int ExitCode, string Output) RunPackage(string packageFolder, string resultsFolder)
     {
         var start = new ProcessStartInfo("dotnet", [Path.Combine(packageFolder, "Extractor.dll")]) { RedirectStandardOutput = true, RedirectStandardError = true };
@@ -31,6 +33,7 @@ public class DeployableGeneratorTests
             command.ExecuteNonQuery();
         }
         SqliteConnection.ClearAllPools();
+        var routedTable = "routed_orders_" + Guid.NewGuid().ToString("N");
         var request = new GenerateDeployablesRequest
         {
             OutputFolder = work,
@@ -40,7 +43,14 @@ public class DeployableGeneratorTests
             IncludeConnectionStrings = true,
             MaxRowsPerObject = 3,
             EnableResumeFromCheckpoint = true,
-            ConnectionStringsByName = new(StringComparer.OrdinalIgnoreCase) { ["Shop"] = "Data Source=" + database }
+            ConnectionStringsByName = new(StringComparer.OrdinalIgnoreCase) { ["Shop"] = "Data Source=" + database },
+            DestinationRoute = new DeployableDestinationRouteDefinition
+            {
+                Enabled = true,
+                TargetSystem = AppUpdates.DataSourceRegistry.Presets.First(preset => preset.DataSourceType == DataSourceType.PostgreSql).Name,
+                ConnectionString = Postgres,
+                Objects = { new() { DestinationObjectName = routedTable, Mappings = { new() { DataSourceName = "Shop", SourceObject = "orders", SourceField = "customer", DestinationField = "buyer" } } } }
+            }
         };
         var entries = new List<CatalogSelectionItem> { new() { DataSourceName = "Shop", DataSourceType = "SQLite", TableKind = "Table", Name = "orders", Fields = ["customer", "total"] } };
         var progress = new List<DeployableGenerationProgress>();
@@ -57,6 +67,12 @@ public class DeployableGeneratorTests
         Assert.True(first.ExitCode == 0, first.Output);
         Assert.Equal(["customer,total", "Ann,10.5", "\"Bo, Jr.\",20", "Cy,30"], File.ReadAllLines(Path.Combine(results, "Shop_orders.csv")));
         Assert.Contains("\"Rows\": 3", File.ReadAllText(Path.Combine(results, "lineage.json")));
+        await using (var destination = new Npgsql.NpgsqlConnection(Postgres))
+        {
+            await destination.OpenAsync();
+            await using var routed = new Npgsql.NpgsqlCommand($"SELECT string_agg(buyer, '|' ORDER BY buyer) FROM \"{routedTable}\"", destination);
+            Assert.Equal("Ann|Bo, Jr.|Cy", await routed.ExecuteScalarAsync());
+        }
         var second = RunPackage(linux.OutputPath, results);
         Assert.Equal(0, second.ExitCode);
         Assert.Contains("Skipped Shop//orders", second.Output);

@@ -62,24 +62,26 @@ public sealed class DeployableGenerator
             preflight.AppendLine($"- {obj.DataSourceName} ({obj.DataSourceType}) {(obj.Schema.Length > 0 ? obj.Schema + "." : "")}{obj.Name}: {(obj.Fields.Count == 0 ? "all fields" : obj.Fields.Count + " field(s)")}; {connection}");
         }
         if (request.DestinationRoute is not null)
-            preflight.AppendLine($"Destination route: {request.DestinationRoute.TargetSystem} ({request.DestinationRoute.Objects.Count} object(s)); the package writes files, the route is kept in destination-route.json.");
+            preflight.AppendLine($"Destination route: {request.DestinationRoute.TargetSystem} ({request.DestinationRoute.Objects.Count} object(s)); the package also writes the routed fields into the destination (destination-route.json).");
         var preflightPath = Path.Combine(root, "preflight.log");
         await File.WriteAllTextAsync(preflightPath, preflight.ToString(), cancellationToken);
         Step("Preflight checked " + objects.Count + " object(s).");
 
         var schemaCatalogPath = Path.Combine(root, "schema-catalog.json");
         await File.WriteAllTextAsync(schemaCatalogPath, JsonSerializer.Serialize(objects.Select(o => new { o.DataSourceName, o.DataSourceType, o.TableKind, o.Schema, o.Name, o.Fields }), Indented), cancellationToken);
+        var project = Path.Combine(root, "src", "Extractor");
+        Directory.CreateDirectory(project);
         if (request.DestinationRoute is not null)
         {
             var route = request.DestinationRoute.DeepClone();
             if (!request.IncludeConnectionStrings)
                 route.ConnectionString = route.Password = string.Empty;
+            var routeJson = JsonSerializer.Serialize(new { route.TargetSystem, Provider = ExtractorProvider(AppUpdates.DataSourceRegistry.GetDataSourceType(route.TargetSystem).ToString()), route.ConnectionString, route.Objects }, Indented);
             await File.WriteAllTextAsync(Path.Combine(root, "destination-route.json"), JsonSerializer.Serialize(route, Indented), cancellationToken);
+            await File.WriteAllTextAsync(Path.Combine(project, "route.json"), routeJson, cancellationToken);
         }
         Step("Schema catalog written.");
 
-        var project = Path.Combine(root, "src", "Extractor");
-        Directory.CreateDirectory(project);
         await File.WriteAllTextAsync(Path.Combine(project, "Extractor.csproj"), ReadTemplate("Extractor.csproj.template"), cancellationToken);
         await File.WriteAllTextAsync(Path.Combine(project, "Program.cs"), ReadTemplate("Program.cs.template"), cancellationToken);
         await File.WriteAllTextAsync(Path.Combine(project, "job.json"), JsonSerializer.Serialize(new
@@ -121,6 +123,8 @@ public sealed class DeployableGenerator
         readme.AppendLine("The package reads `job.json` beside it and writes to the folder named by `DSE_RESULTS_DIR`, else `results` beside it:");
         readme.AppendLine("one CSV and/or Excel file per object, `lineage.json`, `checkpoint.json` and `run-summary.json`.");
         readme.AppendLine("A source's connection string may be given as `DSE_CONNECTION_<SOURCE NAME>` (letters and digits, others as `_`, upper case).");
+        if (request.DestinationRoute is not null)
+            readme.AppendLine("The routed fields are also written into the destination's tables (`route.json`); its connection string may be given as `DSE_DESTINATION_CONNECTION`.");
         var readmePath = Path.Combine(root, "README.md");
         await File.WriteAllTextAsync(readmePath, readme.ToString(), cancellationToken);
         Step("README written.");

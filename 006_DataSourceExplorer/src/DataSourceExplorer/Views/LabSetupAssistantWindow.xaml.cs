@@ -16,4 +16,6 @@ public partial class LabSetupAssistantWindow : Window
     private void RemotePasswordBox_PasswordChanged(object sender, RoutedEventArgs e) => viewModel.RemotePassword = RemotePasswordBox.Password;
 
     private void ClearCredentials_Click(object sender, RoutedEventArgs e) => RemotePasswordBox.Clear();
+
+    private void OpenLabGuide_Click(object sender, RoutedEventArgs e) => new LabGuideWindow { Owner = this }.Show();
 }
