@@ -313,7 +313,8 @@ namespace DataSourceExplorer
                 }
             }
 
-            return new EndpointStatusSummary(label, online, offline, warning, error, unknown, total);
+            // In the order the summary names them: reachable, local only (warning), blocked (error), offline, pending.
+            return new EndpointStatusSummary(label, online, warning, error, offline, unknown, total);
         }
 
         private static bool IsNetworkTarget(DataSourceNodeViewModel node)
