@@ -66,14 +66,16 @@ public sealed class DataSourceNodeViewModel : ViewModelBase
         ? Services.HelpContentService.MainframeTopicId
         : IsTable || IsColumn ? Services.HelpContentService.SmartBrowseTopicId : Services.HelpContentService.ConnectTopicId;
 
-    public bool IsDataSource => Kind == NodeKinds.DataSource;
+    /// <summary>A data source node, or a discovered node that can be connected to (an instance or endpoint with a connection string).</summary>
+    public bool IsDataSource => Kind == NodeKinds.DataSource || (HasConnection && !IsTable && !IsColumn);
     public bool IsTable => Kind == NodeKinds.Table;
     public bool IsGraph => Kind == NodeKinds.Graph;
     public bool IsColumn => Kind == NodeKinds.Column;
     public bool IsPlaceholder => Kind == NodeKinds.Placeholder;
 
-    public bool IsCustomDataSource =>
-        Model.Properties.TryGetValue(AppTextKeys.IsCustom, out var value) && bool.TryParse(value, out var isCustom) && isCustom;
+    /// <summary>The custom sources' group (flagged IsCustom) and each source the user added to it (with its CustomSourceId).</summary>
+    public bool IsCustomDataSource => Model.Properties.ContainsKey(AppTextKeys.CustomSourceId) ||
+        (Model.Properties.TryGetValue(AppTextKeys.IsCustom, out var value) && bool.TryParse(value, out var isCustom) && isCustom);
 
     public bool IsExpanded
     {
