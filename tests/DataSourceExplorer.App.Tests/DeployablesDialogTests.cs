@@ -22,4 +22,18 @@ public class DeployablesDialogTests
 
         Assert.Equal("SalesOrders", Assert.Single(dialog.DestinationRouteItems).DestinationObjectName);
     }
+
+    [Fact]
+    public void The_last_confirmed_choices_are_applied_when_the_dialog_opens_again()
+    {
+        var folder = Directory.CreateTempSubdirectory("dse-job").FullName;
+        var confirmed = new GenerateDeployablesViewModel { OutputFolder = folder, MaxRowsPerObject = 42, GenerateExcel = false, RidLinuxArm64 = true };
+        confirmed.SelectedDestinationPreset = confirmed.AvailableDestinationPresets.Last();
+        Services.GenerateDeployablesJobConfigurationStore.Save(confirmed);
+
+        var reopened = new GenerateDeployablesViewModel();
+        Assert.True(Services.GenerateDeployablesJobConfigurationStore.TryApplySavedConfiguration(reopened));
+        Assert.Equal((folder, 42, false, true), (reopened.OutputFolder, reopened.MaxRowsPerObject, reopened.GenerateExcel, reopened.RidLinuxArm64));
+        Assert.Equal(confirmed.DestinationTargetSystem, reopened.DestinationTargetSystem);
+    }
 }

@@ -1,62 +1,50 @@
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
+using AppUpdates;
 using DataSourceExplorer.Configuration;
 
 namespace DataSourceExplorer.Services;
 
 /// <summary>
-/// The deployables dialog's last confirmed choices (platforms, formats, output folder, row cap, run options), kept
-/// in deployables-job.json beside the app's other settings and applied when the dialog opens again.
+/// The deployables dialog's last confirmed choices, kept as GenerationSettings in deployables-job.json beside the
+/// app's other settings and applied when the dialog opens again: every setting the dialog has under the same name and
+/// type, the destination preset, and the destination's connection string and password only encrypted for the Windows
+/// user.
 /// </summary>
 public static class GenerateDeployablesJobConfigurationStore
 {
     internal static string ConfigurationFile => Path.Combine(UpdateSettingsStore.SettingsFolder, "deployables-job.json");
 
-    private sealed class JobConfiguration
-    {
-        public string OutputFolder { get; set; } = string.Empty;
-        public bool TargetWindows { get; set; }
-        public bool TargetLinux { get; set; }
-        public bool TargetAws { get; set; }
-        public bool TargetAzure { get; set; }
-        public bool RidWinX64 { get; set; }
-        public bool RidWinArm64 { get; set; }
-        public bool RidLinuxX64 { get; set; }
-        public bool RidLinuxArm64 { get; set; }
-        public bool GenerateCsv { get; set; }
-        public bool GenerateExcel { get; set; }
-        public bool IncludeConnectionStrings { get; set; }
-        public int MaxRowsPerObject { get; set; }
-        public bool EnableLineageArtifacts { get; set; }
-        public bool EnableRunLease { get; set; }
-        public bool EnableResumeFromCheckpoint { get; set; }
-        public int TransientRetryCount { get; set; }
-        public int TransientRetryDelayMs { get; set; }
-        public bool DeployAfterGeneration { get; set; }
-    }
+    private static IEnumerable<(PropertyInfo Saved, PropertyInfo Dialog)> SharedSettings()
+        => typeof(GenerationSettings).GetProperties()
+            .Select(saved => (Saved: saved, Dialog: typeof(GenerateDeployablesViewModel).GetProperty(saved.Name)))
+            .Where(pair => pair.Dialog is not null && pair.Dialog.PropertyType == pair.Saved.PropertyType && pair.Saved.Name != nameof(GenerationSettings.DestinationConnectionString))
+            .Select(pair => (pair.Saved, pair.Dialog!));
 
     public static void Save(GenerateDeployablesViewModel dialog)
     {
-        var configuration = new JobConfiguration
+        var settings = new GenerationSettings { DestinationTargetSystem = dialog.DestinationTargetSystem };
+        foreach (var (saved, shown) in SharedSettings().Where(pair => pair.Saved.CanWrite))
+            saved.SetValue(settings, shown.GetValue(dialog));
+        if (OperatingSystem.IsWindows())
         {
-            OutputFolder = dialog.OutputFolder, TargetWindows = dialog.TargetWindows, TargetLinux = dialog.TargetLinux, TargetAws = dialog.TargetAws,
-            TargetAzure = dialog.TargetAzure, RidWinX64 = dialog.RidWinX64, RidWinArm64 = dialog.RidWinArm64, RidLinuxX64 = dialog.RidLinuxX64,
-            RidLinuxArm64 = dialog.RidLinuxArm64, GenerateCsv = dialog.GenerateCsv, GenerateExcel = dialog.GenerateExcel,
-            IncludeConnectionStrings = dialog.IncludeConnectionStrings, MaxRowsPerObject = dialog.MaxRowsPerObject,
-            EnableLineageArtifacts = dialog.EnableLineageArtifacts, EnableRunLease = dialog.EnableRunLease,
-            EnableResumeFromCheckpoint = dialog.EnableResumeFromCheckpoint, TransientRetryCount = dialog.TransientRetryCount,
-            TransientRetryDelayMs = dialog.TransientRetryDelayMs, DeployAfterGeneration = dialog.DeployAfterGeneration
-        };
+            settings.DestinationConnectionStringProtected = Protect(dialog.DestinationConnectionString);
+            settings.DestinationPasswordProtected = Protect(dialog.DestinationPassword);
+        }
+
         Directory.CreateDirectory(UpdateSettingsStore.SettingsFolder);
-        File.WriteAllText(ConfigurationFile, JsonSerializer.Serialize(configuration));
+        File.WriteAllText(ConfigurationFile, JsonSerializer.Serialize(settings));
     }
 
     /// <summary>False when nothing was saved or the file cannot be read; the dialog then keeps its defaults.</summary>
     public static bool TryApplySavedConfiguration(GenerateDeployablesViewModel dialog)
     {
-        JobConfiguration? saved;
+        GenerationSettings? settings;
         try
         {
-            saved = File.Exists(ConfigurationFile) ? JsonSerializer.Deserialize<JobConfiguration>(File.ReadAllText(ConfigurationFile)) : null;
+            settings = File.Exists(ConfigurationFile) ? JsonSerializer.Deserialize<GenerationSettings>(File.ReadAllText(ConfigurationFile)) : null;
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
@@ -64,27 +52,35 @@ public static class GenerateDeployablesJobConfigurationStore
             return false;
         }
 
-        if (saved is null)
+        if (settings is null)
             return false;
-        dialog.OutputFolder = saved.OutputFolder;
-        dialog.TargetWindows = saved.TargetWindows;
-        dialog.TargetLinux = saved.TargetLinux;
-        dialog.TargetAws = saved.TargetAws;
-        dialog.TargetAzure = saved.TargetAzure;
-        dialog.RidWinX64 = saved.RidWinX64;
-        dialog.RidWinArm64 = saved.RidWinArm64;
-        dialog.RidLinuxX64 = saved.RidLinuxX64;
-        dialog.RidLinuxArm64 = saved.RidLinuxArm64;
-        dialog.GenerateCsv = saved.GenerateCsv;
-        dialog.GenerateExcel = saved.GenerateExcel;
-        dialog.IncludeConnectionStrings = saved.IncludeConnectionStrings;
-        dialog.MaxRowsPerObject = saved.MaxRowsPerObject;
-        dialog.EnableLineageArtifacts = saved.EnableLineageArtifacts;
-        dialog.EnableRunLease = saved.EnableRunLease;
-        dialog.EnableResumeFromCheckpoint = saved.EnableResumeFromCheckpoint;
-        dialog.TransientRetryCount = saved.TransientRetryCount;
-        dialog.TransientRetryDelayMs = saved.TransientRetryDelayMs;
-        dialog.DeployAfterGeneration = saved.DeployAfterGeneration;
+        dialog.SelectedDestinationPreset = dialog.AvailableDestinationPresets.FirstOrDefault(preset => string.Equals(preset.TargetSystem, settings.DestinationTargetSystem, StringComparison.OrdinalIgnoreCase))
+            ?? dialog.SelectedDestinationPreset;
+        foreach (var (saved, shown) in SharedSettings().Where(pair => pair.Dialog.GetSetMethod() is not null))
+            shown.SetValue(dialog, saved.GetValue(settings) ?? shown.GetValue(dialog));
+        if (OperatingSystem.IsWindows())
+        {
+            dialog.DestinationConnectionString = Unprotect(settings.DestinationConnectionStringProtected);
+            dialog.DestinationPassword = Unprotect(settings.DestinationPasswordProtected);
+        }
+
         return true;
+    }
+
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    private static string Protect(string value)
+        => string.IsNullOrEmpty(value) ? string.Empty : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser));
+
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    private static string Unprotect(string? value)
+    {
+        try
+        {
+            return string.IsNullOrEmpty(value) ? string.Empty : Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser));
+        }
+        catch (Exception ex) when (ex is CryptographicException or FormatException)
+        {
+            return string.Empty;
+        }
     }
 }
