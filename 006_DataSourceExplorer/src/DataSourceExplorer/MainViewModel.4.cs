@@ -205,12 +205,12 @@ public sealed partial class MainViewModel : ViewModelBase
                 // Keys not listed here keep their current title instead of being blanked.
                 col.DisplayName = col.Key switch
                 {
-                    "Timestamp" => LocalizationManager.Instance["Output.Output.Timestamp"],
-                    "DataSourceName" => LocalizationManager.Instance["Output.Output.DataSourceName"],
-                    "DataSourceType" => LocalizationManager.Instance["Output.Output.DataSourceType"],
+                    "ColumnName" => LocalizationManager.Instance["Output.Output.ColumnName"],
+                    "Type" => LocalizationManager.Instance["Output.Output.Type"],
+                    "SourceName" => LocalizationManager.Instance["Output.Output.SourceName"],
                     "Table" => LocalizationManager.Instance["Output.Output.Table"],
-                    "SelectedFieldOrDocument" => LocalizationManager.Instance["Output.Output.SelectedFieldOrDocument"],
-                    "Query" => LocalizationManager.Instance["Output.Output.Query"],
+                    "Row" => LocalizationManager.Instance["Output.Output.Row"],
+                    "Value" => LocalizationManager.Instance["Output.Output.Value"],
                     _ => col.DisplayName
                 };
             }
