@@ -1,5 +1,4 @@
 using System.Data.Common;
-using System.Net.Sockets;
 
 namespace DataSourceExplorer;
 
@@ -64,7 +63,7 @@ public static class EndpointDetector
                 return Result(configuredType, probed.Type, true, host, candidate, probed.Description,
                     text.Contains('=') ? null : probed.ConnectionString);
 
-            if (await IsOpenAsync(host, candidate, cancellationToken).ConfigureAwait(false))
+            if (await LocalWindowsDiscoveryProvider.IsTcpListeningAsync(host, candidate, 1200).ConfigureAwait(false))
             {
                 var known = KnownPorts.FirstOrDefault(item => item.Port == candidate).Type;
                 return Result(configuredType, known, true, host, candidate, endpoint, null);
@@ -99,22 +98,6 @@ public static class EndpointDetector
     {
         var nodes = await provider.DiscoverAsync(new DiscoveryRequest { Kind = kind, Target = endpoint }).ConfigureAwait(false);
         return nodes.SelectMany(node => node.Children).FirstOrDefault();
-    }
-
-    private static async Task<bool> IsOpenAsync(string host, int port, CancellationToken cancellationToken)
-    {
-        using var client = new TcpClient();
-        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        timeout.CancelAfter(TimeSpan.FromMilliseconds(1200));
-        try
-        {
-            await client.ConnectAsync(host, port, timeout.Token).ConfigureAwait(false);
-            return true;
-        }
-        catch (Exception ex) when (ex is SocketException or OperationCanceledException && !cancellationToken.IsCancellationRequested)
-        {
-            return false;
-        }
     }
 
     private static ConnectionResult Result(DataSourceType? configuredType, DataSourceType detected, bool reachable, string? host, int? port, string evidence, string? suggested) => new()

@@ -1889,7 +1889,7 @@ public sealed class LocalWindowsDiscoveryProvider : IDataSourceDiscoveryProvider
         return results.Distinct(StringComparer.OrdinalIgnoreCase);
     }
 
-    private static async Task<bool> IsTcpListeningAsync(string host, int port, int timeoutMilliseconds)
+    internal static async Task<bool> IsTcpListeningAsync(string host, int port, int timeoutMilliseconds)
     {
         try
         {

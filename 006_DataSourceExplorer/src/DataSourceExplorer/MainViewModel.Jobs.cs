@@ -1,7 +1,4 @@
 using System.Data;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows;
 using DataSourceExplorer.Services;
@@ -144,10 +141,11 @@ public sealed partial class MainViewModel
         foreach (var key in new[] { "ColumnName", "Type", "SourceName", "Table", "Row", "Value" })
             output.Columns.Add(key, key == "Row" ? typeof(int) : typeof(string));
 
+        var connectionMap = BuildConnectionMap();
         foreach (var (key, fields) in catalogSelections.ToList())
         {
             var selection = new CatalogSelectionItem { DataSourceType = key.DataSourceType.ToString(), DataSourceName = key.DataSourceName, TableKind = key.TableKind, Schema = key.Schema, Name = key.Name };
-            var connectionString = labelByKey.TryGetValue(key, out var known) ? known : ResolveConnectionString(selection, BuildConnectionMap());
+            var connectionString = labelByKey.TryGetValue(key, out var known) ? known : ResolveConnectionString(selection, connectionMap);
             var connector = string.IsNullOrWhiteSpace(connectionString) ? null : connectorRegistry.Resolve(key.DataSourceType, connectionString);
             if (connector is null)
                 continue;
@@ -238,9 +236,13 @@ public sealed partial class MainViewModel
         }
     }
 
-    /// <summary>A SHA-256 of the destination's settings, so a route can tell a changed destination without holding its secrets.</summary>
-    private static string BuildConnectionFingerprint(params string?[] parts)
-        => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("\u001f", parts.Select(part => part?.Trim() ?? string.Empty)))));
+    /// <summary>The destination's connection string: the one given, else one built from its host, port, database and user.</summary>
+    private static string BuildConnectionFingerprint(string targetSystem, string? connectionString, string? host, string? port, string? database, string? userName, string? password)
+        => GatewayTargetPreparationService.BuildConnectionString(new GatewayConnectionRequest
+        {
+            SourceType = AppUpdates.DataSourceRegistry.GetDataSourceType(targetSystem), ConnectionString = connectionString, Host = host,
+            PortText = port, DatabaseOrService = database, UserName = userName, Password = password
+        });
 
     private static void ApplyProgressState(PublishProgressViewModel progress, string message) => progress.AppendLine(message);
 
@@ -273,21 +275,8 @@ public sealed partial class MainViewModel
             : await dispatcher.InvokeAsync(CollectEndpointChecks, System.Windows.Threading.DispatcherPriority.Background, cancellationToken);
     }
 
-    private static async Task<bool> TestTcpConnectionAsync(string host, int port, int timeoutMilliseconds, CancellationToken cancellationToken)
-    {
-        using var client = new TcpClient();
-        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        timeout.CancelAfter(timeoutMilliseconds);
-        try
-        {
-            await client.ConnectAsync(host, port, timeout.Token);
-            return true;
-        }
-        catch (Exception ex) when (ex is SocketException || (ex is OperationCanceledException && !cancellationToken.IsCancellationRequested))
-        {
-            return false;
-        }
-    }
+    private static Task<bool> TestTcpConnectionAsync(string host, int port, int timeoutMilliseconds, CancellationToken cancellationToken)
+        => LocalWindowsDiscoveryProvider.IsTcpListeningAsync(host, port, timeoutMilliseconds).WaitAsync(cancellationToken);
 
     /// <summary>This machine's listeners on the port tell a closed port from a loopback-only one; another host cannot be inspected.</summary>
     private static Task<EndpointInspection> ProbeHostReachabilityAsync(string host, int port, CancellationToken cancellationToken)
