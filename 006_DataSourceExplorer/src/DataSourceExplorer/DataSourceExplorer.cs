@@ -162,7 +162,7 @@ public sealed class DeployableRunResultsViewModel : ViewModelBase
             return;
         }
 
-        var paths = Directory.EnumerateFiles(OutputFolder, "*.csv", SearchOption.TopDirectoryOnly)
+        var paths = Directory.EnumerateFiles(OutputFolder, "*", SearchOption.TopDirectoryOnly)
             .Where(static f => f.EndsWith(".csv", StringComparison.OrdinalIgnoreCase)
                 || f.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase)
                 || f.EndsWith(".xlsm", StringComparison.OrdinalIgnoreCase)
@@ -177,7 +177,7 @@ public sealed class DeployableRunResultsViewModel : ViewModelBase
             var vm = new DeployableOutputFileViewModel
             {
                 DisplayName = info.Name,
-                FileType = GetDisplayName(info.Extension),
+                FileType = LocalizationManager.Instance[GetDisplayName(info.Extension)],
                 FilePath = path,
                 SizeText = FormatBytes(info.Length),
                 PreviewText = BuildPreviewText(path)
@@ -224,7 +224,7 @@ public sealed class DeployableRunResultsViewModel : ViewModelBase
             index++;
         }
 
-        return string.Format(CultureInfo.CurrentCulture, "OutputFiles.Size.Format", value, units[index]);
+        return string.Format(CultureInfo.CurrentCulture, LocalizationManager.Instance["OutputFiles.Size.Format"], value, LocalizationManager.Instance[units[index]]);
     }
 
     /// <summary>
@@ -246,8 +246,7 @@ public sealed class DeployableRunResultsViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            return string.Format(CultureInfo.CurrentCulture,
-                "OutputFiles.PreviewUnavailable", LocalizationManager.Instance["OutputFiles.Preview.Body"], ex.Message);
+            return string.Format(CultureInfo.CurrentCulture, LocalizationManager.Instance["OutputFiles.Preview.Body"], ex.Message);
         }
 
         return string.Empty;
@@ -354,7 +353,7 @@ public sealed class DeployableRunResultsViewModel : ViewModelBase
         for (var i = 0; i < headers.Length; i++)
         {
             var title = string.IsNullOrWhiteSpace(headers[i])
-                ? string.Format(CultureInfo.InvariantCulture, "OutputFiles.ColumnName", i + 1)
+                ? string.Format(CultureInfo.InvariantCulture, LocalizationManager.Instance["OutputFiles.ColumnName"], i + 1)
                 : headers[i];
             if (table.Columns.Contains(title))
                 title = $"{title}_{i + 1}";
@@ -487,7 +486,7 @@ public sealed class DeployableRunResultsViewModel : ViewModelBase
         for (var c = 1; c <= columnCount; c++)
         {
             var headerText = range.Cell(1, c).GetFormattedString();
-            var title = string.IsNullOrWhiteSpace(headerText) ? string.Format(CultureInfo.InvariantCulture, "OutputFiles.ColumnName", c) : headerText;
+            var title = string.IsNullOrWhiteSpace(headerText) ? string.Format(CultureInfo.InvariantCulture, LocalizationManager.Instance["OutputFiles.ColumnName"], c) : headerText;
             if (table.Columns.Contains(title))
                 title = $"{title}_{c}";
             table.Columns.Add(title);
