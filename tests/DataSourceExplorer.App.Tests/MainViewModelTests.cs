@@ -20,8 +20,15 @@ public class MainViewModelTests
         File.WriteAllText(Path.Combine(work, "orders.csv"), "id,customer,total\n1,Ann,10.5\n2,\"Bo, Jr.\",20\n3,Cy,30\n");
         var name = "shop-" + Guid.NewGuid().ToString("N");
         var vm = new MainViewModel();
-        var source = AddSource(vm, name, DataSourceType.FileSystem, "folder:" + work);
+        // A folder added as a custom source by its bare path, its type chosen as the custom source window saves it.
+        var source = AddSource(vm, name, DataSourceType.Unknown, work);
+        source.Model.Properties[AppTextKeys.CustomSourceId] = "folder";
+        source.Model.Properties[AppTextKeys.ConfiguredType] = nameof(DataSourceType.FileSystem);
         vm.SelectedNode = source;
+        await ((AsyncRelayCommand)vm.DetectCustomDataSourceTypeCommand).ExecuteAsync();
+        Assert.Equal((DataSourceType.FileSystem, "folder:" + work), (source.Type, source.ConnectionString));
+        // Editing the source reads its chosen type back under the custom source window's own name (the window is WPF).
+        Assert.Equal(nameof(DataSourceType.FileSystem), source.Model.Properties["CustomSourceConfiguredType"]);
 
         await ((AsyncRelayCommand)vm.TestConnectionCommand).ExecuteAsync();
         Assert.Equal(AppTextKeys.Connected, source.LocalEndpointStatus);
@@ -31,6 +38,11 @@ public class MainViewModelTests
         vm.SelectedTable = Assert.Single(await connector.ListTablesAsync(source.ConnectionString!), table => table.Name == "orders.csv");
         var columns = await connector.ListColumnsAsync(source.ConnectionString!, vm.SelectedTable);
         vm.SetCatalogSelectionForCurrentObject(columns.Where(column => column.Name != "id").ToList());
+        // Choosing the table again empties the columns grid, which then reports an empty selection for it: its fields stay.
+        var orders = vm.SelectedTable;
+        vm.SelectedTableColumns.CollectionChanged += (_, _) => { if (vm.SelectedTableColumns.Count == 0) vm.SetCatalogSelectionForCurrentObject([]); };
+        vm.SelectedTable = null;
+        vm.SelectedTable = orders;
         Assert.Equal(["customer", "total"], vm.DataCatalogEntries.Where(entry => entry.DataSourceName == name).Select(entry => entry.SelectedFieldOrDocument).Order());
         var catalogCsv = Path.Combine(work, "catalog.csv");
         TabularExport.WriteCsv(vm.BuildCatalogTable(), catalogCsv);
@@ -45,6 +57,28 @@ public class MainViewModelTests
         TabularExport.WriteXlsx(vm.BuildOutputDataTable(), outputXlsx, "OutputData");
         using var workbook = new XLWorkbook(outputXlsx);
         Assert.Contains(workbook.Worksheet("OutputData").RowsUsed(), row => row.Cells().Any(cell => cell.GetString() == "Bo, Jr."));
+    }
+
+    [Fact]
+    public void Buttons_and_texts_hear_when_the_selection_or_the_output_columns_change()
+    {
+        var vm = new MainViewModel();
+        var heard = new List<string>();
+        vm.PropertyChanged += (_, e) => heard.Add(e.PropertyName!);
+        vm.RunSampleQueryCommand.CanExecuteChanged += (_, _) => heard.Add("RunSampleQuery");
+        vm.ShowAllOutputColumnsCommand.CanExecuteChanged += (_, _) => heard.Add("ShowAll");
+
+        vm.SelectedNode = AddSource(vm, "shop", DataSourceType.FileSystem, "folder:/nowhere");
+        Assert.Subset(heard.ToHashSet(), new HashSet<string> { "DatasourcePreview", "LastConnectionSuccessText", "LocalEndpointRefreshScopeStatusText" });
+        heard.Clear();
+        vm.SelectedTable = new TableInfo { Name = "orders.csv" };
+        Assert.False(vm.ShowAllOutputColumnsCommand.CanExecute(null));
+        // Each column hidden by its check box (Hide all does the same; its command passes a WPF message box on failure).
+        foreach (var column in vm.OutputDataColumns)
+            column.IsVisible = false;
+
+        Assert.True(vm.ShowAllOutputColumnsCommand.CanExecute(null));
+        Assert.Subset(heard.ToHashSet(), new HashSet<string> { "RunSampleQuery", "ShowAll" });
     }
 
     [Theory]

@@ -25,17 +25,18 @@ public static class AppTextKeys
     // Node property keys.
     /// <summary>Marks a user-added (custom) source; its value is bool.TrueString.</summary>
     public const string IsCustom = nameof(IsCustom);
-    public const string ConfiguredType = nameof(ConfiguredType);
+    // The custom source window reads the configured and detected type, status and evidence under these names.
+    public const string ConfiguredType = "CustomSourceConfiguredType";
     public const string ConnectionString = nameof(ConnectionString);
     public const string CustomSourceId = nameof(CustomSourceId);
     public const string DetectedFilePath = nameof(DetectedFilePath);
     public const string DetectedHost = nameof(DetectedHost);
     public const string DetectedNamedDetectedType = nameof(DetectedNamedDetectedType);
     public const string DetectedPort = nameof(DetectedPort);
-    public const string DetectedType = nameof(DetectedType);
-    public const string DetectionEvidence = nameof(DetectionEvidence);
+    public const string DetectedType = "CustomSourceDetectedType";
+    public const string DetectionEvidence = "CustomSourceDetectionEvidence";
     public const string DetectionReachable = nameof(DetectionReachable);
-    public const string DetectionStatus = nameof(DetectionStatus);
+    public const string DetectionStatus = "CustomSourceDetectionStatus";
     public const string File = nameof(File);
     public const string GroupingColumn = nameof(GroupingColumn);
     public const string RuleId = nameof(RuleId);

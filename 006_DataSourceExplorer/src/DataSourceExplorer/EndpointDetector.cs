@@ -33,6 +33,9 @@ public static class EndpointDetector
     {
         var text = (input ?? string.Empty).Trim();
         var path = text.StartsWith("file:///", StringComparison.OrdinalIgnoreCase) ? text[8..] : text;
+        // The connection strings suggested below are read back as their path, so a saved source detects the same again.
+        foreach (var prefix in new[] { "folder:", "file:", "Data Source=" })
+            path = path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? path[prefix.Length..].Trim() : path;
         if (path.Length > 0 && (File.Exists(path) || Directory.Exists(path)))
         {
             var fileType = Directory.Exists(path) ? DataSourceType.FileSystem : Path.GetExtension(path).ToLowerInvariant() switch
@@ -42,8 +45,13 @@ public static class EndpointDetector
                 ".accdb" or ".mdb" => DataSourceType.MsAccess,
                 _ => DataSourceType.FileSystem
             };
-            return Result(configuredType, fileType, true, null, null, path,
-                fileType == DataSourceType.SQLite ? "Data Source=" + path : null);
+            // The file system connector reads a folder as "folder:<path>" and a single file as "file:<path>".
+            return Result(configuredType, fileType, true, null, null, path, fileType switch
+            {
+                DataSourceType.SQLite => "Data Source=" + path,
+                DataSourceType.FileSystem => (Directory.Exists(path) ? "folder:" : "file:") + path,
+                _ => null
+            });
         }
 
         var (host, port) = ParseEndpoint(text);

@@ -212,7 +212,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
 
         // The call is not awaited, so the refresh runs after this method returns.
-        RefreshAsync();
+        RunDiscoveryLoopAsync();
     }
 
     public string? PluginsStatus

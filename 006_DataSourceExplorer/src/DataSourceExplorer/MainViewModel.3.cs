@@ -875,6 +875,13 @@ public sealed partial class MainViewModel : ViewModelBase
                 }
             }
 
+            // An empty selection with no columns listed is the columns grid being emptied for another table, not the
+            // user's choice, so the stored fields stay.
+            if (fields.Count == 0 && SelectedTableColumns.Count == 0)
+            {
+                return;
+            }
+
             if (fields.Count == 0)
             {
                 catalogSelections.Remove(key);

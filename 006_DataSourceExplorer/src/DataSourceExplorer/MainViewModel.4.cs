@@ -186,6 +186,11 @@ public sealed partial class MainViewModel : ViewModelBase
             OutputDataColumns.Add(new OutputDataColumnConfig { Key = "Row", DisplayName = LocalizationManager.Instance["Output.Output.Row"], IsVisible = true, Order = 4 });
             OutputDataColumns.Add(new OutputDataColumnConfig { Key = "Value", DisplayName = LocalizationManager.Instance["Output.Output.Value"], IsVisible = true, Order = 5 });
 
+            // A column shown, hidden or moved (its check box, Show all / Hide all, the moves) changes what the
+            // column commands can do.
+            foreach (var column in OutputDataColumns)
+                column.PropertyChanged += (_, _) => RaiseOutputCommandsChanged();
+
             // The first column is preselected so the move commands have a target right away.
             SelectedOutputDataColumn = OutputDataColumns.FirstOrDefault();
             RaiseOutputCommandsChanged();
@@ -334,6 +339,8 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             (MoveOutputColumnUpCommand as RelayCommand)?.RaiseCanExecuteChanged();
             (MoveOutputColumnDownCommand as RelayCommand)?.RaiseCanExecuteChanged();
+            (ShowAllOutputColumnsCommand as RelayCommand)?.RaiseCanExecuteChanged();
+            (HideAllOutputColumnsCommand as RelayCommand)?.RaiseCanExecuteChanged();
             (ExportOutputDataCsvCommand as RelayCommand)?.RaiseCanExecuteChanged();
             (ExportOutputDataCsvCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
             (ExportOutputDataExcelCommand as RelayCommand)?.RaiseCanExecuteChanged();

@@ -830,6 +830,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
 
         Raise(nameof(SelectedEffectiveDataSource));
+        RaiseCommandStates();
         (TestConnectionCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
         (LoadTablesCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
         (RunSampleQueryCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
@@ -849,6 +850,8 @@ public sealed partial class MainViewModel : ViewModelBase
             now);
         lastCheckedAt = now;
         Raise(nameof(LastConnectionSuccessText));
+        Raise(nameof(LocalEndpointLastCheckedText));
+        Raise(nameof(LocalEndpointRefreshScopeStatusText));
         Raise(nameof(SelectedNode));
     }
 

@@ -40,7 +40,7 @@ public sealed partial class MainViewModel : ViewModelBase
         var connectionString = node.ConnectionString;
         DataSourceType? dataSourceType = null;
         // A stored type hint that fails to parse is ignored and detection runs with no hint.
-        if (node.Model.Properties.TryGetValue("DataSourceType", out var dataSourceTypeRaw) &&
+        if (node.Model.Properties.TryGetValue(AppTextKeys.ConfiguredType, out var dataSourceTypeRaw) &&
             Enum.TryParse<DataSourceType>(dataSourceTypeRaw, ignoreCase: true, out var parsed))
         {
             dataSourceType = parsed;

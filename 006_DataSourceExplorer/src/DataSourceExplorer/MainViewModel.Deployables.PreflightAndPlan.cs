@@ -256,6 +256,9 @@ namespace DataSourceExplorer
             lastCheckedAt = checkedAt;
             Raise(nameof(IsBuildActionAvailable));
             Raise(nameof(CanInstallTempPackage));
+            Raise(nameof(LocalEndpointLastCheckedText));
+            Raise(nameof(LocalEndpointRefreshScopeStatusText));
+            Raise(nameof(LastConnectionSuccessText));
         }
 
         private EndpointStatusSummary? BuildStatusSummary()

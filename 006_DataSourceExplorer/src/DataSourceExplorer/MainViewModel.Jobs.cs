@@ -29,8 +29,6 @@ public sealed partial class MainViewModel
     private bool CanExportDataCatalogExcel() => HasDataCatalogEntries;
     private bool CanRemoveSelectedCatalogEntry() => HasSelectedDataCatalogEntry;
     private bool CanClearCatalogState() => HasDataCatalogEntries || catalogSelections.Count > 0;
-    private bool CanShiftSelectedColumnUp() => SelectedOutputDataColumn is { } column && OutputDataColumns.Any(other => other.Order == column.Order - 1);
-    private bool CanShiftSelectedColumnDown() => SelectedOutputDataColumn is { } column && OutputDataColumns.Any(other => other.Order == column.Order + 1);
     private bool CanShowAllOutputColumns() => OutputDataColumns.Any(column => !column.IsVisible);
     private bool CanHideAllOutputColumns() => OutputDataColumns.Any(column => column.IsVisible);
     private bool CanExportOutputData() => catalogSelections.Count > 0;
@@ -264,8 +262,6 @@ public sealed partial class MainViewModel
         {
         }
     }
-
-    private Task RefreshAsync() => CheckEndpointsAsync(CancellationToken.None);
 
     private async Task<IReadOnlyList<ConnectionProbeRequest>> CollectPendingChecksAsync(CancellationToken cancellationToken)
     {

@@ -253,8 +253,8 @@ public sealed partial class MainViewModel : ViewModelBase
         clearDataCatalogCommand = new RelayCommand(ClearCatalogState, CanClearCatalogState, nameof(ClearCatalogState));
         exportOutputDataCsvCommand = new AsyncRelayCommand(ExportOutputDataCsvAsync, CanExportOutputData, nameof(ExportOutputDataCsvAsync));
         exportOutputDataExcelCommand = new AsyncRelayCommand(ExportOutputDataExcelAsync, CanExportOutputData, nameof(ExportOutputDataExcelAsync));
-        editSourceCommand = new RelayCommand(ShiftSelectedColumnUp, CanShiftSelectedColumnUp, nameof(ShiftSelectedColumnUp));
-        moveOutputColumnDownCommand = new RelayCommand(ShiftSelectedColumnDown, CanShiftSelectedColumnDown, nameof(ShiftSelectedColumnDown));
+        editSourceCommand = new RelayCommand(ShiftSelectedColumnUp, () => CanMoveOutputColumnUp, nameof(ShiftSelectedColumnUp));
+        moveOutputColumnDownCommand = new RelayCommand(ShiftSelectedColumnDown, () => CanMoveOutputColumnDown, nameof(ShiftSelectedColumnDown));
         resetSettingsCommand = new RelayCommand(ShowAllOutputColumns, CanShowAllOutputColumns, nameof(ShowAllOutputColumns));
         cancelOperationCommand = new RelayCommand(HideAllOutputColumns, CanHideAllOutputColumns, nameof(HideAllOutputColumns));
 
@@ -389,6 +389,7 @@ public sealed partial class MainViewModel : ViewModelBase
             if (Set(ref selectedTableInfo, value))
             {
                 Raise(nameof(HasSelectedTable));
+                ((AsyncRelayCommand)RunSampleQueryCommand).RaiseCanExecuteChanged();
                 SelectedTableColumns.Clear();
 
                 // Invalidate previous preview immediately
@@ -508,6 +509,10 @@ public sealed partial class MainViewModel : ViewModelBase
                 Raise(nameof(CanDetectSelectedCustomDataSource));
                 Raise(nameof(HasEffectiveConnection));
                 Raise(nameof(CanRemoveSelectedDiscoveryScope));
+                Raise(nameof(DatasourcePreview));
+                Raise(nameof(LastConnectionSuccessText));
+                Raise(nameof(SelectedContextHelpButtonText));
+                Raise(nameof(LocalEndpointRefreshScopeStatusText));
 
                 // The table list and the table selection are reset only when the selection moves
                 // to a different containing data source. Moving between nodes of the same source
