@@ -28,12 +28,12 @@ public sealed class MySqlNativeConnector : IDataSourceConnector
             return true;
         }
 
-        // For an ODBC DSN, the lowered string must name either product and also carry a server= or
+        // For an ODBC DSN, the lowered string must name both products and also carry a server= or
         // host= key.
         if (type == DataSourceType.OdbcDsn)
         {
             var c = connectionString.ToLowerInvariant();
-            return (c.Contains("mysql") || c.Contains("mariadb")) &&
+            return c.Contains("mysql") && c.Contains("mariadb") &&
                    (c.Contains("server=") || c.Contains("host="));
         }
 

@@ -72,8 +72,8 @@ public class ConnectorJobsTests
             Assert.True(columns[0].IsPrimaryKey);
             Assert.Equal(("customers", "id"), (columns[1].ReferencesTable, columns[1].ReferencesColumn));
             Assert.Equal(3, (await connector.QueryAsync(cs, sample)).Rows.Count);
-            // An ODBC-DSN typed string that names MariaDB (and not MySQL) is the native connector's too.
-            Assert.IsType<MySqlNativeConnector>(Host.Resolve(DataSourceType.OdbcDsn, cs + ";Description=mariadb"));
+            // An ODBC DSN that names MariaDB alone is ODBC's: the native driver takes no DSN.
+            Assert.IsType<OdbcConnector>(Host.Resolve(DataSourceType.OdbcDsn, "DSN=mariadb;" + cs));
         }
         finally
         {
@@ -153,7 +153,7 @@ public class ConnectorJobsTests
     {
         var prefix = Unique("dse:");
         var (host, port) = (RedisEndpoint.Split(':')[0], RedisEndpoint.Split(':')[1]);
-        var cs = $"port={port};host={host}";
+        var cs = $"Host={host};Port={port}";
         using (var redis = await ConnectionMultiplexer.ConnectAsync(RedisEndpoint))
         {
             var db = redis.GetDatabase();
@@ -172,6 +172,8 @@ public class ConnectorJobsTests
         Assert.Equal("Ada", values[prefix + ":name"]);
         Assert.Equal("{\"age\":\"36\"}", values[prefix + ":user"]);
         Assert.Equal("[\"a\",\"b\"]", values[prefix + ":list"]);
+        // Another host is that host: nothing listens there, so the test fails rather than reach this Redis.
+        await Assert.ThrowsAnyAsync<RedisException>(() => connector.TestConnectionAsync("Host=127.0.0.2;Port=1"));
     }
 
     [Fact]

@@ -17,16 +17,19 @@ internal static class ConfigReader
 
         string trimmed = secret.Trim();
         // Text that already looks like JSON, a host list or an https address is stored whole under
-        // "URL" and never split into pairs, so "Host=a;Port=1" is kept as one URL value.
-        if (trimmed.StartsWith("{", StringComparison.OrdinalIgnoreCase) ||
-            trimmed.StartsWith("[", StringComparison.OrdinalIgnoreCase) ||
-            trimmed.StartsWith("Host=", StringComparison.OrdinalIgnoreCase) ||
+        // "URL", so "Host=a;Port=1" is kept as one URL value. JSON and addresses are never split into
+        // pairs; a host list's pairs are read as well, so its host and port reach the connectors that
+        // read them.
+        bool hostList = trimmed.StartsWith("Host=", StringComparison.OrdinalIgnoreCase) ||
             trimmed.StartsWith("Server=", StringComparison.OrdinalIgnoreCase) ||
-            trimmed.StartsWith("hosts=", StringComparison.OrdinalIgnoreCase) ||
+            trimmed.StartsWith("hosts=", StringComparison.OrdinalIgnoreCase);
+        if (hostList ||
+            trimmed.StartsWith("{", StringComparison.OrdinalIgnoreCase) ||
+            trimmed.StartsWith("[", StringComparison.OrdinalIgnoreCase) ||
             trimmed.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
         {
             values["URL"] = trimmed;
-            return values;
+            if (!hostList) return values;
         }
 
         foreach (string pair in Split(trimmed))

@@ -75,7 +75,8 @@ public static class AppTextKeys
     public const string ErrorPrefix = "Error: ";
     public const string ErrSelectDataSourceNode = "Select a data source node first.";
     public const string GraphTitle = "Graph";
-    public const string ExcelStatusConnected = "The workbook is available.";
+    // The detail of any source that answered its connection test, a workbook, a database or a folder.
+    public const string ExcelStatusConnected = "Reachable.";
     public const string ExcelStatusConnectionCheckFailed = "The workbook could not be checked.";
     public const string NotConnectedDetail = "Not reachable.";
     public const string MvmLogOpenGetStartedWindow = "Opening the Get Started window failed.";
