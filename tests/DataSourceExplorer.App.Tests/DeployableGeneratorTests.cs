@@ -20,7 +20,7 @@ public class DeployableGeneratorTests
     }
 
     [Fact]
-    public async Task The_package_extracts_capped_rows_resumes_from_its_checkpoint_and_deploys_to_a_path()
+    public async Task The_package_extracts_all_or_capped_rows_replaces_its_routed_rows_resumes_past_a_stale_lease_and_deploys_to_a_path()
     {
         var work = Directory.CreateTempSubdirectory("dse-deployables").FullName;
         var database = Path.Combine(work, "shop.db");
@@ -41,7 +41,7 @@ public class DeployableGeneratorTests
             TargetLinux = true,
             GenerateExcel = false,
             IncludeConnectionStrings = true,
-            MaxRowsPerObject = 3,
+            MaxRowsPerObject = 0,
             EnableResumeFromCheckpoint = true,
             ConnectionStringsByName = new(StringComparer.OrdinalIgnoreCase) { ["Shop"] = "Data Source=" + database },
             DestinationRoute = new DeployableDestinationRouteDefinition
@@ -49,6 +49,7 @@ public class DeployableGeneratorTests
                 Enabled = true,
                 TargetSystem = AppUpdates.DataSourceRegistry.Presets.First(preset => preset.DataSourceType == DataSourceType.PostgreSql).Name,
                 ConnectionString = Postgres,
+                WriteMode = AppUpdates.DataSourceRegistry.WriteModeReplaceClear,
                 Objects = { new() { DestinationObjectName = routedTable, Mappings = { new() { DataSourceName = "Shop", SourceObject = "orders", SourceField = "customer", DestinationField = "buyer" } } } }
             }
         };
@@ -65,22 +66,30 @@ public class DeployableGeneratorTests
         var results = Path.Combine(work, "results");
         var first = RunPackage(linux.OutputPath, results);
         Assert.True(first.ExitCode == 0, first.Output);
-        Assert.Equal(["customer,total", "Ann,10.5", "\"Bo, Jr.\",20", "Cy,30"], File.ReadAllLines(Path.Combine(results, "Shop_orders.csv")));
-        Assert.Contains("\"Rows\": 3", File.ReadAllText(Path.Combine(results, "lineage.json")));
-        await using (var destination = new Npgsql.NpgsqlConnection(Postgres))
-        {
-            await destination.OpenAsync();
-            await using var routed = new Npgsql.NpgsqlCommand($"SELECT string_agg(buyer, '|' ORDER BY buyer) FROM \"{routedTable}\"", destination);
-            Assert.Equal("Ann|Bo, Jr.|Cy", await routed.ExecuteScalarAsync());
-        }
+        Assert.Equal(["customer,total", "Ann,10.5", "\"Bo, Jr.\",20", "Cy,30", "Di,40", "Ed,50"], File.ReadAllLines(Path.Combine(results, "Shop_orders.csv")));
+        Assert.Contains("\"Rows\": 5", File.ReadAllText(Path.Combine(results, "lineage.json")));
+        Assert.Equal("Ann|Bo, Jr.|Cy|Di|Ed", await Routed());
+        File.WriteAllText(Path.Combine(results, "run.lease"), "left by a killed run");
         var second = RunPackage(linux.OutputPath, results);
         Assert.Equal(0, second.ExitCode);
         Assert.Contains("Skipped Shop//orders", second.Output);
+        var job = Path.Combine(linux.OutputPath, "job.json");
+        File.WriteAllText(job, File.ReadAllText(job).Replace("\"MaxRowsPerObject\": 0", "\"MaxRowsPerObject\": 3"));
+        Assert.Equal(0, RunPackage(linux.OutputPath, Path.Combine(work, "results2")).ExitCode);
+        Assert.Equal("Ann|Bo, Jr.|Cy", await Routed());
 
         var target = Path.Combine(work, "deployed");
         var deployment = await DeployableDeploymentService.DeployAsync(result, new DeployableDeploymentOptions { Enabled = true, DeployWindows = true, WindowsPath = target }, null);
         Assert.True(deployment.Success, string.Join("; ", deployment.Messages));
         Assert.True(File.Exists(Path.Combine(target, Path.GetFileName(result.RootPath), "win-x64", "Extractor.exe")));
+
+        async Task<object?> Routed()
+        {
+            await using var destination = new Npgsql.NpgsqlConnection(Postgres);
+            await destination.OpenAsync();
+            await using var routed = new Npgsql.NpgsqlCommand($"SELECT string_agg(buyer, '|' ORDER BY buyer) FROM \"{routedTable}\"", destination);
+            return await routed.ExecuteScalarAsync();
+        }
     }
 
     private sealed class SyncProgress(Action<DeployableGenerationProgress> report) : IProgress<DeployableGenerationProgress>

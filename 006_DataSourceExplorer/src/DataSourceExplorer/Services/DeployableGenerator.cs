@@ -52,7 +52,7 @@ public sealed class DeployableGenerator
         var preflight = new StringBuilder();
         preflight.AppendLine($"Deployable set generated {DateTimeOffset.Now:u}");
         preflight.AppendLine($"Platforms: {(rids.Count == 0 ? "none" : string.Join(", ", rids))}");
-        preflight.AppendLine($"Output: {(request.GenerateCsv ? "CSV " : "")}{(request.GenerateExcel ? "Excel" : "")}; at most {request.MaxRowsPerObject} row(s) per object");
+        preflight.AppendLine($"Output: {(request.GenerateCsv ? "CSV " : "")}{(request.GenerateExcel ? "Excel" : "")}; {(request.MaxRowsPerObject > 0 ? $"at most {request.MaxRowsPerObject} row(s)" : "all rows")} per object");
         preflight.AppendLine($"Lineage: {request.EnableLineageArtifacts}; run lease: {request.EnableRunLease}; resume from checkpoint: {request.EnableResumeFromCheckpoint}; retries: {request.TransientRetryCount} x {request.TransientRetryDelayMs} ms");
         foreach (var obj in objects)
         {
@@ -76,7 +76,7 @@ public sealed class DeployableGenerator
             var route = request.DestinationRoute.DeepClone();
             if (!request.IncludeConnectionStrings)
                 route.ConnectionString = route.Password = string.Empty;
-            var routeJson = JsonSerializer.Serialize(new { route.TargetSystem, Provider = ExtractorProvider(AppUpdates.DataSourceRegistry.GetDataSourceType(route.TargetSystem).ToString()), route.ConnectionString, route.Objects }, Indented);
+            var routeJson = JsonSerializer.Serialize(new { route.TargetSystem, Provider = ExtractorProvider(AppUpdates.DataSourceRegistry.GetDataSourceType(route.TargetSystem).ToString()), route.WriteMode, route.ConnectionString, route.Objects }, Indented);
             await File.WriteAllTextAsync(Path.Combine(root, "destination-route.json"), JsonSerializer.Serialize(route, Indented), cancellationToken);
             await File.WriteAllTextAsync(Path.Combine(project, "route.json"), routeJson, cancellationToken);
         }
