@@ -11,9 +11,10 @@ public sealed class DeployableDeploymentResult
 
 /// <summary>
 /// Sends a generated set where the options say: copies the Windows packages to a path, copies the
-/// Linux package to a host with ssh/scp, pushes a container image to AWS ECR and runs it on ECS
-/// (docker, aws), or builds it in Azure ACR and runs it as a container app (az). Each target that
-/// fails is reported and the others still run.
+/// Linux package to a host with ssh/scp, pushes a container image to AWS ECR (the repository made
+/// when missing, docker logged in with aws ecr get-login-password) and runs it on ECS (docker, aws),
+/// or builds it in Azure ACR and runs it as a container app (az). Each target that fails is reported
+/// and the others still run.
 /// </summary>
 public static class DeployableDeploymentService
 {
@@ -73,7 +74,12 @@ public static class DeployableDeploymentService
             {
                 if (linux is null) throw new InvalidOperationException("no Linux package was generated.");
                 WriteDockerfile(linux.OutputPath);
-                var image = $"{options.AwsAccountId}.dkr.ecr.{options.AwsRegion}.amazonaws.com/{options.AwsEcrRepository}:{tag}";
+                var registry = $"{options.AwsAccountId}.dkr.ecr.{options.AwsRegion}.amazonaws.com";
+                var image = $"{registry}/{options.AwsEcrRepository}:{tag}";
+                try { await DeployableGenerator.RunAsync("aws", ["ecr", "describe-repositories", "--region", options.AwsRegion, "--repository-names", options.AwsEcrRepository], log, cancellationToken); }
+                catch (InvalidOperationException) { await DeployableGenerator.RunAsync("aws", ["ecr", "create-repository", "--region", options.AwsRegion, "--repository-name", options.AwsEcrRepository], log, cancellationToken); }
+                var password = await DeployableGenerator.RunAsync("aws", ["ecr", "get-login-password", "--region", options.AwsRegion], null, cancellationToken);
+                await DeployableGenerator.RunAsync("docker", ["login", "--username", "AWS", "--password-stdin", registry], log, cancellationToken, password.Trim());
                 await DeployableGenerator.RunAsync("docker", ["build", "-t", image, linux.OutputPath], log, cancellationToken);
                 await DeployableGenerator.RunAsync("docker", ["push", image], log, cancellationToken);
                 var container = JsonSerializer.Serialize(new[] { new { name = "extractor", image, essential = true } });

@@ -164,13 +164,14 @@ public sealed class DeployableGenerator
         return reader.ReadToEnd();
     }
 
-    /// <summary>Runs a tool, passing its output to the log; a non-zero exit code throws.</summary>
-    internal static async Task RunAsync(string fileName, IEnumerable<string> arguments, Action<string>? log, CancellationToken cancellationToken)
+    /// <summary>Runs a tool with the given input, passing its output to the log and returning it; a non-zero exit code throws.</summary>
+    internal static async Task<string> RunAsync(string fileName, IEnumerable<string> arguments, Action<string>? log, CancellationToken cancellationToken, string? input = null)
     {
-        var startInfo = new ProcessStartInfo(fileName) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        var startInfo = new ProcessStartInfo(fileName) { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = input is not null, UseShellExecute = false };
         foreach (var argument in arguments) startInfo.ArgumentList.Add(argument);
         using var process = new Process { StartInfo = startInfo };
-        process.OutputDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) log?.Invoke(e.Data); };
+        var output = new StringBuilder();
+        process.OutputDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) { output.AppendLine(e.Data); log?.Invoke(e.Data); } };
         process.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) log?.Invoke(e.Data); };
         try
         {
@@ -182,6 +183,11 @@ public sealed class DeployableGenerator
         }
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
+        if (input is not null)
+        {
+            await process.StandardInput.WriteAsync(input);
+            process.StandardInput.Close();
+        }
         try
         {
             await process.WaitForExitAsync(cancellationToken);
@@ -193,5 +199,6 @@ public sealed class DeployableGenerator
         }
         if (process.ExitCode != 0)
             throw new InvalidOperationException($"{fileName} {string.Join(' ', startInfo.ArgumentList)} ended with exit code {process.ExitCode}.");
+        return output.ToString();
     }
 }
