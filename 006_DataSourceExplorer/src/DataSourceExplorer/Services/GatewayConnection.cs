@@ -71,12 +71,12 @@ public interface IGatewayConnectorStrategy
     GatewayConnectionResult test();
 }
 
-/// <summary>Tests a destination through the connector its type resolves to.</summary>
+/// <summary>Tests a destination through the connector its type resolves to in the given registry (the main window's, with the plugins' connectors).</summary>
 public static class GatewayConnectorFactory
 {
-    public static IGatewayConnectorStrategy create(DataSourceType sourceType) => new ConnectorStrategy(sourceType);
+    public static IGatewayConnectorStrategy create(DataSourceType sourceType, ConnectorRegistry connectors) => new ConnectorStrategy(sourceType, connectors);
 
-    private sealed class ConnectorStrategy(DataSourceType sourceType) : IGatewayConnectorStrategy
+    private sealed class ConnectorStrategy(DataSourceType sourceType, ConnectorRegistry connectors) : IGatewayConnectorStrategy
     {
         private GatewayConnectionRequest? _request;
 
@@ -89,7 +89,7 @@ public static class GatewayConnectorFactory
         public GatewayConnectionResult test()
         {
             var connectionString = GatewayTargetPreparationService.BuildConnectionString(_request ?? new GatewayConnectionRequest { SourceType = sourceType });
-            var connector = new ConnectorRegistry().Resolve(sourceType, connectionString);
+            var connector = connectors.Resolve(sourceType, connectionString);
             if (connector is null)
                 return new GatewayConnectionResult { Message = $"No connector handles {sourceType}." };
             try
