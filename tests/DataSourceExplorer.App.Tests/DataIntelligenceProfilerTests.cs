@@ -18,6 +18,7 @@ public class DataIntelligenceProfilerTests
     {
         var crm = Folder("CRM", ("customers.csv", "id,name,email"), ("orders.csv", "order_id,customer_id,total"));
         var shop = Folder("Shop", ("customer.csv", "id,name,phone"));
+        shop.Model.Kind = "Instance"; // a discovered node with a connection string counts as a source, as in the tree
         var progress = new List<int>();
 
         var result = await new DataIntelligenceProfiler(new ConnectorRegistry())

@@ -67,7 +67,10 @@ public sealed class DataSourceNodeViewModel : ViewModelBase
         : IsTable || IsColumn ? Services.HelpContentService.SmartBrowseTopicId : Services.HelpContentService.ConnectTopicId;
 
     /// <summary>A data source node, or a discovered node that can be connected to (an instance or endpoint with a connection string).</summary>
-    public bool IsDataSource => Kind == NodeKinds.DataSource || (HasConnection && !IsTable && !IsColumn);
+    public bool IsDataSource => IsDataSourceNode(Model);
+
+    internal static bool IsDataSourceNode(DataSourceNode node) =>
+        node.Kind == NodeKinds.DataSource || (!string.IsNullOrWhiteSpace(node.ConnectionString) && node.Kind != NodeKinds.Table && node.Kind != NodeKinds.Column);
     public bool IsTable => Kind == NodeKinds.Table;
     public bool IsGraph => Kind == NodeKinds.Graph;
     public bool IsColumn => Kind == NodeKinds.Column;

@@ -29,7 +29,7 @@ public sealed class DataIntelligenceProfiler
         // happens before the 48-source cap.
         var selectedSources = (roots ?? [])
             .SelectMany(x => x is null ? [] : Flatten(x.Model))
-            .Where(x => string.Equals(x.Kind, NodeKinds.DataSource, StringComparison.OrdinalIgnoreCase))
+            .Where(DataSourceNodeViewModel.IsDataSourceNode)
             .Where(x => x.Type != DataSourceType.None)
             .GroupBy(x => BuildTargetKey(x), StringComparer.OrdinalIgnoreCase)
             .Select(x => x.First())
