@@ -338,7 +338,7 @@ public sealed partial class LabSetupAssistantViewModel
     private static async Task<(bool ok, string detail)> ExecuteRemoteCheckAsync(string host, bool docker, bool wsl, bool cosmos, string? user, string? password)
     {
         var steps = new StringBuilder();
-        if (wsl) steps.AppendLine("if (-not (Get-Command wsl.exe -ErrorAction SilentlyContinue) -or (wsl.exe --status; $LASTEXITCODE) -ne 0) { wsl.exe --install --no-distribution; $restart = $true }");
+        if (wsl) steps.AppendLine("if (-not (Get-Command wsl.exe -ErrorAction SilentlyContinue) -or $(wsl.exe --status | Out-Null; $LASTEXITCODE) -ne 0) { wsl.exe --install --no-distribution; $restart = $true }");
         if (docker) steps.AppendLine("if (-not (Get-Command docker -ErrorAction SilentlyContinue)) { winget install -e --id Docker.DockerDesktop --accept-package-agreements --accept-source-agreements --silent; $restart = $true }");
         if (cosmos) steps.AppendLine("if (-not (Test-Path (Join-Path $env:ProgramFiles 'Azure Cosmos DB Emulator'))) { winget install -e --id Microsoft.Azure.CosmosEmulator --accept-package-agreements --accept-source-agreements --silent }");
         var result = await RunPowerShellAsync(
