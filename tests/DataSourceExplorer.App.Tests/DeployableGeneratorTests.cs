@@ -39,7 +39,7 @@ public class DeployableGeneratorTests
             OutputFolder = work,
             TargetWindows = true,
             TargetLinux = true,
-            GenerateExcel = false,
+            GenerateExcel = true,
             IncludeConnectionStrings = true,
             MaxRowsPerObject = 0,
             EnableResumeFromCheckpoint = true,
@@ -69,6 +69,8 @@ public class DeployableGeneratorTests
         Assert.Equal(["customer,total", "Ann,10.5", "\"Bo, Jr.\",20", "Cy,30", "Di,40", "Ed,50"], File.ReadAllLines(Path.Combine(results, "Shop_orders.csv")));
         Assert.Contains("\"Rows\": 5", File.ReadAllText(Path.Combine(results, "lineage.json")));
         Assert.Equal("Ann|Bo, Jr.|Cy|Di|Ed", await Routed());
+        // The run results window lists the run's files with their type and size.
+        Assert.Equal([("CSV", true), ("Excel workbook", true)], new DeployableRunResultsViewModel(results).Files.Select(f => (f.FileType, f.SizeText.EndsWith(" B") || f.SizeText.EndsWith(" KB"))));
         File.WriteAllText(Path.Combine(results, "run.lease"), "left by a killed run");
         var second = RunPackage(linux.OutputPath, results);
         Assert.Equal(0, second.ExitCode);
