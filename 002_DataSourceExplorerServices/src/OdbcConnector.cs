@@ -711,7 +711,7 @@ public sealed class OdbcConnector : IDataSourceConnector
             return false;
         }
 
-        plainSql = (sql ?? string.Empty).Substring(0, match.Index).TrimEnd();
+        plainSql = "SELECT " + match.Groups["rest"].Value.Trim();
         return !string.IsNullOrWhiteSpace(plainSql);
     }
 
