@@ -2,6 +2,7 @@ using System.Data;
 using System.Text.RegularExpressions;
 using DataSourceExplorer.Contracts;
 using MongoDB.Bson;
+using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 
 namespace DataSourceExplorer.Plugin.MongoDb;
@@ -106,7 +107,7 @@ public sealed class MongoDbConnector : IDataSourceConnector
             // then becomes its type.
             var stats = new Dictionary<string, FieldStats>(StringComparer.OrdinalIgnoreCase)
             {
-                ["_id"] = new FieldStats { PresentCount = documents.Count, TypeCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase) { ["ObjectId"] = documents.Count } }
+                ["_id"] = new FieldStats { PresentCount = 0, TypeCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase) { ["ObjectId"] = 0 } }
             };
 
             foreach (var document in documents)
@@ -229,9 +230,11 @@ public sealed class MongoDbConnector : IDataSourceConnector
             var (databaseName, collectionName, limit) = matches.Value;
             var targetDatabase = GetDatabase(connectionString, databaseName);
             var collection = targetDatabase.GetCollection<BsonDocument>(collectionName);
-            // Only the parsed database, collection and limit are applied. Every document is
-            // matched.
-            var documents = await collection.Find(Builders<BsonDocument>.Filter.Empty).Limit(limit).ToListAsync();
+            // The parsed database, collection, limit, filter and optional projection are applied.
+            var (filter, projection) = ParseFindArguments(text);
+            var query = collection.Find(filter);
+            if (projection != null) query = query.Project<BsonDocument>(projection);
+            var documents = await query.Limit(limit).ToListAsync();
             return ToDataTable(collectionName, documents);
         }
         catch (Exception ex)
@@ -292,6 +295,12 @@ public sealed class MongoDbConnector : IDataSourceConnector
             return trimmed;
         }
 
+        var configuredUri = GetValue(trimmed, "MongoConnectionString");
+        if (!string.IsNullOrWhiteSpace(configuredUri))
+        {
+            return configuredUri;
+        }
+
         // For each setting, the first alias found wins. Host and port are inserted without
         // escaping, while user, password and database are percent-escaped.
         var host = GetValue(trimmed, "Host") ?? GetValue(trimmed, "DataSource") ?? "localhost";
@@ -329,6 +338,17 @@ public sealed class MongoDbConnector : IDataSourceConnector
         }
 
         return null;
+    }
+
+    private static (BsonDocument Filter, BsonDocument? Projection) ParseFindArguments(string text)
+    {
+        var match = Regex.Match(text, @"^db\.[A-Za-z_][\w-]*(?:\.[A-Za-z_][\w-]*)?\.find\s*\((?<args>[\s\S]*?)\)(?:\.limit\s*\(\s*\d+\s*\))?\s*$", RegexOptions.IgnoreCase);
+        var args = match.Success ? match.Groups["args"].Value.Trim() : string.Empty;
+        if (args.Length == 0) return (new BsonDocument(), null);
+        var parts = BsonSerializer.Deserialize<BsonArray>("[" + args + "]");
+        var filter = parts.Count > 0 ? parts[0].AsBsonDocument : new BsonDocument();
+        var projection = parts.Count > 1 ? parts[1].AsBsonDocument : null;
+        return (filter, projection);
     }
 
     private static (string? Database, string Collection, int Limit)? ParseFind(string text)
