@@ -155,8 +155,9 @@ public sealed class OracleConnector : IDataSourceConnector
             await using (var cmd = connection.CreateCommand())
             {
                 cmd.CommandText = """
-                    SELECT column_id, column_name, data_type, data_length, data_precision, data_scale, nullable FROM user_tab_columns WHERE table_name = :tableName AND owner = :schema ORDER BY column_id
+                    SELECT column_id, column_name, data_type, data_length, data_precision, data_scale, nullable FROM all_tab_columns WHERE table_name = :tableName AND owner = :schema ORDER BY column_id
                     """;
+                cmd.BindByName = true;
 
                 cmd.Parameters.Add(new OracleParameter("""
                     schema
@@ -202,6 +203,7 @@ public sealed class OracleConnector : IDataSourceConnector
                     JOIN user_cons_columns cc ON tc.constraint_name = cc.constraint_name AND tc.owner = cc.owner 
                     WHERE tc.constraint_type IN('P', 'U') AND tc.table_name = :tableName AND tc.owner = :schema
                     """;
+                cmd.BindByName = true;
 
                 cmd.Parameters.Add(new OracleParameter("""
                     schema
@@ -225,9 +227,10 @@ public sealed class OracleConnector : IDataSourceConnector
                     JOIN user_constraints cons ON col.constraint_name = cons.constraint_name AND col.owner = cons.owner 
                     JOIN user_constraints pk_cons ON cons.r_constraint_name = pk_cons.constraint_name AND cons.r_owner = pk_cons.owner 
                     JOIN user_cons_columns pk_cc ON pk_cons.constraint_name = pk_cc.constraint_name AND pk_cons.owner = pk_cc.owner 
-                    JOIN user_tables pk_tab ON pk_cons.table_name = pk_tab.table_name AND pk_cons.owner = pk_tab.owner 
+                    JOIN all_tables pk_tab ON pk_cons.table_name = pk_tab.table_name AND pk_cons.owner = pk_tab.owner 
                     WHERE cons.constraint_type = 'R' AND cons.table_name = :tableName AND cons.owner = :schema
                     """;
+                cmd.BindByName = true;
 
                 cmd.Parameters.Add(new OracleParameter("""
                     schema
