@@ -58,6 +58,11 @@ public class StandInConnectorTests
             Assert.True(await connector.TestConnectionAsync(cs));
             Assert.Contains(await connector.ListTablesAsync(cs), t => t.Name == container);
         }
+
+        // A refused listing is reported, not shown as a lake without file systems.
+        var blobEndpoint = new Azure.Storage.Blobs.BlobServiceClient(cs).Uri;
+        var wrongKey = $"DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey={Convert.ToBase64String(new byte[64])};BlobEndpoint={blobEndpoint}";
+        await Assert.ThrowsAsync<Azure.RequestFailedException>(() => Host.Resolve(DataSourceType.ADLS, wrongKey).ListTablesAsync(wrongKey));
     }
 
     private static JsonObject Doc(string json) => JsonNode.Parse(json)!.AsObject();

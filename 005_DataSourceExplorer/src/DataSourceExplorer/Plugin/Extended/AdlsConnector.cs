@@ -31,24 +31,20 @@ public sealed class AdlsConnector : IDataSourceConnector
 
     public async Task<IReadOnlyList<TableInfo>> ListTablesAsync(string connectionString)
     {
-        try
+        var client = CreateClient(connectionString);
+        var schemas = new List<TableInfo>();
+        await foreach (var fileSystem in client.GetFileSystemsAsync())
         {
-            var client = CreateClient(connectionString);
-            var schemas = new List<TableInfo>();
-            await foreach (var fileSystem in client.GetFileSystemsAsync())
+            schemas.Add(new TableInfo
             {
-                schemas.Add(new TableInfo
-                {
-                    Name = fileSystem.Name,
-                    Schema = StringTable.Text033(),
-                    Kind = StringTable.Text807(),
-                });
-            }
-            // Sorting ignores case, so names differing only in case keep the service's relative
-            // order.
-            return schemas.OrderBy(s => s.Name, StringComparer.OrdinalIgnoreCase).ToList();
+                Name = fileSystem.Name,
+                Schema = StringTable.Text033(),
+                Kind = StringTable.Text807(),
+            });
         }
-        catch { return Array.Empty<TableInfo>(); }
+        // Sorting ignores case, so names differing only in case keep the service's relative
+        // order.
+        return schemas.OrderBy(s => s.Name, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     /// <summary>
@@ -73,7 +69,9 @@ public sealed class AdlsConnector : IDataSourceConnector
 
         if (Regex.IsMatch(q, StringTable.Text810(), RegexOptions.IgnoreCase))
         {
-            var tables = await ListTablesAsync(connectionString);
+            IReadOnlyList<TableInfo> tables;
+            try { tables = await ListTablesAsync(connectionString); }
+            catch (Exception ex) { return DataTableBuilder.FromLines(new[] { StringTable.Text816() + ex.GetType().Name, ex.Message }); }
             var t0 = new System.Data.DataTable(StringTable.Text811());
             t0.Columns.Add(StringTable.Text812(), typeof(string));
             foreach (var t in tables) t0.Rows.Add(t.Name);
