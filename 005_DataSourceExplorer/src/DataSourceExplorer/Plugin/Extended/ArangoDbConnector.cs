@@ -152,7 +152,7 @@ public sealed class ArangoDbConnector : IDataSourceConnector
                         var name = item.TryGetProperty("name", out var n) ? n.GetString() : "";
                         var kind = item.TryGetProperty(StringTable.Text056(), out var k) && k.TryGetInt32(out var kv) ? kv : 0;
                         var isSystem = item.TryGetProperty(StringTable.Text702(), out var s) && (s.ValueKind == JsonValueKind.True || s.ValueKind == JsonValueKind.False) ? s.GetBoolean() : false;
-                        dt.Rows.Add(db, name ?? "", kind, isSystem);
+                        dt.Rows.Add(name ?? "", db, kind, isSystem);
                     }
                 }
                 return dt;
