@@ -41,12 +41,13 @@ public sealed class CosmosDbConnector : IDataSourceConnector
     /// schemaless — the "columns" of a container are derived from data.
     /// </summary>
     private static async Task<List<JsonElement>> SampleDocumentsAsync(
-        Container c, int sampleSize)
+        Container c, int sampleSize, string? where = null)
     {
         var res = new List<JsonElement>();
         // TOP limits the rows on the server side. Math.Max keeps it at least 1, so a zero or
         // negative sampleSize still gives a valid query.
-        var qd = new QueryDefinition($"SELECT TOP {Math.Max(1, sampleSize)} * FROM c");
+        var qd = new QueryDefinition($"SELECT TOP {Math.Max(1, sampleSize)} * FROM c" +
+                                     (where is null ? "" : $" WHERE {where}"));
         // Page size is capped at 100. A sampleSize of 50 asks for pages of 50; a sampleSize of
         // 5000 asks for pages of at most 100 and needs several round trips.
         using var iter = c.GetItemQueryStreamIterator(qd, null, new QueryRequestOptions
@@ -105,7 +106,7 @@ public sealed class CosmosDbConnector : IDataSourceConnector
 
     public async Task<bool> TestConnectionAsync(string connectionString)
     {
-        var client = BuildClient(connectionString, out _);
+        using var client = BuildClient(connectionString, out _);
         // Errors from this call propagate to the caller; nothing in this method catches them.
         var account = await client.ReadAccountAsync();
         return account is not null;
@@ -117,7 +118,7 @@ public sealed class CosmosDbConnector : IDataSourceConnector
         {
             // Each container becomes one row, with its database as Schema. Every database is
             // listed, regardless of any Database setting in the connection string.
-            var client = BuildClient(connectionString, out _);
+            using var client = BuildClient(connectionString, out _);
             var rows = new List<TableInfo>();
             using var dbIterator = client.GetDatabaseQueryIterator<DatabaseProperties>();
             while (dbIterator.HasMoreResults)
@@ -166,7 +167,7 @@ public sealed class CosmosDbConnector : IDataSourceConnector
     {
         try
         {
-            var client = BuildClient(connectionString, out _);
+            using var client = BuildClient(connectionString, out _);
             var container = client.GetContainer(table.Schema, table.Name);
             // Small flat sample; Cosmos container default query via stream iterator.
             var sample = await SampleDocumentsAsync(container, 50);
@@ -265,7 +266,7 @@ public sealed class CosmosDbConnector : IDataSourceConnector
         {
             try
             {
-                var client2 = BuildClient(connectionString, out _);
+                using var client2 = BuildClient(connectionString, out _);
                 var notDbs = new DataTable("databases");
                 notDbs.Columns.Add("schema", typeof(string));
                 using var iter = client2.GetDatabaseQueryIterator<DatabaseProperties>();
@@ -297,7 +298,7 @@ public sealed class CosmosDbConnector : IDataSourceConnector
         // The path allows only word characters and dots, so a name containing a hyphen does not
         // match and the hint is returned. WHERE must come before LIMIT for both groups to capture.
         var match = System.Text.RegularExpressions.Regex.Match(trimmed,
-            @"(?is)select\s+(?:value\s+\*|\*)\s+from\s+(?<path>[\w\.]+)(?:\s+where\s+(?<where>.+))?(?:\s+limit\s+(?<limit>\d+))?$",
+            @"(?is)select\s+(?:value\s+\*|\*)\s+from\s+(?<path>[\w\.]+)(?:\s+where\s+(?<where>.+?))?(?:\s+limit\s+(?<limit>\d+))?$",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
         if (!match.Success)
@@ -343,9 +344,10 @@ public sealed class CosmosDbConnector : IDataSourceConnector
 
         try
         {
-            var client = BuildClient(connectionString, out _);
+            using var client = BuildClient(connectionString, out _);
             var c = client.GetContainer(db, container);
-            var docs = await SampleDocumentsAsync(c, take);
+            var docs = await SampleDocumentsAsync(c, take,
+                match.Groups["where"].Success ? match.Groups["where"].Value : null);
             var flattened = new List<IDictionary<string, object?>>();
             foreach (var el in docs)
             {
