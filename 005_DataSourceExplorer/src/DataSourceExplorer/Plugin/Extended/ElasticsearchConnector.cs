@@ -227,7 +227,7 @@ public sealed class ElasticsearchConnector : IDataSourceConnector
                 return DataTableBuilder.FromLines(new[] { StringTable.Gk(), StringTable.GL() });
             }
 
-            return await ExecuteSearchAsync(client, indexName, query);
+            return await ExecuteSearchAsync(client, indexName, query.Substring("/_search".Length).TrimStart('?'));
         }
 
         // The pattern allows an index list or wildcard such as "a,b*" or "_all" before "/_search".
