@@ -128,7 +128,7 @@ internal static class Tables
                 row[k] = v.ValueKind switch
                 {
                     JsonValueKind.String => v.GetString() ?? "",
-                    JsonValueKind.Number => v.TryGetInt64(out var l) ? l : v.GetDouble(),
+                    JsonValueKind.Number => v.TryGetInt64(out var l) ? (object)l : v.GetDouble(),
                     JsonValueKind.True => true,
                     JsonValueKind.False => false,
                     JsonValueKind.Null => DBNull.Value,
@@ -187,7 +187,7 @@ internal static class Tables
         return v.ValueKind switch
         {
             JsonValueKind.String => v.GetString(),
-            JsonValueKind.Number => v.TryGetInt64(out var l) ? l : v.GetDouble(),
+            JsonValueKind.Number => v.TryGetInt64(out var l) ? (object)l : v.GetDouble(),
             JsonValueKind.True => true,
             JsonValueKind.False => false,
             JsonValueKind.Null => null,
