@@ -30,11 +30,13 @@ public class DiscoveryTests
     {
         var folder = Directory.CreateTempSubdirectory("dse-discovery").FullName;
         File.WriteAllText(Path.Combine(folder, "app.config"), "<add connectionString=\"Server=db-orders;Database=shop\" />");
+        File.WriteAllText(Path.Combine(folder, "odbc.ini"), "[shop]\nserver=db-ini\ndatabase=shop\n");
 
         var root = Assert.Single(await CreateOrchestrator().DiscoverAsync(new DiscoveryRequest { Kind = TargetKind.Directory, Target = folder }));
 
         Assert.Equal(folder, root.DisplayName);
         Assert.Contains(Flatten(root.Children), node => node.ConnectionString == "db-orders");
+        Assert.Contains(Flatten(root.Children), node => node.ConnectionString == "db-ini");
     }
 
     [Fact]

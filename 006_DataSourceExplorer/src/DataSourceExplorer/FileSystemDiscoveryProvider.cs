@@ -10,7 +10,8 @@ namespace DataSourceExplorer;
 /// </summary>
 public sealed class FileSystemDiscoveryProvider : IDataSourceDiscoveryProvider
 {
-    private static readonly Regex ServerRegex = new(@"(?:server|data source|host)\s*=\s*([^;""']+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex ServerRegex = new(@"(?:server|data source|host)\s*=\s*([^;""'\r\n]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly EnumerationOptions RecurseSkippingInaccessible = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32 };
 
     public string Name => "Datei und Dateisystem-Discovery";
 
@@ -204,7 +205,7 @@ public sealed class FileSystemDiscoveryProvider : IDataSourceDiscoveryProvider
             return node;
         }
 
-        // The value runs until the next semicolon or quote. For "Server=db01;Uid=x" it captures
+        // The value runs until the next semicolon, quote or line end. For "Server=db01;Uid=x" it captures
         // "db01".
         foreach (Match match in ServerRegex.Matches(rawText))
         {
@@ -303,14 +304,14 @@ public sealed class FileSystemDiscoveryProvider : IDataSourceDiscoveryProvider
 
     /// <summary>
     /// Each pattern walks the whole tree again, so results are grouped by extension and not by
-    /// folder. An inaccessible subfolder throws during enumeration.
+    /// folder. An inaccessible subfolder is skipped during enumeration.
     /// </summary>
     private static IEnumerable<string> FindCandidateFiles(string root)
     {
         string[] extensions = ["*.txt", "*.cfg", "*.ini", "*.conf", "*.xml", "*.json", "*.config", "*.dsn", "*.xlsx", "*.xlsm", "*.xls", "*.reg"];
         foreach (var extension in extensions)
         {
-            foreach (var file in Directory.EnumerateFiles(root, extension, SearchOption.AllDirectories))
+            foreach (var file in Directory.EnumerateFiles(root, extension, RecurseSkippingInaccessible))
             {
                     yield return file;
             }
@@ -322,7 +323,7 @@ public sealed class FileSystemDiscoveryProvider : IDataSourceDiscoveryProvider
         string[] extensions = ["*.dsn", "*.xlsx", "*.xlsm", "*.xls"];
         foreach (var extension in extensions)
         {
-            foreach (var file in Directory.EnumerateFiles(root, extension, SearchOption.AllDirectories))
+            foreach (var file in Directory.EnumerateFiles(root, extension, RecurseSkippingInaccessible))
             {
                 yield return file;
             }
