@@ -17,9 +17,9 @@ public sealed class LocalizationManager : INotifyPropertyChanged
     private readonly ResourceManager _rm = new("DataSourceExplorer.Localization.Strings", typeof(LocalizationManager).Assembly);
 
     /// <summary>
-    /// Starts right-to-left, so layouts come up mirrored until SetCulture picks another language.
+    /// Starts with the user's UI culture until SetCulture picks another language.
     /// </summary>
-    private CultureInfo _culture = CultureInfo.GetCultureInfo("ar-SA");
+    private CultureInfo _culture = CultureInfo.CurrentUICulture;
 
     private LocalizationManager() { }
 
