@@ -285,11 +285,11 @@ public sealed partial class MainViewModel : ViewModelBase
         }
         else if (node.Type == DataSourceType.SQLite)
         {
-            // The SQLite buckets are separate filters over the whole list. The third uses
-            // IsTableLike, so an entry can appear in more than one group.
+            // The SQLite buckets are separate filters over the whole list. The third matches the
+            // Index kind, so an entry appears in at most one group.
             var tablesList = tables.Where(t => string.Equals(t.Kind, "Table", StringComparison.OrdinalIgnoreCase)).ToList();
             var viewsList = tables.Where(t => string.Equals(t.Kind, "View", StringComparison.OrdinalIgnoreCase)).ToList();
-            var indexesList = tables.Where(IsTableLike).ToList();
+            var indexesList = tables.Where(t => string.Equals(t.Kind, "Index", StringComparison.OrdinalIgnoreCase)).ToList();
 
             AddTableGroup(root, ResourceStrings.TablesGroup, ResourceStrings.SqliteBaseTablesFromSchemaSqliteMaster, tablesList, node.Type);
             AddTableGroup(root, ResourceStrings.ViewsGroup, ResourceStrings.SqliteViewsFromSchemaSqliteMaster, viewsList, node.Type);
