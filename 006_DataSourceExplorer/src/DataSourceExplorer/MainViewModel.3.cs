@@ -76,11 +76,11 @@ public sealed partial class MainViewModel : ViewModelBase
         }
 
         // Nodes are cloned with masking before anything else touches them, so the caller's
-        // discovered nodes are never changed. Clones with no children are dropped here, before
-        // placeholders are removed.
+        // discovered nodes are never changed. Clones that are themselves placeholders are dropped
+        // here, so sources whose children are not loaded yet are kept.
         List<DataSourceNode> maskedNodes = discoveredNodes
             .Select(discoveredNode => CloneNodeMasked(discoveredNode, request))
-            .Where(maskedNode => maskedNode.Children.Count > 0)
+            .Where(maskedNode => !IsPlaceholderNode(maskedNode))
             .ToList();
         // Placeholders go before counting and merging, so they never add to the totals or keep an
         // otherwise empty branch alive.
