@@ -688,6 +688,7 @@ public sealed partial class MainViewModel : ViewModelBase
         };
         // A fresh id per source; removal matches on this id rather than on the display name.
         child.Properties[AppTextKeys.CustomSourceId] = Guid.NewGuid().ToString("N");
+        child.Properties[AppTextKeys.IsCustom] = bool.TrueString;
         child.Properties[AppTextKeys.DetectedType] = result.Detection.Type.ToString();
         child.Properties[AppTextKeys.DetectedNamedDetectedType] = result.Detection.DetectedType.ToString();
         child.Properties[AppTextKeys.DetectionStatus] = result.Detection.Status;
