@@ -72,9 +72,9 @@ public sealed partial class MainViewModel : ViewModelBase
             yield break;
         }
 
-        if (raw.EndsWith(":SYSTEM", StringComparison.OrdinalIgnoreCase) && raw.Length > 4)
+        if (raw.EndsWith(":SYSTEM", StringComparison.OrdinalIgnoreCase) && raw.Length > ":SYSTEM".Length)
         {
-            foreach (var alias in EnumerateNameParts(raw[..^4]))
+            foreach (var alias in EnumerateNameParts(raw[..^":SYSTEM".Length]))
             {
                 yield return alias;
             }
