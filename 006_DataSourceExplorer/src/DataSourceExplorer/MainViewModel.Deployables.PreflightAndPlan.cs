@@ -757,7 +757,7 @@ namespace DataSourceExplorer
             var p = type switch
             {
                 DataSourceType.SQLServer => 1433,
-                DataSourceType.MariaDB => 3306,
+                DataSourceType.MariaDB or DataSourceType.MySQL => 3306,
                 DataSourceType.MongoDB => 27017,
                 DataSourceType.Redis => 6379,
                 DataSourceType.Elasticsearch => 9200,
