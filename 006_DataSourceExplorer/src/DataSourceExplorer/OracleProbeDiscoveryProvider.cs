@@ -242,7 +242,7 @@ public sealed class OracleProbeDiscoveryProvider : IDataSourceDiscoveryProvider
         var lines = output.Split(['\r', '\n'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         foreach (var line in lines)
         {
-            var (exitInspect, inspectOutput, _) = await RunProcessCapturedAsync(dockerPath, "inspect " + EscapeArgument(line), 4000).ConfigureAwait(false);
+            var (exitInspect, inspectOutput, _) = await RunProcessCapturedAsync(dockerPath, "inspect " + EscapeArgument(line.Split('|')[0].Trim()), 4000).ConfigureAwait(false);
             if (exitInspect != 0 || string.IsNullOrWhiteSpace(inspectOutput))
             {
                 continue;
