@@ -36,5 +36,10 @@ public class OutputTargetComposerTests
         composer.RefreshValidation();
         Assert.Contains(composer.ValidationIssues, issue => issue.Contains("has no objects"));
         Assert.Equal(target.Name, composer.GetOutputTargetsSnapshot().Single().Name);
+
+        // Going back to the target left without objects leaves no object of the other target selected.
+        composer.AddTarget();
+        composer.SelectedTarget = target;
+        Assert.Null(composer.SelectedTargetObject);
     }
 }

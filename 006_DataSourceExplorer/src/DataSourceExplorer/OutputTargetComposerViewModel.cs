@@ -113,7 +113,7 @@ public sealed class OutputTargetComposerViewModel : ViewModelBase
                         SelectedTargetObject = selectedTarget.Objects[0];
                     }
                 }
-                else if (selectedTarget == null)
+                else
                 {
                     SelectedTargetObject = null;
                 }
