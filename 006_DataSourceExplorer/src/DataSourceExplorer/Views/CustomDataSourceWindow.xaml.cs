@@ -28,6 +28,7 @@ namespace DataSourceExplorer.Views
         private ConnectionResult? _lastDetection;
         private string _lastDetectionInput = string.Empty;
         private DataSourceType? _lastConfiguredType;
+        private bool _isClosed;
 
         internal CustomDataSourceEditorResult? Result { get; private set; }
 
@@ -40,6 +41,7 @@ namespace DataSourceExplorer.Views
                 _vm.LoadExisting(existing);
 
             DataContext = _vm;
+            Closed += (_, _) => _isClosed = true;
             Loaded += (_, _) =>
             {
                 DisplayNameEditor.Focus();
@@ -119,7 +121,7 @@ namespace DataSourceExplorer.Views
                 _lastConfiguredType != configuredType)
             {
                 detection = await DetectCurrentAsync(updateSuggestedConnection: true);
-                if (detection == null)
+                if (detection == null || _isClosed)
                     return;
                 // Detection may have substituted a suggested connection string, so the saved value
                 // is read back.
