@@ -82,7 +82,7 @@ public class StandInConnectorTests
         Assert.Equal(["orders", "users"], tables.Select(t => t.Name));
         Assert.Equal("_id", (await connector.ListColumnsAsync(cs, tables[0]))[0].Name);
         var allDocs = await connector.QueryAsync(cs, connector.GetSampleQuery(tables[0]));
-        Assert.Equal(3.0, allDocs.Rows[0]["total_rows"]);
+        Assert.Equal(3L, allDocs.Rows[0]["total_rows"]);
         Assert.Equal("ink", (await connector.QueryAsync(cs, "GET /orders/o2")).Rows[0]["item"]);
         var found = await connector.QueryAsync(cs, """orders {"qty":{"$gt":10}} limit 5""");
         Assert.Equal(["o2", "o3"], found.Rows.Cast<DataRow>().Select(r => (string)r["_id"]));
@@ -107,7 +107,7 @@ public class StandInConnectorTests
         Assert.Equal(["info", "error"], rows.Rows.Cast<DataRow>().Select(r => (string)r["level"]));
         Assert.Single((await connector.QueryAsync(cs, "SELECT * FROM logs-* LIMIT 1")).Rows);
         var term = await connector.QueryAsync(cs, """logs-2026/_search?{"query":{"term":{"level":"error"}}}""");
-        Assert.Equal(500.0, Assert.Single(term.Rows.Cast<DataRow>())["code"]);
+        Assert.Equal(500L, Assert.Single(term.Rows.Cast<DataRow>())["code"]);
     }
 
     [Fact]

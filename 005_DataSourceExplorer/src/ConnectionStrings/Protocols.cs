@@ -254,7 +254,7 @@ internal static class DataTableBuilder
                 row[column] = value.ValueKind switch
                 {
                     JsonValueKind.String => value.GetString() ?? string.Empty,
-                    JsonValueKind.Number => value.TryGetInt64(out long int64) ? int64 : value.GetDouble(),
+                    JsonValueKind.Number => value.TryGetInt64(out long int64) ? (object)int64 : value.GetDouble(),
                     JsonValueKind.True => true,
                     JsonValueKind.False => false,
                     JsonValueKind.Null => DBNull.Value,
@@ -271,7 +271,7 @@ internal static class DataTableBuilder
         return value.ValueKind switch
         {
             JsonValueKind.String => value.GetString(),
-            JsonValueKind.Number => value.TryGetInt64(out long int64) ? int64 : value.GetDouble(),
+            JsonValueKind.Number => value.TryGetInt64(out long int64) ? (object)int64 : value.GetDouble(),
             JsonValueKind.True => true,
             JsonValueKind.False => false,
             JsonValueKind.Null or JsonValueKind.Undefined => null,
