@@ -198,7 +198,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
     }
 
-    private async Task RunDiscoveryLoopAsync()
+    private async Task RefreshLocalEndpointStatusesAsync()
     {
         // The default token means this check cannot be cancelled.
         await CheckEndpointsAsync(default);

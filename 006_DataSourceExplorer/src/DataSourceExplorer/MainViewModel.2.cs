@@ -212,7 +212,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
 
         // The call is not awaited, so the refresh runs after this method returns.
-        RunDiscoveryLoopAsync();
+        RefreshLocalEndpointStatusesAsync();
     }
 
     public string? PluginsStatus
@@ -248,43 +248,43 @@ public sealed partial class MainViewModel : ViewModelBase
 
     public ICommand OpenDetailsCommand => openDetailsCommand;
 
-    public ICommand OpenGraphPreviewCommand => clearSelectionCommand;
+    public ICommand OpenGraphPreviewCommand => openGraphPreviewCommand;
 
-    public ICommand EditConnectionCommand => applyFilterCommand;
+    public ICommand EditConnectionCommand => editConnectionCommand;
 
     public ICommand AddCustomDataSourceCommand => addCustomDataSourceCommand;
 
-    public ICommand EditCustomDataSourceCommand => browseWorkspaceCommand;
+    public ICommand EditCustomDataSourceCommand => editCustomDataSourceCommand;
 
     public ICommand DetectCustomDataSourceTypeCommand => detectCustomDataSourceTypeCommand;
 
-    public ICommand RemoveCustomDataSourceCommand => openWorkspaceCommand2;
+    public ICommand RemoveCustomDataSourceCommand => removeCustomDataSourceCommand;
 
-    public ICommand OpenPluginsCommand => addTargetCommand;
+    public ICommand OpenPluginsCommand => openPluginsCommand;
 
     public ICommand OpenLogsCommand => openLogsCommand;
 
-    public ICommand OpenHelpCommand => moveColumnUpCommand;
+    public ICommand OpenHelpCommand => openHelpCommand;
 
-    public ICommand OpenGetStartedCommand => moveColumnDownCommand;
+    public ICommand OpenGetStartedCommand => openGetStartedCommand;
 
-    public ICommand OpenSupportChatCommand => copyQueryCommand;
+    public ICommand OpenSupportChatCommand => openSupportChatCommand;
 
-    public ICommand OpenSelectedContextHelpCommand => exportPreviewCommand;
+    public ICommand OpenSelectedContextHelpCommand => openSelectedContextHelpCommand;
 
-    public ICommand OpenLabSetupAssistantCommand => expandNodeCommand;
+    public ICommand OpenLabSetupAssistantCommand => openLabSetupAssistantCommand;
 
-    public ICommand OpenAiAdvisorCommand => collapseNodeCommand;
+    public ICommand OpenAiAdvisorCommand => openAiAdvisorCommand;
 
     public ICommand OpenOutputTargetComposerCommand => openOutputTargetComposerCommand;
 
-    public ICommand NewWorkspaceCommand => clearColumnsCommand;
+    public ICommand NewWorkspaceCommand => newWorkspaceCommand;
 
     public ICommand OpenWorkspaceCommand => openWorkspaceCommand;
 
-    public ICommand SaveWorkspaceCommand => refreshPreviewCommand;
+    public ICommand SaveWorkspaceCommand => saveWorkspaceCommand;
 
-    public ICommand SaveWorkspaceAsCommand => addRowFieldCommand;
+    public ICommand SaveWorkspaceAsCommand => saveWorkspaceAsCommand;
 
     public ICommand ExportWorkspaceXmlCommand => exportWorkspaceXmlCommand;
 
@@ -296,21 +296,21 @@ public sealed partial class MainViewModel : ViewModelBase
 
     public ICommand RemoveSelectedDiscoveryScopeCommand => removeSelectedDiscoveryScopeCommand;
 
-    public ICommand RefreshLocalEndpointStatusesCommand => connectSourceCommand;
+    public ICommand RefreshLocalEndpointStatusesCommand => refreshLocalEndpointStatusesCommand;
 
-    public ICommand TestConnectionCommand => disconnectSourceCommand;
+    public ICommand TestConnectionCommand => testConnectionCommand;
 
-    public ICommand LoadTablesCommand => createCustomSourceCommand;
+    public ICommand LoadTablesCommand => loadTablesCommand;
 
-    public ICommand RunSampleQueryCommand => deleteCustomSourceCommand;
+    public ICommand RunSampleQueryCommand => runSampleQueryCommand;
 
-    public ICommand GenerateDeployablesCommand => detectSourceTypeCommand;
+    public ICommand GenerateDeployablesCommand => generateDeployablesCommand;
 
-    public ICommand ExportDataCatalogCsvCommand => addDiscoveryScopeCommand;
+    public ICommand ExportDataCatalogCsvCommand => exportDataCatalogCsvCommand;
 
     public ICommand ExportDataCatalogExcelCommand => exportDataCatalogExcelCommand;
 
-    public ICommand RemoveSelectedDataCatalogEntryCommand => openContextHelpCommand;
+    public ICommand RemoveSelectedDataCatalogEntryCommand => removeSelectedDataCatalogEntryCommand;
 
     public ICommand ClearDataCatalogCommand => clearDataCatalogCommand;
 
@@ -318,13 +318,13 @@ public sealed partial class MainViewModel : ViewModelBase
 
     public ICommand ExportOutputDataExcelCommand => exportOutputDataExcelCommand;
 
-    public ICommand MoveOutputColumnUpCommand => editSourceCommand;
+    public ICommand MoveOutputColumnUpCommand => moveOutputColumnUpCommand;
 
     public ICommand MoveOutputColumnDownCommand => moveOutputColumnDownCommand;
 
-    public ICommand ShowAllOutputColumnsCommand => resetSettingsCommand;
+    public ICommand ShowAllOutputColumnsCommand => showAllOutputColumnsCommand;
 
-    public ICommand HideAllOutputColumnsCommand => cancelOperationCommand;
+    public ICommand HideAllOutputColumnsCommand => hideAllOutputColumnsCommand;
 
     private void PopulateTargetKinds()
     {

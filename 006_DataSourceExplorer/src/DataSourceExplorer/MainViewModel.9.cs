@@ -29,7 +29,7 @@ public sealed partial class MainViewModel : ViewModelBase
     /// Works only on custom data sources that have a connection string; any other selection returns
     /// without touching the status text.
     /// </summary>
-    private async Task LoadDatabaseTablesAsync()
+    private async Task DetectCustomDataSourceTypeAsync()
     {
         var node = SelectedEffectiveDataSource;
         if (node?.IsCustomDataSource != true || string.IsNullOrWhiteSpace(node.ConnectionString))
