@@ -1,75 +1,45 @@
-using System.Windows;
+using System;
 using System.Windows.Input;
 using DataSourceExplorer.Services;
-using Developer_Environment;
-
 namespace DataSourceExplorer;
 
 /// <summary>
-/// Provides a command implementation that executes a delegate against a strongly typed parameter.
+/// MVVM-обёртка над делегатами для команд интерфейса.
 /// </summary>
-public sealed class RelayCommand<T> : ICommand
+public sealed class RelayCommand : ICommand
 {
-    private readonly Action<T?> _execute;
-    private readonly Func<T?, bool>? _canExecute;
-    private readonly string _commandName;
-    private EventHandler? _canExecuteChanged;
+    private readonly Action executeAction;
+    private readonly Func<bool>? canExecuteFunc;
+    private readonly string commandName;
 
-    public RelayCommand(Action<T?> execute, Func<T?, bool>? canExecute = null, string? name = null)
-    {
-        _execute = execute;
-        _canExecute = canExecute;
-        // An empty or blank name falls back to the type name so log entries always carry a label.
-        _commandName = string.IsNullOrWhiteSpace(name) ? nameof(RelayCommand<T>) : name;
-    }
-
+    public RelayCommand(Action execute, Func<bool>? canExecute = null, string? name = null)
+    { executeAction = execute; canExecuteFunc = canExecute; commandName = string.IsNullOrWhiteSpace(name) ? "Command" : name; }
+    public event EventHandler? CanExecuteChanged;
     /// <summary>
-    /// CanExecuteChanged is raised only by RaiseCanExecuteChanged, not by CommandManager requery,
-    /// so bound controls refresh only when that method is called.
+    /// With no predicate the command is always enabled; the parameter is ignored.
     /// </summary>
-    public event EventHandler? CanExecuteChanged
-    {
-        add => _canExecuteChanged += value;
-        remove => _canExecuteChanged -= value;
-    }
-
-    public bool CanExecute(object? parameter)
-    {
-        if (_canExecute is null)
-        {
-            return true;
-        }
-
-        // A parameter of the wrong type becomes default(T), null for reference types, so
-        // predicates must handle null.
-        T? typedParameter = parameter is T value ? value : default;
-        return _canExecute(typedParameter);
-    }
-
+    public bool CanExecute(object? parameter) => canExecuteFunc?.Invoke() ?? true;
     public void Execute(object? parameter)
     {
-        AppLog.Trace(nameof(RelayCommand<T>), ESBConstants.TraceExecuteStart, _commandName);
+        AppLog.Trace("RelayCommand", "Execute started", commandName);
         try
         {
-            T? typedParameter = parameter is T value ? value : default;
-            _execute(typedParameter);
-            AppLog.Info(nameof(RelayCommand<T>), ESBConstants.TraceExecuteCompleted, _commandName);
+            executeAction();
+            AppLog.Info("RelayCommand", "Execute completed", commandName);
         }
-        catch (Exception exception)
+        catch (Exception ex)
         {
-            AppLog.Error(nameof(RelayCommand<T>), exception, ESBConstants.TraceCommandFailed, _commandName);
-            MessageBox.Show(
-                exception.Message,
-                LocalizationManager.Instance[ESB.Msg_Error],
-                MessageBoxButton.OK,
-                MessageBoxImage.Error);
+            AppLog.Error("RelayCommand", ex, "Execute failed", commandName);
+            // The returned task is not awaited, so Execute returns before the dialog closes.
+            // MainWindow is null-conditional because Application.Current can be null outside a
+            // running WPF app.
+            SupportErrorReporter.Instance.ShowErrorAndOfferAsync(ex, "Команда " + commandName, System.Windows.Application.Current?.MainWindow);
         }
-        finally
-        {
-            AppLog.Trace(nameof(RelayCommand<T>), ESBConstants.TraceExecuteFinished, _commandName);
-        }
+        finally { AppLog.Trace("RelayCommand", "Execute finished", commandName); }
     }
-
-    public void RaiseCanExecuteChanged()
-        => _canExecuteChanged?.Invoke(this, EventArgs.Empty);
+    /// <summary>
+    /// Callers must invoke this when the predicate's inputs change, since nothing else raises
+    /// CanExecuteChanged.
+    /// </summary>
+    public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
 }

@@ -346,7 +346,7 @@ public sealed partial class MainViewModel : ViewModelBase
         string? password)
     {
         // A null target system is treated as an empty name by both lookups.
-        DataSourceType type = ParseDataSourceType2(targetSystem ?? string.Empty);
+        DataSourceType type = ParseTargetSystemType(targetSystem ?? string.Empty);
 
         bool isGateway = IsRegisteredDataSource(targetSystem ?? string.Empty);
         // A registered gateway source whose type cannot be parsed defaults to SqlServer so the
@@ -388,7 +388,7 @@ public sealed partial class MainViewModel : ViewModelBase
         return (ok, conn.Name);
     }
 
-    private static DataSourceType ParseDataSourceType2(string sourceTypeName)
+    private static DataSourceType ParseTargetSystemType(string sourceTypeName)
     {
         return global::AppUpdates.DataSourceRegistry.GetDataSourceType(sourceTypeName);
     }
