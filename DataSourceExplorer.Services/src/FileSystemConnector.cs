@@ -38,25 +38,23 @@ public sealed class FileSystemConnector : IDataSourceConnector
     /// </summary>
     private static (string RootFolder, string? FilePath) ParseLocation(string connectionString)
     {
-        var cs = connectionString;
-
-        if (cs.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
+        if (connectionString.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
         {
-            var fullFile = cs.Substring("file:".Length).Trim();
+            var fullFile = connectionString.Substring("file:".Length).Trim();
             // GetDirectoryName returns null for a root path, and the empty string keeps the tuple
             // non-null.
             var rootFromFile = Path.GetDirectoryName(fullFile) ?? "";
             return (rootFromFile, fullFile);
         }
 
-        if (cs.StartsWith("folder:", StringComparison.OrdinalIgnoreCase))
+        if (connectionString.StartsWith("folder:", StringComparison.OrdinalIgnoreCase))
         {
-            var folder = cs.Substring("folder:".Length).Trim();
+            var folder = connectionString.Substring("folder:".Length).Trim();
             return (folder, null);
         }
 
         // Si viene sin prefijo, tratamos como carpeta pura por comodidad.
-        return (cs.Trim(), null);
+        return (connectionString.Trim(), null);
     }
 
     public Task<bool> TestConnectionAsync(string connectionString)
@@ -247,8 +245,7 @@ public sealed class FileSystemConnector : IDataSourceConnector
                 // The stored '/' schema is turned back into native separators so Path.Combine
                 // rebuilds the same path the table was listed from.
                 var schemaSafe = (table.Schema ?? "").Replace('/', Path.DirectorySeparatorChar);
-                var rootPath = root;
-                fullPath = Path.Combine(rootPath, schemaSafe, table.Name);
+                fullPath = Path.Combine(root, schemaSafe, table.Name);
             }
 
             // Directory columns mirror the columns BuildDirectoryTable produces, so the declared

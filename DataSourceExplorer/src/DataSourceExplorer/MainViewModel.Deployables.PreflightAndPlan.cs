@@ -670,9 +670,8 @@ namespace DataSourceExplorer
                 // and port 5000, and "[::1]" alone returns false.
                 if (close > 0 && close + 2 < hostPart.Length && hostPart[close + 1] == ':')
                 {
-                    var segment = hostPart;
                     var start = close + 2;
-                    if (int.TryParse(segment.Substring(start, segment.Length - start), out port))
+                    if (int.TryParse(hostPart.Substring(start, hostPart.Length - start), out port))
                     {
                         hostPart = hostPart.Substring(1, close - 1);
                         return true;
@@ -687,9 +686,8 @@ namespace DataSourceExplorer
             var lastComma = hostPart.LastIndexOf(',');
             if (lastComma > 0)
             {
-                var segment = hostPart;
                 var start = lastComma + 1;
-                if (int.TryParse(segment.Substring(start, segment.Length - start), out port))
+                if (int.TryParse(hostPart.Substring(start, hostPart.Length - start), out port))
                 {
                     hostPart = hostPart.Substring(0, lastComma).Trim();
                     return true;
@@ -703,9 +701,8 @@ namespace DataSourceExplorer
                 var lastColon = hostPart.LastIndexOf(':');
                 if (lastColon > 0)
                 {
-                    var segment = hostPart;
                     var start = lastColon + 1;
-                    if (int.TryParse(segment.Substring(start, segment.Length - start), out port))
+                    if (int.TryParse(hostPart.Substring(start, hostPart.Length - start), out port))
                     {
                         hostPart = hostPart.Substring(0, lastColon).Trim();
                         return true;

@@ -59,7 +59,6 @@ public sealed partial class MainViewModel : ViewModelBase
         };
         diagnosticsNode.Properties[ResourceStrings.NodeRoleKey()] = ResourceStrings.DiagnosticsRole();
         diagnosticsNode.Properties[ResourceStrings.DiscoverySectionKey()] = ResourceStrings.DiagnosticsSection();
-        DataSourceNode diagnosticsGroup = diagnosticsNode;
         foreach (DiscoveryMessage message in messages)
         {
             DataSourceNode messageNode = new()
@@ -72,7 +71,7 @@ public sealed partial class MainViewModel : ViewModelBase
             };
             messageNode.Properties[ResourceStrings.LevelKey()] = message.Level;
             messageNode.Properties[ResourceStrings.DiscoverySectionKey()] = ResourceStrings.DiagnosticEntrySection();
-            diagnosticsGroup.Children.Add(messageNode);
+            diagnosticsNode.Children.Add(messageNode);
         }
 
         // Nodes are cloned with masking before anything else touches them, so the caller's
@@ -99,21 +98,20 @@ public sealed partial class MainViewModel : ViewModelBase
         };
         resultsNode.Properties[ResourceStrings.NodeRoleKey()] = ResourceStrings.ResultsRole();
         resultsNode.Properties[ResourceStrings.DiscoverySectionKey()] = ResourceStrings.ResultsSection();
-        DataSourceNode resultsGroup = resultsNode;
         foreach (DataSourceNode maskedNode in maskedNodes)
         {
             ApplyDiscoveryProperties(maskedNode, normalizedRequest, scopeKey, scopeLabel);
-            resultsGroup.Children.Add(maskedNode);
+            resultsNode.Children.Add(maskedNode);
         }
 
         // Merging can fold several children into one, so the subtitle set earlier may be stale. It
         // is worked out again below, after the "no results" placeholder is added.
-        MergeDuplicateNodes(resultsGroup);
+        MergeDuplicateNodes(resultsNode);
         // An empty results group still gets a visible child. That child is a placeholder rather
         // than a counted kind, so the subtitle stays at 0.
-        if (resultsGroup.Children.Count == 0)
+        if (resultsNode.Children.Count == 0)
         {
-            resultsGroup.Children.Add(new DataSourceNode
+            resultsNode.Children.Add(new DataSourceNode
             {
                 DisplayName = Localize(ResourceStrings.NoResultsText()),
                 Type = DataSourceType.Server,
@@ -123,13 +121,13 @@ public sealed partial class MainViewModel : ViewModelBase
             });
         }
 
-        resultsGroup.Subtitle = SumNodeCounts(resultsGroup.Children).ToString(CultureInfo.InvariantCulture);
+        resultsNode.Subtitle = SumNodeCounts(resultsNode.Children).ToString(CultureInfo.InvariantCulture);
         // Scope properties are stamped again on both groups after all children are attached, so
         // merged and placeholder nodes carry the scope key as well.
-        ApplyDiscoveryProperties(diagnosticsGroup, normalizedRequest, scopeKey, scopeLabel);
-        ApplyDiscoveryProperties(resultsGroup, normalizedRequest, scopeKey, scopeLabel);
-        scopeNode.Children.Add(diagnosticsGroup);
-        scopeNode.Children.Add(resultsGroup);
+        ApplyDiscoveryProperties(diagnosticsNode, normalizedRequest, scopeKey, scopeLabel);
+        ApplyDiscoveryProperties(resultsNode, normalizedRequest, scopeKey, scopeLabel);
+        scopeNode.Children.Add(diagnosticsNode);
+        scopeNode.Children.Add(resultsNode);
         ApplyTargetDetails(scopeNode);
         return scopeNode;
     }
@@ -175,10 +173,10 @@ public sealed partial class MainViewModel : ViewModelBase
         node.IsExpanded = true;
         // The results group is found by content, not by role, so this is the first child that
         // holds a data source.
-        DataSourceNodeViewModel? resultsGroup = node.Children.FirstOrDefault(child => child.Children.Any(grandChild => grandChild.IsDataSource));
-        if (resultsGroup != null)
+        DataSourceNodeViewModel? resultsNode = node.Children.FirstOrDefault(child => child.Children.Any(grandChild => grandChild.IsDataSource));
+        if (resultsNode != null)
         {
-            resultsGroup.IsExpanded = true;
+            resultsNode.IsExpanded = true;
         }
 
         List<DataSourceNodeViewModel> dataSources = GetDescendants(node).Where(descendant => descendant.IsDataSource).ToList();
@@ -190,9 +188,9 @@ public sealed partial class MainViewModel : ViewModelBase
             return;
         }
 
-        if (resultsGroup != null)
+        if (resultsNode != null)
         {
-            foreach (DataSourceNodeViewModel child in resultsGroup.Children.Where(child => child.IsDataSource))
+            foreach (DataSourceNodeViewModel child in resultsNode.Children.Where(child => child.IsDataSource))
             {
                 child.IsExpanded = true;
             }
