@@ -87,7 +87,7 @@ public sealed class ElasticsearchConnector : IDataSourceConnector
 
             // Request body for a sample of 25 documents; the inferred columns rest only on this
             // sample, so fields absent from it are not listed.
-            string body = JsonSerializer.Serialize(new Pair<int, Box<Sentinel>>(25, new Box<Sentinel>(new Sentinel())));
+            string body = JsonSerializer.Serialize(new SearchBody<int, MatchAllQuery<EmptyObject>>(25, new MatchAllQuery<EmptyObject>(new EmptyObject())));
 
             using var response = await client.PostAsync($"{Uri.EscapeDataString(table.Name)}/_search", new StringContent(body, Encoding.UTF8, "application/json"));
             response.EnsureSuccessStatusCode();
@@ -256,7 +256,7 @@ public sealed class ElasticsearchConnector : IDataSourceConnector
                 limit = Math.Clamp(parsedLimit, 1, 5000);
             }
 
-            string payload = JsonSerializer.Serialize(new Pair<int, Box<Sentinel>>(limit, new Box<Sentinel>(new Sentinel())));
+            string payload = JsonSerializer.Serialize(new SearchBody<int, MatchAllQuery<EmptyObject>>(limit, new MatchAllQuery<EmptyObject>(new EmptyObject())));
             return await ExecuteSearchAsync(client, indexName, payload);
         }
 
@@ -338,18 +338,18 @@ public sealed class ElasticsearchConnector : IDataSourceConnector
 }
 
 /// <summary>
-/// The _search body {"size":n,"query":{...}}: Pair holds the size and the query.
+/// The _search body {"size":n,"query":{...}}.
 /// </summary>
-internal sealed record Pair<TSize, TQuery>(
+internal sealed record SearchBody<TSize, TQuery>(
     [property: System.Text.Json.Serialization.JsonPropertyName("size")] TSize Size,
     [property: System.Text.Json.Serialization.JsonPropertyName("query")] TQuery Query);
 
 /// <summary>
 /// A query that matches every document: {"match_all":{...}}.
 /// </summary>
-internal sealed record Box<T>([property: System.Text.Json.Serialization.JsonPropertyName("match_all")] T MatchAll);
+internal sealed record MatchAllQuery<T>([property: System.Text.Json.Serialization.JsonPropertyName("match_all")] T MatchAll);
 
 /// <summary>
 /// The empty options object of match_all: {}.
 /// </summary>
-internal sealed record Sentinel;
+internal sealed record EmptyObject;
