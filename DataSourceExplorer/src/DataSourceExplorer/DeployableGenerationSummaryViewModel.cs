@@ -162,7 +162,7 @@ public sealed class DeployableGenerationSummaryViewModel : ViewModelBase
         };
 
         if (path.EndsWith(ESBConstants.ExtensionExe, StringComparison.OrdinalIgnoreCase)
-            || path.EndsWith(ESBConstants.ExtensionPs11, StringComparison.OrdinalIgnoreCase))
+            || path.EndsWith(ESBConstants.ExtensionCmd, StringComparison.OrdinalIgnoreCase))
         {
             // Falls back to a fixed shell name when the ComSpec variable is absent.
             startInfo.FileName = Environment.GetEnvironmentVariable(ESBConstants.EnvComSpec) ?? ESBConstants.ShellCmd;

@@ -33,7 +33,7 @@ public static class ESBConstants
 
     /// <summary>Executables and command scripts run through the command shell, which closes when they end.</summary>
     public const string ExtensionExe = ".exe";
-    public const string ExtensionPs11 = ".cmd";
+    public const string ExtensionCmd = ".cmd";
     public const string EnvComSpec = "ComSpec";
     public const string ShellCmd = "cmd.exe";
     public const string ShellArgsSilentClose = "/c \"";
