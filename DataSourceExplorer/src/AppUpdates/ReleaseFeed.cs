@@ -17,14 +17,14 @@ internal sealed class ReleaseFeed
     /// <summary>
     /// Empty, never null, when the manifest lists no releases.
     /// </summary>
-    public List<Release2> Releases { get; set; } = new();
+    public List<ReleaseEntry> Releases { get; set; } = new();
 }
 
 /// <summary>
 /// One release entry in the manifest; Runtime, Channel and PackageType default to the
 /// self-contained, stable and distribution values when the manifest omits them.
 /// </summary>
-internal sealed class Release2
+internal sealed class ReleaseEntry
 {
     /// <summary>Product version.</summary>
     public string Version { get; set; } = string.Empty;

@@ -13,7 +13,7 @@ internal static class UpdateChecker
     /// null without touching the network when auto-check is disabled, updates
     /// are disabled, or the configured interval has not elapsed.
     /// </summary>
-    public static async Task<Release2?> CheckForUpdatesAsync(
+    public static async Task<ReleaseEntry?> CheckForUpdatesAsync(
         CancellationToken cancellationToken = default)
     {
         var settings = UpdateSettingsStore.Load();

@@ -33,7 +33,7 @@ internal static class Updater
     public static string CurrentVersion => DataSourceExplorer.Version.AppVersion;
 
     /// <summary>The releases of the configured channel, newest version first.</summary>
-    public static async Task<IReadOnlyList<Release2>> GetReleasesAsync(CancellationToken cancellationToken)
+    public static async Task<IReadOnlyList<ReleaseEntry>> GetReleasesAsync(CancellationToken cancellationToken)
     {
         var settings = UpdateSettingsStore.Load();
         if (!Uri.TryCreate(settings.ReleaseFeedUrl, UriKind.Absolute, out var feedUri))
@@ -49,7 +49,7 @@ internal static class Updater
     }
 
     /// <summary>The newest release above the current version, or null when there is none.</summary>
-    public static Release2? SelectLatestRelease(IReadOnlyList<Release2> releases, string currentVersion)
+    public static ReleaseEntry? SelectLatestRelease(IReadOnlyList<ReleaseEntry> releases, string currentVersion)
     {
         var current = ParseVersion(currentVersion);
         return releases.Where(r => ParseVersion(r.Version) > current).MaxBy(r => ParseVersion(r.Version));
@@ -67,7 +67,7 @@ internal static class Updater
     /// Downloads the package to the temp folder, refuses it unless its SHA-256 matches the
     /// manifest, then starts it (the installer) through the shell.
     /// </summary>
-    public static async Task DownloadPackageAsync(Release2 release, CancellationToken cancellationToken)
+    public static async Task DownloadPackageAsync(ReleaseEntry release, CancellationToken cancellationToken)
     {
         if (!Uri.TryCreate(release.DownloadUrl, UriKind.Absolute, out var url))
             throw new InvalidOperationException("The release has no download URL.");

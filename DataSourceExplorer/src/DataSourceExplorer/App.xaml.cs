@@ -110,7 +110,7 @@ public partial class App : Application
     {
         try
         {
-            Release2? info = await UpdateChecker.CheckForUpdatesAsync(CancellationToken.None);
+            ReleaseEntry? info = await UpdateChecker.CheckForUpdatesAsync(CancellationToken.None);
             // No prompt is shown if the app began closing while the check was in flight.
             if (info == null || Dispatcher.HasShutdownStarted || Dispatcher.HasShutdownFinished)
             {

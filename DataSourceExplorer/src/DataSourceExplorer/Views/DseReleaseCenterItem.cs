@@ -5,7 +5,7 @@ namespace DataSourceExplorer.Views;
 /// <summary>One release in the Settings window's update list, with its labels already localized.</summary>
 internal sealed class DseReleaseCenterItem
 {
-    public required Release2 Release { get; init; }
+    public required ReleaseEntry Release { get; init; }
     public string Version { get; init; } = string.Empty;
     public string PublishedLabel { get; init; } = string.Empty;
     public string ReleaseNotes { get; init; } = string.Empty;

@@ -278,7 +278,7 @@ public partial class SettingsWindow : Window
 
         try
         {
-            IReadOnlyList<Release2> releases = await Updater.GetReleasesAsync(CancellationToken.None);
+            IReadOnlyList<ReleaseEntry> releases = await Updater.GetReleasesAsync(CancellationToken.None);
             // Recorded only after the fetch succeeds; a failed fetch leaves the throttle state as
             // it was.
             UpdateCheckThrottle.RecordSuccessfulCheck(DateTimeOffset.UtcNow);
@@ -314,12 +314,12 @@ public partial class SettingsWindow : Window
     /// <summary>
     /// Assumes the catalogue is ordered newest first: the item at index 0 is flagged IsLatest.
     /// </summary>
-    private IReadOnlyList<DseReleaseCenterItem> BuildReleaseCenterItems(IReadOnlyList<Release2> releases, string? preferredVersion)
+    private IReadOnlyList<DseReleaseCenterItem> BuildReleaseCenterItems(IReadOnlyList<ReleaseEntry> releases, string? preferredVersion)
     {
         List<DseReleaseCenterItem> items = new(releases.Count);
         for (int index = 0; index < releases.Count; index++)
         {
-            Release2 release = releases[index];
+            ReleaseEntry release = releases[index];
             VersionTransitionDirection direction = Updater.GetTransitionFromCurrent(release.Version);
             // The current build is the release whose transition is Repair; any direction other
             // than Upgrade or Downgrade is also labelled as a repair or installed.
@@ -367,7 +367,7 @@ public partial class SettingsWindow : Window
         return items;
     }
 
-    private void UpdateLatestVersionSummary(IReadOnlyList<Release2> releases)
+    private void UpdateLatestVersionSummary(IReadOnlyList<ReleaseEntry> releases)
     {
         // An empty catalogue resets the summary rather than leaving the values from a previous
         // check.
@@ -378,7 +378,7 @@ public partial class SettingsWindow : Window
             return;
         }
 
-        Release2 latest = releases[0];
+        ReleaseEntry latest = releases[0];
         LatestVersionTextBlock.Text = latest.Version;
         // Any direction other than Upgrade or Repair means the installed build is newer than the
         // latest listed release.
@@ -429,7 +429,7 @@ public partial class SettingsWindow : Window
         await InstallReleaseAsync(item.Release);
     }
 
-    private async Task InstallReleaseAsync(Release2 release)
+    private async Task InstallReleaseAsync(ReleaseEntry release)
     {
         VersionTransitionDirection direction = Updater.GetTransitionFromCurrent(release.Version);
         string directionLabel = direction switch
