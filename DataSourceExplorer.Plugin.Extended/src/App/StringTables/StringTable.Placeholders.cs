@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 namespace App.StringTables;
 
 /// <summary>
-/// The first commit calls these accessors but holds neither their entries nor any data for the
+/// The code calls these accessors, but this repository holds neither their entries nor any data for the
 /// table (EncodedData and Cache are never assigned). In their place each accessor, and each Cache
 /// slot, gives a placeholder made from the accessor's name and its number in the class, so every
 /// value stays distinct even ignoring case. No hidden text is reproduced.

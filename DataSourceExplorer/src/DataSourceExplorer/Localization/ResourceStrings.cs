@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 namespace Localization;
 
 /// <summary>
-/// Stand-in for the product's hidden string table, which the first commit does not hold. Each
+/// Stand-in for the product's hidden string table, which this repository does not hold. Each
 /// accessor the desktop app calls returns a placeholder made from its own name and its number in
 /// this class, so every value stays distinct even ignoring case; none of the hidden text is
 /// reproduced.
