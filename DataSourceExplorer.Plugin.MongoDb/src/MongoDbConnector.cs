@@ -227,11 +227,11 @@ public sealed class MongoDbConnector : IDataSourceConnector
                 return BuildMessageTable("说明", "仅支持 listDatabaseNames()", "仅支持 listCollectionNames()", "仅支持 db.collection.find({}...)", "可选 .limit(n)，最多 5000");
             }
 
-            var (databaseName, collectionName, limit) = matches.Value;
+            var (databaseName, collectionName, limit, arguments) = matches.Value;
             var targetDatabase = GetDatabase(connectionString, databaseName);
             var collection = targetDatabase.GetCollection<BsonDocument>(collectionName);
             // The parsed database, collection, limit, filter and optional projection are applied.
-            var (filter, projection) = ParseFindArguments(text);
+            var (filter, projection) = ParseFindArguments(arguments);
             var query = collection.Find(filter);
             if (projection != null) query = query.Project<BsonDocument>(projection);
             var documents = await query.Limit(limit).ToListAsync();
@@ -340,10 +340,8 @@ public sealed class MongoDbConnector : IDataSourceConnector
         return null;
     }
 
-    private static (BsonDocument Filter, BsonDocument? Projection) ParseFindArguments(string text)
+    private static (BsonDocument Filter, BsonDocument? Projection) ParseFindArguments(string args)
     {
-        var match = Regex.Match(text, @"^db\.[A-Za-z_][\w-]*(?:\.[A-Za-z_][\w-]*)?\.find\s*\((?<args>[\s\S]*?)\)(?:\.limit\s*\(\s*\d+\s*\))?\s*$", RegexOptions.IgnoreCase);
-        var args = match.Success ? match.Groups["args"].Value.Trim() : string.Empty;
         if (args.Length == 0) return (new BsonDocument(), null);
         var parts = BsonSerializer.Deserialize<BsonArray>("[" + args + "]");
         var filter = parts.Count > 0 ? parts[0].AsBsonDocument : new BsonDocument();
@@ -351,12 +349,12 @@ public sealed class MongoDbConnector : IDataSourceConnector
         return (filter, projection);
     }
 
-    private static (string? Database, string Collection, int Limit)? ParseFind(string text)
+    private static (string? Database, string Collection, int Limit, string Arguments)? ParseFind(string text)
     {
         // The captured name allows at most one dot. "db.a.b" means database a and collection b,
         // and "db.b" means the connection's own database. A collection name that itself contains a
         // dot cannot be addressed.
-        var pattern = @"^db\.(?<collection>[A-Za-z_][\w-]*(?:\.[A-Za-z_][\w-]*)?)\.find\s*\(\s*(?:\{[\s\S]*\})?\s*\)(?:\.limit\s*\(\s*(?<limit>\d+)\s*\))?\s*$";
+        var pattern = @"^db\.(?<collection>[A-Za-z_][\w-]*(?:\.[A-Za-z_][\w-]*)?)\.find\s*\(\s*(?<args>\{[\s\S]*\})?\s*\)(?:\.limit\s*\(\s*(?<limit>\d+)\s*\))?\s*$";
         var match = Regex.Match(text, pattern, RegexOptions.IgnoreCase);
         if (!match.Success) return null;
 
@@ -372,10 +370,10 @@ public sealed class MongoDbConnector : IDataSourceConnector
         var parts = collectionName.Split('.', 2, StringSplitOptions.None);
         if (parts.Length == 2)
         {
-            return (parts[0], parts[1], limit);
+            return (parts[0], parts[1], limit, match.Groups["args"].Value);
         }
 
-        return (null, collectionName, limit);
+        return (null, collectionName, limit, match.Groups["args"].Value);
     }
 
     /// <summary>
