@@ -87,7 +87,7 @@ public sealed class EnvVarDiscoveryProvider : IDataSourceDiscoveryProvider
         // Reached only when neither "server=" nor "data source=" is present, so a string with
         // "host=" and "server=" counts as SqlServer.
         if (s.Contains("host=") && s.Contains("username="))
-            return DataSourceType.MySql;
+            return DataSourceType.PostgreSql;
 
         if (s.Contains("mongodb://") || s.Contains("mongodb+srv://"))
             return DataSourceType.MongoDb;

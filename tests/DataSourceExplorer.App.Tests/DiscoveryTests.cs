@@ -58,12 +58,14 @@ public class PluginLoaderTests
         PluginSettingsStore.SettingsPath = Path.Combine(folder, "settings", "plugins.json");
         File.Copy(typeof(DataSourceExplorer.Plugin.Template.EnvVarDiscoveryProvider).Assembly.Location, Path.Combine(folder, "DataSourceExplorer.Plugin.Template.dll"));
         Environment.SetEnvironmentVariable("DSE_CONN_Shop", "Server=127.0.0.1;Database=shop");
+        Environment.SetEnvironmentVariable("DSE_CONN_Pg", "Host=127.0.0.1;Port=5432;Username=dse;Password=dse;Database=dse");
 
         var catalog = PluginLoader.Load(folder);
         var entry = Assert.Single(catalog.Plugins);
         Assert.True(entry.IsLoaded);
         var nodes = await new DiscoveryOrchestrator(catalog.DiscoveryProviders).DiscoverAsync(new DiscoveryRequest { Kind = TargetKind.EnvironmentVariables, Target = "" });
         Assert.Contains(Assert.Single(nodes).Children, node => node.DisplayName == "Shop" && node.ConnectionString == "Server=127.0.0.1;Database=shop");
+        Assert.Contains(nodes[0].Children, node => node.DisplayName == "Pg" && node.Type == DataSourceType.PostgreSql);
 
         PluginSettingsStore.SetEnabled(entry.FileName, false);
         var reloaded = PluginLoader.Load(folder);
