@@ -201,7 +201,7 @@ public sealed class OracleConnector : IDataSourceConnector
                     SELECT cc.column_name 
                     FROM user_constraints tc 
                     JOIN user_cons_columns cc ON tc.constraint_name = cc.constraint_name AND tc.owner = cc.owner 
-                    WHERE tc.constraint_type IN('P', 'U') AND tc.table_name = :tableName AND tc.owner = :schema
+                    WHERE tc.constraint_type = 'P' AND tc.table_name = :tableName AND tc.owner = :schema
                     """;
                 cmd.BindByName = true;
 
@@ -254,9 +254,8 @@ public sealed class OracleConnector : IDataSourceConnector
                 }
             }
 
-            // Columns in a primary or unique constraint are reported as not nullable even when the
-            // dictionary flags them nullable. ColumnInfo is rebuilt here rather than changed in
-            // place.
+            // Primary-key columns are reported as not nullable even when the dictionary flags them
+            // nullable. ColumnInfo is rebuilt here rather than changed in place.
             for (var i = 0; i < columns.Count; i++)
             {
                 var column = columns[i];
@@ -272,9 +271,7 @@ public sealed class OracleConnector : IDataSourceConnector
                 }
             }
 
-            // This runs after the rebuild above so the key flags land on the final objects. Every
-            // column in a unique constraint is marked as a primary key too, since the set holds
-            // both 'P' and 'U' columns.
+            // This runs after the rebuild above so the key flags land on the final objects.
             foreach (var column in columns)
             {
                 if (nonNullableSet.Contains(column.Name))
