@@ -226,7 +226,7 @@ public sealed class OracleConnector : IDataSourceConnector
                     FROM user_cons_columns col 
                     JOIN user_constraints cons ON col.constraint_name = cons.constraint_name AND col.owner = cons.owner 
                     JOIN user_constraints pk_cons ON cons.r_constraint_name = pk_cons.constraint_name AND cons.r_owner = pk_cons.owner 
-                    JOIN user_cons_columns pk_cc ON pk_cons.constraint_name = pk_cc.constraint_name AND pk_cons.owner = pk_cc.owner 
+                    JOIN user_cons_columns pk_cc ON pk_cons.constraint_name = pk_cc.constraint_name AND pk_cons.owner = pk_cc.owner AND pk_cc.position = col.position 
                     JOIN all_tables pk_tab ON pk_cons.table_name = pk_tab.table_name AND pk_cons.owner = pk_tab.owner 
                     WHERE cons.constraint_type = 'R' AND cons.table_name = :tableName AND cons.owner = :schema
                     """;
