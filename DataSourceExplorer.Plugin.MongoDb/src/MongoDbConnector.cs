@@ -121,7 +121,7 @@ public sealed class MongoDbConnector : IDataSourceConnector
                         stats[name] = fieldStats;
                     }
 
-                    fieldStats.PresentCount++;
+                    if (!element.Value.IsBsonNull) fieldStats.PresentCount++;
                     var bsonTypeName = GetBsonTypeName(element.Value);
                     fieldStats.TypeCounts[bsonTypeName] = fieldStats.TypeCounts.TryGetValue(bsonTypeName, out var count) ? count + 1 : 1;
                 }
@@ -145,8 +145,7 @@ public sealed class MongoDbConnector : IDataSourceConnector
                     : fieldStats.TypeCounts.OrderByDescending(pair => pair.Value).First().Key;
 
                 // _id is never nullable. Any other field is nullable when the sample is empty or
-                // the field is missing from at least one sampled document. A field holding BSON
-                // null in every document is still non-nullable, with type "null".
+                // the field is missing or BSON null in at least one sampled document.
                 var isNullable = documents.Count == 0 ||
                                  fieldStats.PresentCount < documents.Count ||
                                  fieldName.Equals("_id", StringComparison.OrdinalIgnoreCase)
