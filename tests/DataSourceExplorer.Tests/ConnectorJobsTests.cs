@@ -126,7 +126,7 @@ public class ConnectorJobsTests
         Directory.CreateDirectory(Path.Combine(root, "sub"));
         File.WriteAllText(Path.Combine(root, "people.csv"), "id;name\n1;Ada\n2;Grace\n");
         File.WriteAllText(Path.Combine(root, "sub", "events.ndjson"), "{\"kind\":\"start\",\"at\":1}\n{\"kind\":\"stop\",\"at\":2}\n");
-        File.WriteAllText(Path.Combine(root, "sub", "config.json"), "[{\"key\":\"a\"},{\"key\":\"b\",\"value\":3}]");
+        File.WriteAllText(Path.Combine(root, "sub", "config.json"), "[{\"key\":\"a\"},{\"key\":\"b\",\"count\":3}]");
         File.WriteAllText(Path.Combine(root, "notes.txt"), "first\nsecond\n");
         var cs = "folder:" + root;
 
@@ -139,7 +139,9 @@ public class ConnectorJobsTests
         var events = await connector.QueryAsync(cs, connector.GetSampleQuery(tables.Single(t => t.Name == "events.ndjson"))!);
         Assert.Equal("stop", events.Rows[1]["kind"]);
         var config = await connector.ListColumnsAsync(cs, tables.Single(t => t.Name == "config.json"));
-        Assert.Equal(["key", "value"], config.Select(c => c.Name));
+        Assert.Equal(["key", "count"], config.Select(c => c.Name));
+        var configRows = await connector.QueryAsync(cs, connector.GetSampleQuery(tables.Single(t => t.Name == "config.json"))!);
+        Assert.Equal(["key", "count"], configRows.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
         var text = await connector.QueryAsync(cs, "PREVIEW \"notes.txt\"");
         Assert.Equal("second", text.Rows[1]["Text"]);
         var listing = await connector.QueryAsync(cs, "LIST \"sub\"");

@@ -806,9 +806,9 @@ public sealed class FileSystemConnector : IDataSourceConnector
                         }
                     }
 
-                    // Columns are the keys of the first 25 elements, sorted with the default
-                    // string comparer. Keys that first appear later get no column.
-                    var cols = knownCols.OrderBy(k => k).ToList();
+                    // Columns are the keys of the first 25 elements in first-seen order, as
+                    // ListColumnsAsync lists them. Keys that first appear later get no column.
+                    var cols = knownCols.ToList();
                     if (cols.Count == 0) cols.Add("Value");
 
                     foreach (var c in cols) dt.Columns.Add(c);
