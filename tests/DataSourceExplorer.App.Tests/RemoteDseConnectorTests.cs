@@ -1,6 +1,8 @@
 using DataSourceExplorer.Configuration;
 using DataSourceExplorer.Services;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace DataSourceExplorer.App.Tests;
@@ -32,5 +34,21 @@ public class RemoteDseConnectorTests
         wrongKey.CanHandle(DataSourceType.Redis, "127.0.0.1:6379");
         var rejected = await Assert.ThrowsAsync<InvalidOperationException>(() => wrongKey.ListTablesAsync("127.0.0.1:6379"));
         Assert.Contains("API key", rejected.Message);
+    }
+
+    [Fact]
+    public async Task A_failed_connector_call_shows_the_engines_problem_detail()
+    {
+        // The engine answers a connector failure past the licence wall as Program.cs's Problem does.
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var engine = builder.Build();
+        engine.MapPost(DseContainerProtocol.TestConnectionPath, () => Results.Problem(detail: "login failed for user u", statusCode: StatusCodes.Status502BadGateway, title: "Connection test failed"));
+        await engine.StartAsync();
+
+        using var client = new RemoteDseConnector(new ContainerEngineSettings { Enabled = true, BaseUrl = engine.Urls.First(), ApiKey = "secret-key", RouteMode = "AllRemote" });
+        client.CanHandle(DataSourceType.SqlServer, "Server=tcp:localhost,1433;Database=shop");
+        var failed = await Assert.ThrowsAsync<InvalidOperationException>(() => client.TestConnectionAsync("Server=tcp:localhost,1433;Database=shop"));
+        Assert.EndsWith("failed: login failed for user u", failed.Message);
     }
 }

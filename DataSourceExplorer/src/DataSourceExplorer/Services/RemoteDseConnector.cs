@@ -200,8 +200,8 @@ public sealed class RemoteDseConnector : IDataSourceConnector, IDisposable
     }
 
     /// <summary>
-    /// Prefers a "message" property over "error" in the JSON body. A body that is not JSON, or a
-    /// property that is not a string, falls back to the status-code text.
+    /// Prefers a "message" property over "error", then the "detail" of the engine's problem body.
+    /// A body that is not JSON, or a property that is not a string, falls back to the status-code text.
     /// </summary>
     private static async Task<Exception> ReadErrorAsync(HttpResponseMessage response)
     {
@@ -217,6 +217,10 @@ public sealed class RemoteDseConnector : IDataSourceConnector, IDisposable
             else if (document.RootElement.TryGetProperty("error", out var errorElement))
             {
                 message = errorElement.GetString() ?? string.Empty;
+            }
+            else if (document.RootElement.TryGetProperty("detail", out var detailElement))
+            {
+                message = detailElement.GetString() ?? string.Empty;
             }
         }
         catch
