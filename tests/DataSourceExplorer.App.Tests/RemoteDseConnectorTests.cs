@@ -37,18 +37,25 @@ public class RemoteDseConnectorTests
     }
 
     [Fact]
-    public async Task A_failed_connector_call_shows_the_engines_problem_detail()
+    public async Task A_failed_connector_call_shows_the_engines_problem_detail_and_loopback_servers_go_to_the_container_host()
     {
         // The engine answers a connector failure past the licence wall as Program.cs's Problem does.
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         await using var engine = builder.Build();
-        engine.MapPost(DseContainerProtocol.TestConnectionPath, () => Results.Problem(detail: "login failed for user u", statusCode: StatusCodes.Status502BadGateway, title: "Connection test failed"));
+        string? sent = null;
+        engine.MapPost(DseContainerProtocol.TestConnectionPath, async (HttpRequest request) =>
+        {
+            sent = (await request.ReadFromJsonAsync<System.Text.Json.JsonElement>()).GetProperty("connectionString").GetString();
+            return Results.Problem(detail: "login failed for user u", statusCode: StatusCodes.Status502BadGateway, title: "Connection test failed");
+        });
         await engine.StartAsync();
 
         using var client = new RemoteDseConnector(new ContainerEngineSettings { Enabled = true, BaseUrl = engine.Urls.First(), ApiKey = "secret-key", RouteMode = "AllRemote" });
         client.CanHandle(DataSourceType.SqlServer, "Server=tcp:localhost,1433;Database=shop");
         var failed = await Assert.ThrowsAsync<InvalidOperationException>(() => client.TestConnectionAsync("Server=tcp:localhost,1433;Database=shop"));
         Assert.EndsWith("failed: login failed for user u", failed.Message);
+        // A loopback server keeps its tcp: prefix and is reached from the container through its host.
+        Assert.Equal("Server=tcp:host.docker.internal,1433;Database=shop", sent);
     }
 }

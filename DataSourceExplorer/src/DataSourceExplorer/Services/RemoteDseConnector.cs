@@ -253,7 +253,7 @@ public sealed class RemoteDseConnector : IDataSourceConnector, IDisposable
         }
 
         // Loopback names are meaningless inside the DSE container, so route them to the container host.
-        value = Regex.Replace(value, @"(?i)((?:Server|Data Source|Host|Addr|Address|Network Address)=)(?!tcp:)(localhost|127\.0\.0\.1|::1)",
+        value = Regex.Replace(value, @"(?i)((?:Server|Data Source|Host|Addr|Address|Network Address)=(?:tcp:)?)(localhost|127\.0\.0\.1|::1)",
             "$1host.docker.internal");
         value = Regex.Replace(value, @"(?i)((?:Uri|Endpoint)=https?://)(localhost|127\.0\.0\.1|::1)",
             "$1host.docker.internal");
