@@ -80,6 +80,9 @@ public class StandInConnectorTests
         Assert.True(await connector.TestConnectionAsync(cs));
         var tables = await connector.ListTablesAsync(cs);
         Assert.Equal(["orders", "users"], tables.Select(t => t.Name));
+        // A host list and a bare http address name the same server.
+        foreach (var other in new[] { $"Host=127.0.0.1;Port={server.Address.Port};Scheme=http", server.Address.ToString() })
+            Assert.Equal(["orders", "users"], (await connector.ListTablesAsync(other)).Select(t => t.Name));
         Assert.Equal("_id", (await connector.ListColumnsAsync(cs, tables[0]))[0].Name);
         var allDocs = await connector.QueryAsync(cs, connector.GetSampleQuery(tables[0]));
         Assert.Equal(3L, allDocs.Rows[0]["total_rows"]);

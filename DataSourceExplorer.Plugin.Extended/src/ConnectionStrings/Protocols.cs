@@ -16,20 +16,16 @@ internal static class ConfigReader
         if (string.IsNullOrWhiteSpace(secret)) return values;
 
         string trimmed = secret.Trim();
-        // Text that already looks like JSON, a host list or an https address is stored whole under
-        // "URL", so "Host=a;Port=1" is kept as one URL value. JSON and addresses are never split into
-        // pairs; a host list's pairs are read as well, so its host and port reach the connectors that
-        // read them.
-        bool hostList = trimmed.StartsWith("Host=", StringComparison.OrdinalIgnoreCase) ||
-            trimmed.StartsWith("Server=", StringComparison.OrdinalIgnoreCase) ||
-            trimmed.StartsWith("hosts=", StringComparison.OrdinalIgnoreCase);
-        if (hostList ||
-            trimmed.StartsWith("{", StringComparison.OrdinalIgnoreCase) ||
+        // Text that already looks like JSON or an http(s) address is stored whole under "URL" and
+        // never split into pairs. A host list such as "Host=a;Port=1" is read as pairs, so its host,
+        // port and scheme reach the connectors that read them.
+        if (trimmed.StartsWith("{", StringComparison.OrdinalIgnoreCase) ||
             trimmed.StartsWith("[", StringComparison.OrdinalIgnoreCase) ||
-            trimmed.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+            trimmed.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ||
+            trimmed.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
         {
             values["URL"] = trimmed;
-            if (!hostList) return values;
+            return values;
         }
 
         foreach (string pair in Split(trimmed))
