@@ -42,6 +42,7 @@ public class StandInConnectorTests
         Assert.Equal(3, all.Rows.Count);
         var data = await connector.QueryAsync(cs, $"objects {bucket} prefix data/ limit 10");
         Assert.Equal(["data/a.csv", "data/b.csv"], data.Rows.Cast<DataRow>().Select(r => (string)r["key"]));
+        Assert.Empty((await connector.QueryAsync(cs, $"objects {bucket} prefix nomatch/")).Rows);
     }
 
     [Fact]

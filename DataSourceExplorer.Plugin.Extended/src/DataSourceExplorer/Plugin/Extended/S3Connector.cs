@@ -53,7 +53,7 @@ public sealed class S3Connector : IDataSourceConnector
             using var client = Create(connectionString);
             var resp = await client.ListBucketsAsync();
 
-            return resp.Buckets
+            return (resp.Buckets ?? [])
                 .OrderBy(b => b.BucketName, StringComparer.OrdinalIgnoreCase)
                 .Select(b => new TableInfo { Name = b.BucketName, Schema = StringTable.Text033(), Kind = "bucket" })
                 .ToList();
@@ -133,7 +133,7 @@ public sealed class S3Connector : IDataSourceConnector
                 };
 
                 var resp = await client.ListObjectsV2Async(req);
-                foreach (var obj in resp.S3Objects)
+                foreach (var obj in resp.S3Objects ?? [])
                 {
                     items.Add(new Dictionary<string, object?>
                     {
