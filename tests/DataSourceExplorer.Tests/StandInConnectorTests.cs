@@ -1,4 +1,5 @@
 using System.Data;
+using System.Net;
 using Amazon.Runtime;
 using Amazon.S3;
 using Amazon.S3.Model;
@@ -13,7 +14,8 @@ namespace DataSourceExplorer.Tests;
 /// <summary>
 /// Connectors whose servers Debian does not ship, run through the engine's composition against
 /// their stand-ins: moto's server (S3), azurite (Azure Blob, ADLS) and the HTTP stand-ins
-/// in stubs/ (CouchDB, Elasticsearch, InfluxDB 2), on data each test provides.
+/// in stubs/ (CouchDB, Elasticsearch, InfluxDB 2), on data each test provides. Where no stand-in
+/// exists (ArangoDB), a loopback listener records what the connector sends.
 /// </summary>
 public class StandInConnectorTests
 {
@@ -112,6 +114,35 @@ public class StandInConnectorTests
         Assert.Single((await connector.QueryAsync(cs, "SELECT * FROM logs-* LIMIT 1")).Rows);
         var term = await connector.QueryAsync(cs, """logs-2026/_search?{"query":{"term":{"level":"error"}}}""");
         Assert.Equal(500L, Assert.Single(term.Rows.Cast<DataRow>())["code"]);
+    }
+
+    /// <summary>Answers the paths <c>reply</c> knows with its JSON, others with 404, and records each request.</summary>
+    private sealed class Recorder(Func<string, string?> reply) : HttpStandIn
+    {
+        public List<string> Requests { get; } = [];
+
+        protected override Task HandleAsync(HttpListenerContext context, string[] segments, string body)
+        {
+            var path = "/" + string.Join('/', segments);
+            lock (Requests) Requests.Add(path + " " + body);
+            return reply(path) is { } json ? WriteAsync(context, 200, "application/json", json) : WriteJsonAsync(context, 404, new { error = true });
+        }
+    }
+
+    [Fact]
+    public async Task ArangoDb_lists_collections_and_runs_aql_in_the_default_database()
+    {
+        using var server = new Recorder(path => path switch
+        {
+            "/_db/_system/_api/collection" => """{"result":[{"name":"orders","type":2}]}""",
+            "/_db/_system/_api/cursor" => """{"result":[{"qty":3}]}""",
+            _ => null
+        });
+        var cs = "URL=" + server.Address;
+        var connector = Host.Resolve(DataSourceType.ArangoDb, cs);
+        Assert.Equal("orders", Assert.Single((await connector.QueryAsync(cs, "LIST COLLECTIONS")).Rows.Cast<DataRow>())["name"]);
+        Assert.Equal(3L, (await connector.QueryAsync(cs, "AQL FOR d IN orders RETURN d")).Rows[0]["qty"]);
+        Assert.Contains("""/_db/_system/_api/cursor {"query":"FOR d IN orders RETURN d","batchSize":1000}""", server.Requests);
     }
 
     [Fact]

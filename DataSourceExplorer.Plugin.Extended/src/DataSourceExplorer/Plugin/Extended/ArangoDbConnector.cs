@@ -69,7 +69,7 @@ public sealed class ArangoDbConnector : IDataSourceConnector
             var (http, values, _) = CreateClient(connectionString);
             using (http)
             {
-                var db = !string.IsNullOrWhiteSpace(table.Schema) ? table.Schema : ConfigReader.GetFirstValue(values, ["database"]) ?? "_default";
+                var db = !string.IsNullOrWhiteSpace(table.Schema) ? table.Schema : ConfigReader.GetFirstValue(values, ["database"]) ?? "_system";
                 // The collection name goes in as a bind parameter ("@@collection"), so names
                 // needing escaping are passed as data rather than spliced into the query text.
                 var body = JsonSerializer.Serialize(new { query = "FOR d IN @@collection LIMIT 10 RETURN d", bindVars = new Dictionary<string, string> { ["@collection"] = table.Name }, batchSize = 10 });
@@ -123,11 +123,12 @@ public sealed class ArangoDbConnector : IDataSourceConnector
         {
             using (http)
             {
-                using var doc = await JsonFetcher.FetchJsonAsync(http, StringTable.Text694());
+                var db = ConfigReader.GetFirstValue(values, ["database"]) ?? "_system";
+                using var doc = await JsonFetcher.FetchJsonAsync(http, "/_db/" + Uri.EscapeDataString(db) + "/_api/collection");
                 var dt = new DataTable("arangodb_collections");
                 dt.Columns.Add("name", typeof(string));
                 if (doc.RootElement.TryGetProperty("result", out var result) && result.ValueKind == JsonValueKind.Array)
-                    foreach (var item in result.EnumerateArray()) dt.Rows.Add(item.GetString() ?? "");
+                    foreach (var item in result.EnumerateArray()) dt.Rows.Add(item.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "");
                 return dt;
             }
         }
@@ -135,8 +136,8 @@ public sealed class ArangoDbConnector : IDataSourceConnector
         if (col.Success)
         {
             // An explicit database in the command wins; otherwise the "database" setting, then
-            // "_default".
-            string db = col.Groups["db"].Success ? col.Groups["db"].Value : (ConfigReader.GetFirstValue(values, ["database"]) ?? "_default");
+            // "_system".
+            string db = col.Groups["db"].Success ? col.Groups["db"].Value : (ConfigReader.GetFirstValue(values, ["database"]) ?? "_system");
             using (http)
             {
                 using var doc = await JsonFetcher.FetchJsonAsync(http, "/_db/" + Uri.EscapeDataString(db) + "/_api/collection");
@@ -158,12 +159,12 @@ public sealed class ArangoDbConnector : IDataSourceConnector
                 return dt;
             }
         }
-        // A leading AQL, SELECT, WITH, FOR or RETURN word sends the whole text to the server
-        // unchanged against the configured database.
+        // A leading AQL, SELECT, WITH, FOR or RETURN word sends the text to the server against the
+        // configured database; the AQL marker word itself is dropped first.
         if (Regex.IsMatch(text, "^(AQL|SELECT|WITH|FOR|RETURN)\\b", RegexOptions.IgnoreCase))
         {
-            var m = ConfigReader.GetFirstValue(values, ["database"]) ?? "_default";
-            return await ExecuteAqlAsync(http, m, text);
+            var m = ConfigReader.GetFirstValue(values, ["database"]) ?? "_system";
+            return await ExecuteAqlAsync(http, m, Regex.Replace(text, "^AQL\\b\\s*", "", RegexOptions.IgnoreCase));
         }
         var target = Regex.Match(text, StringTable.Text704(), RegexOptions.IgnoreCase);
         if (!target.Success) return DataTableBuilder.FromLines(new[] { StringTable.Text649(), StringTable.Text075(), StringTable.Text705(), StringTable.Text706(), StringTable.Text707(), StringTable.Text708() });
@@ -177,7 +178,7 @@ public sealed class ArangoDbConnector : IDataSourceConnector
         var parts = spec.Split('.', 2);
         string dbn, coll;
         if (parts.Length == 2) { dbn = parts[0]; coll = parts[1]; }
-        else { dbn = ConfigReader.GetFirstValue(values, ["database"]) ?? "_default"; coll = spec; }
+        else { dbn = ConfigReader.GetFirstValue(values, ["database"]) ?? "_system"; coll = spec; }
         // Unlike the column sampler, the collection name here is spliced straight into the AQL
         // text, so a name with spaces or reserved words reaches the server as written.
         var aql = $"FOR d IN {coll} LIMIT {limit} RETURN d";
