@@ -156,15 +156,16 @@ public class StandInConnectorTests
             new InfluxPoint("telemetry", "cpu", host, "usage", 0.7, now.AddHours(-2)),
             new InfluxPoint("telemetry", "cpu", host, "cores", 8L, now.AddHours(-2)),
             new InfluxPoint("telemetry", "mem", host, "free", 1024L, now.AddHours(-1)),
+            new InfluxPoint("telemetry", "CPU", host, "usage", 0.9, now.AddHours(-1)),
             new InfluxPoint("archive", "cpu", host, "usage", 0.1, now.AddDays(-400))
         ]);
         var cs = $"URL={server.Address};Token=secret-token;Org=acme";
         var connector = Host.Resolve(DataSourceType.InfluxDb, cs);
         Assert.True(await connector.TestConnectionAsync(cs));
         var tables = await connector.ListTablesAsync(cs);
-        Assert.Equal([("archive", "", "Bucket"), ("cpu", "telemetry", "Measurement"), ("mem", "telemetry", "Measurement")], tables.Select(t => (t.Name, t.Schema, t.Kind)));
-        var cpu = tables[1];
-        Assert.Equal(["SourceValue", "FieldName", "cores", "usage", "host"], (await connector.ListColumnsAsync(cs, cpu)).Select(c => c.Name));
+        Assert.Equal([("archive", "", "Bucket"), ("CPU", "telemetry", "Measurement"), ("cpu", "telemetry", "Measurement"), ("mem", "telemetry", "Measurement")], tables.Select(t => (t.Name, t.Schema, t.Kind)));
+        var cpu = tables[2];
+        Assert.Equal([("SourceValue", "string"), ("FieldName", "string"), ("cores", "object"), ("usage", "object"), ("host", "string")], (await connector.ListColumnsAsync(cs, cpu)).Select(c => (c.Name, c.DataType)));
         var sample = await connector.QueryAsync(cs, connector.GetSampleQuery(cpu));
         Assert.Equal(3, sample.Rows.Count);
         var points = await connector.QueryAsync(cs, "db.query(\"telemetry\", \"cpu\", 1)");

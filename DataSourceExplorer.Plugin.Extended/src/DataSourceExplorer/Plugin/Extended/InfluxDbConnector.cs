@@ -68,9 +68,9 @@ public sealed class InfluxDbConnector : IDataSourceConnector
                     if (!string.IsNullOrWhiteSpace(s))
                         results.Add(s);
                 }
-        // Values are de-duplicated and sorted ignoring case, so names that differ only in case
-        // appear once, keeping the first one seen.
-        return results.Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
+        // Values are de-duplicated ordinally, since InfluxDB names are case-sensitive, and sorted
+        // ignoring case.
+        return results.Distinct(StringComparer.Ordinal).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     private static IReadOnlyList<ColumnInfo> DefaultColumns() => new[]
@@ -161,11 +161,11 @@ public sealed class InfluxDbConnector : IDataSourceConnector
             // Measurement and _value names, so the column list has no duplicate names; the
             // comparison ignores case like the rest of the name handling.
             foreach (var field in fields.Where(f => !string.Equals(f, "FieldName", StringComparison.OrdinalIgnoreCase) && !string.Equals(f, "Measurement", StringComparison.OrdinalIgnoreCase) && !string.Equals(f, "_value", StringComparison.OrdinalIgnoreCase) && !string.Equals(f, "SourceValue", StringComparison.OrdinalIgnoreCase)))
-                columns.Add(new ColumnInfo { Name = field, Ordinal = ordinal++, DataType = "string", IsNullable = true });
+                columns.Add(new ColumnInfo { Name = field, Ordinal = ordinal++, DataType = "object", IsNullable = true });
             // A tag is added only when no column of that name exists yet, so a tag that shares a
-            // name with a field keeps the field's entry and its "string" type.
+            // name with a field keeps the field's entry and its "object" type.
             foreach (var tag in tags.Where(t => !columns.Any(c => c.Name.Equals(t, StringComparison.OrdinalIgnoreCase))))
-                columns.Add(new ColumnInfo { Name = tag, Ordinal = ordinal++, DataType = "object", IsNullable = true });
+                columns.Add(new ColumnInfo { Name = tag, Ordinal = ordinal++, DataType = "string", IsNullable = true });
 
             return columns;
         }
