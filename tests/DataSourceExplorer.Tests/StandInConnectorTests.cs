@@ -99,20 +99,20 @@ public class StandInConnectorTests
     {
         using var server = new ElasticsearchServer(new Dictionary<string, IEnumerable<JsonObject>>
         {
-            ["logs-2026"] = [Doc("""{"level":"info","code":200}"""), Doc("""{"level":"error","code":500,"trace":"x"}""")],
+            ["logs-2026.01"] = [Doc("""{"level":"info","code":200}"""), Doc("""{"level":"error","code":500,"trace":"x"}""")],
             ["metrics"] = [Doc("""{"cpu":0.5}""")]
         });
         var cs = "URL=" + server.Address;
         var connector = Host.Resolve(DataSourceType.OpenSearch, cs);
         Assert.True(await connector.TestConnectionAsync(cs));
         var tables = await connector.ListTablesAsync(cs);
-        Assert.Equal(["logs-2026", "metrics"], tables.Select(t => t.Name));
+        Assert.Equal(["logs-2026.01", "metrics"], tables.Select(t => t.Name));
         var columns = await connector.ListColumnsAsync(cs, tables[0]);
         Assert.Equal([("code", "number", false), ("level", "string", false), ("trace", "string", true)], columns.Select(c => (c.Name, c.DataType, c.IsNullable)));
         var rows = await connector.QueryAsync(cs, connector.GetSampleQuery(tables[0]));
         Assert.Equal(["info", "error"], rows.Rows.Cast<DataRow>().Select(r => (string)r["level"]));
         Assert.Single((await connector.QueryAsync(cs, "SELECT * FROM logs-* LIMIT 1")).Rows);
-        var term = await connector.QueryAsync(cs, """logs-2026/_search?{"query":{"term":{"level":"error"}}}""");
+        var term = await connector.QueryAsync(cs, """logs-2026.01/_search?{"query":{"term":{"level":"error"}}}""");
         Assert.Equal(500L, Assert.Single(term.Rows.Cast<DataRow>())["code"]);
     }
 

@@ -232,7 +232,7 @@ public sealed class ElasticsearchConnector : IDataSourceConnector
 
         // The pattern allows an index list or wildcard such as "a,b*" or "_all" before "/_search".
         // Anything after "?" goes through unchanged as the POST body.
-        Match searchMatch = Regex.Match(query, @"^(?<index>[A-Za-z0-9_,*\-]+|_all)/_search(?:\?(?<query>.*))?$",
+        Match searchMatch = Regex.Match(query, @"^(?<index>[A-Za-z0-9_,*.+\-]+|_all)/_search(?:\?(?<query>.*))?$",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
         if (searchMatch.Success)
         {
@@ -243,7 +243,7 @@ public sealed class ElasticsearchConnector : IDataSourceConnector
 
         // Only "SELECT * FROM index [LIMIT n]" is accepted. Column lists, WHERE and other clauses
         // fall through to the unsupported-form message.
-        Match selectMatch = Regex.Match(query, @"^SELECT\s+\*\s+FROM\s+(?<index>[A-Za-z0-9_,*\-]+)(?:\s+LIMIT\s+(?<limit>\d+))?\s*;?$",
+        Match selectMatch = Regex.Match(query, @"^SELECT\s+\*\s+FROM\s+(?<index>[A-Za-z0-9_,*.+\-]+)(?:\s+LIMIT\s+(?<limit>\d+))?\s*;?$",
             RegexOptions.IgnoreCase);
         if (selectMatch.Success)
         {
