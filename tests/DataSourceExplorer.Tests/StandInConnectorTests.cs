@@ -62,10 +62,11 @@ public class StandInConnectorTests
             Assert.Contains(await connector.ListTablesAsync(cs), t => t.Name == container);
         }
 
-        // A refused listing is reported, not shown as a lake without file systems.
+        // A refused listing is reported, not shown as an account without containers or file systems.
         var blobEndpoint = new Azure.Storage.Blobs.BlobServiceClient(cs).Uri;
         var wrongKey = $"DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey={Convert.ToBase64String(new byte[64])};BlobEndpoint={blobEndpoint}";
-        await Assert.ThrowsAsync<Azure.RequestFailedException>(() => Host.Resolve(DataSourceType.ADLS, wrongKey).ListTablesAsync(wrongKey));
+        foreach (var type in new[] { DataSourceType.AzureBlob, DataSourceType.ADLS })
+            await Assert.ThrowsAsync<Azure.RequestFailedException>(() => Host.Resolve(type, wrongKey).ListTablesAsync(wrongKey));
     }
 
     private static JsonObject Doc(string json) => JsonNode.Parse(json)!.AsObject();

@@ -47,36 +47,29 @@ public sealed class AzureBlobConnector : IDataSourceConnector
 
     public async Task<IReadOnlyList<TableInfo>> ListTablesAsync(string connectionString)
     {
+        var client = Create(connectionString);
+        var list = new List<TableInfo>();
+        var enumerator = client.GetBlobContainersAsync().GetAsyncEnumerator();
         try
         {
-            var client = Create(connectionString);
-            var list = new List<TableInfo>();
-            var enumerator = client.GetBlobContainersAsync().GetAsyncEnumerator();
-            try
+            while (await enumerator.MoveNextAsync())
             {
-                while (await enumerator.MoveNextAsync())
+                var item = enumerator.Current;
+                list.Add(new TableInfo
                 {
-                    var item = enumerator.Current;
-                    list.Add(new TableInfo
-                    {
-                        Name = item.Name,
-                        Schema = StringTable.Text033(),
-                        Kind = StringTable.AzureBlobKindBlobContainer()
-                    });
-                }
+                    Name = item.Name,
+                    Schema = StringTable.Text033(),
+                    Kind = StringTable.AzureBlobKindBlobContainer()
+                });
             }
-            finally
-            {
-                if (enumerator is not null) await enumerator.DisposeAsync();
-            }
-            // Sorting is case-insensitive ordinal, so "Logs" and "logs" sit together independent
-            // of culture.
-            return list.OrderBy(static x => x.Name, StringComparer.OrdinalIgnoreCase).ToList();
         }
-        catch
+        finally
         {
-            return Array.Empty<TableInfo>();
+            if (enumerator is not null) await enumerator.DisposeAsync();
         }
+        // Sorting is case-insensitive ordinal, so "Logs" and "logs" sit together independent
+        // of culture.
+        return list.OrderBy(static x => x.Name, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     /// <summary>
@@ -87,7 +80,7 @@ public sealed class AzureBlobConnector : IDataSourceConnector
         Task.FromResult<IReadOnlyList<ColumnInfo>>([
             new ColumnInfo { Name = StringTable.Text160(), Ordinal = 1, DataType = StringTable.Text055(), IsNullable = false },
             new ColumnInfo { Name = StringTable.Text161(), Ordinal = 2, DataType = StringTable.Text156(), IsNullable = true },
-            new ColumnInfo { Name = StringTable.Text157(), Ordinal = 3, DataType = StringTable.Text091(), IsNullable = true }
+            new ColumnInfo { Name = StringTable.Text167(), Ordinal = 3, DataType = StringTable.Text091(), IsNullable = true }
         ]);
 
     /// <summary>
@@ -103,7 +96,9 @@ public sealed class AzureBlobConnector : IDataSourceConnector
 
         if (Regex.IsMatch(trimmed, StringTable.RegexAzureBlobListContainers(), RegexOptions.IgnoreCase))
         {
-            var tables = await ListTablesAsync(connectionString);
+            IReadOnlyList<TableInfo> tables;
+            try { tables = await ListTablesAsync(connectionString); }
+            catch (Exception ex) { return DataTableBuilder.FromLines(new[] { StringTable.AzureBlobQueryFailurePrefix() + ex.GetType().Name, ex.Message }); }
             var dt = new DataTable(StringTable.BlobContainersTableName());
             dt.Columns.Add(StringTable.NameKey(), typeof(string));
             foreach (var t in tables)
