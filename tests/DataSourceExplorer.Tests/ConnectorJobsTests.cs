@@ -244,7 +244,7 @@ public class ConnectorJobsTests
         }
     }
 
-    // No SQL Server, MongoDB or Oracle server runs here: their logic that needs none.
+    // No SQL Server, MongoDB, Cosmos DB or Oracle server runs here: their logic that needs none.
 
     [Fact]
     public async Task SqlServer_quotes_its_sample_and_reports_an_unreachable_server()
@@ -268,6 +268,17 @@ public class ConnectorJobsTests
         Assert.StartsWith("错误", First(await connector.QueryAsync(unbuildable, find)));
         Assert.StartsWith("错误", First(await connector.QueryAsync(unbuildable, connector.GetSampleQuery(null!))));
         Assert.Equal("说明", First(await connector.QueryAsync(unbuildable, "db.orders.drop()")));
+    }
+
+    [Fact]
+    public async Task CosmosDb_parses_its_own_sample_for_hyphenated_names()
+    {
+        // A key that is no Base64 fails where the client is built, which shows the query was understood.
+        const string unbuildable = "AccountUri=https://127.0.0.1:1/;AccountKey=not-base64";
+        var connector = Host.Resolve(DataSourceType.CosmosDb, unbuildable);
+        var sample = connector.GetSampleQuery(new TableInfo { Schema = "shop-db", Name = "orders-2024" });
+        Assert.Equal("SELECT value * FROM shop-db.orders-2024", sample);
+        Assert.StartsWith("Error", (string)(await connector.QueryAsync(unbuildable, sample)).Rows[0][0]);
     }
 
     [Fact]

@@ -253,7 +253,7 @@ public sealed class CosmosDbConnector : IDataSourceConnector
             return DataTableBuilder.FromLines(new[]
             {
                 "Empty query",
-                "Cosmos: SELECT value * [WHERE …] [LIMIT n] FROM [DatabaseId.]ContainerId",
+                "Cosmos: SELECT value * FROM [DatabaseId.]ContainerId [WHERE …] [LIMIT n]",
                 "SELECT value * FROM Items",
                 "show databases|tables"
             });
@@ -295,10 +295,10 @@ public sealed class CosmosDbConnector : IDataSourceConnector
             return tdb;
         }
 
-        // The path allows only word characters and dots, so a name containing a hyphen does not
-        // match and the hint is returned. WHERE must come before LIMIT for both groups to capture.
+        // The path allows word characters, dots and hyphens. WHERE must come before LIMIT for both
+        // groups to capture.
         var match = System.Text.RegularExpressions.Regex.Match(trimmed,
-            @"(?is)select\s+(?:value\s+\*|\*)\s+from\s+(?<path>[\w\.]+)(?:\s+where\s+(?<where>.+?))?(?:\s+limit\s+(?<limit>\d+))?$",
+            @"(?is)select\s+(?:value\s+\*|\*)\s+from\s+(?<path>[\w\.\-]+)(?:\s+where\s+(?<where>.+?))?(?:\s+limit\s+(?<limit>\d+))?$",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
         if (!match.Success)
@@ -306,7 +306,7 @@ public sealed class CosmosDbConnector : IDataSourceConnector
             return DataTableBuilder.FromLines(new[]
             {
                 "hint",
-                "Cosmos: SELECT value * [WHERE …] [LIMIT n] FROM [DatabaseId.]ContainerId",
+                "Cosmos: SELECT value * FROM [DatabaseId.]ContainerId [WHERE …] [LIMIT n]",
                 "SELECT value * FROM Items",
                 "show databases|tables"
             });
@@ -376,6 +376,6 @@ public sealed class CosmosDbConnector : IDataSourceConnector
     /// </summary>
     public string GetSampleQuery(TableInfo table) =>
         table is not null
-            ? $"SELECT value * FROM {table.Schema}.{table.Name} WHERE c.id = '...'"
+            ? $"SELECT value * FROM {table.Schema}.{table.Name}"
             : "SELECT value * FROM Items";
 }
