@@ -241,6 +241,7 @@ public class ConnectorJobsTests
             Assert.Equal("relative_path", columns[2].Name);
             var listing = await connector.QueryAsync(root, sample);
             Assert.Equal(Path.Combine("reports", "q1.csv"), Assert.Single(listing.Rows.Cast<DataRow>())["relative_path"]);
+            Assert.Empty((await connector.QueryAsync(root, sample + " LIMIT 0")).Rows);
         }
     }
 

@@ -66,7 +66,7 @@ internal static class LocalSourceHelpers
 
     /// <summary>
     /// Recognizes an empty query or SHOW TABLES (help text), SELECT * FROM root, and directory or
-    /// file queries with a quoted name; the optional LIMIT is matched but not applied.
+    /// file queries with a quoted name; the optional LIMIT caps a directory listing's rows.
     /// </summary>
     public static DataTable RunQuery(string root, string sql, string connectorName)
     {
@@ -86,7 +86,7 @@ internal static class LocalSourceHelpers
         if (dirMatch.Success)
         {
             var directoryPath = GetRelativeChild(root, dirMatch.Groups["name"].Value);
-            return ListDirectory(root, directoryPath);
+            return ListDirectory(root, directoryPath, int.TryParse(dirMatch.Groups["limit"].Value, out var limit) ? limit : int.MaxValue);
         }
 
         var fileMatch = Regex.Match(trimmed, @"^select\s+\*\s+from\s+file\s+[""'](?<name>[^""']+)[""'](?:\s+limit\s+(?<limit>\d+))?$", RegexOptions.IgnoreCase);
@@ -143,7 +143,7 @@ internal static class LocalSourceHelpers
             }
         };
 
-    private static DataTable ListDirectory(string root, string path)
+    private static DataTable ListDirectory(string root, string path, int limit = int.MaxValue)
     {
         if (!Directory.Exists(path))
         {
@@ -165,6 +165,7 @@ internal static class LocalSourceHelpers
             result.Rows.Add(info.Name, "file", Path.GetRelativePath(rootFull, info.FullName), info.Length, info.LastWriteTimeUtc);
         }
 
+        while (result.Rows.Count > limit) result.Rows.RemoveAt(limit);
         return result;
     }
 
