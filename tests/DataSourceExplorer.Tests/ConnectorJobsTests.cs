@@ -111,6 +111,9 @@ public class ConnectorJobsTests
                 var rows = await connector.QueryAsync(cs, $"SELECT amount FROM {prefix}orders ORDER BY id");
                 Assert.Equal([5, 7, 9], rows.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[0])));
             }
+            // The mainframe adapters' ODBC path finds the columns of a table the driver lists with no schema.
+            var adapter = $"mode=odbc;odbc=\"Driver={{MariaDB Unicode}};Server={my.Server};Port={my.Port};Database={db};Uid={my.UserID};Pwd={my.Password}\"";
+            Assert.Equal(["id", "customer_id", "amount"], (await RunJobs(DataSourceType.VSAM, adapter, "orders")).Columns.Select(c => c.Name));
         }
         finally
         {

@@ -117,10 +117,10 @@ internal static class SchemaReader
             try
             {
                 // The restriction array is catalog, schema, table, column. Null entries leave that
-                // part unfiltered.
+                // part unfiltered, so an empty schema is passed as null.
                 columns = connection.GetSchema(
                     "Columns",
-                    new[] { null!, table.Schema!, table.Name!, null! });
+                    new[] { null!, string.IsNullOrEmpty(table.Schema) ? null! : table.Schema, table.Name!, null! });
             }
             catch
             {
