@@ -15,7 +15,7 @@ namespace DataSourceExplorer.Tests;
 /// Connectors whose servers Debian does not ship, run through the engine's composition against
 /// their stand-ins: moto's server (S3), azurite (Azure Blob, ADLS) and the HTTP stand-ins
 /// in stubs/ (CouchDB, Elasticsearch, InfluxDB 2), on data each test provides. Where no stand-in
-/// exists (ArangoDB), a loopback listener records what the connector sends.
+/// exists (ArangoDB, a mainframe REST gateway), a loopback listener records what the connector sends.
 /// </summary>
 public class StandInConnectorTests
 {
@@ -144,6 +144,15 @@ public class StandInConnectorTests
         Assert.Equal("orders", Assert.Single((await connector.QueryAsync(cs, "LIST COLLECTIONS")).Rows.Cast<DataRow>())["name"]);
         Assert.Equal(3L, (await connector.QueryAsync(cs, "AQL FOR d IN orders RETURN d")).Rows[0]["qty"]);
         Assert.Contains("""/_db/_system/_api/cursor {"query":"FOR d IN orders RETURN d","batchSize":1000}""", server.Requests);
+    }
+
+    [Fact]
+    public async Task Mainframe_rest_adapter_reads_the_table_path_of_a_top_query()
+    {
+        using var server = new Recorder(path => path == "/api/orders" ? """{"rows":[{"id":1},{"id":2},{"id":3}]}""" : null);
+        var cs = server.Address + "api";
+        var rows = await Host.Resolve(DataSourceType.CICS, cs).QueryAsync(cs, "SELECT TOP 2 * FROM [orders]");
+        Assert.Equal([1L, 2L], rows.Rows.Cast<DataRow>().Select(r => r["id"]));
     }
 
     [Fact]

@@ -277,15 +277,17 @@ internal sealed class DataSourceClient : IDisposable
 
         // Only this exact shape matches: no column list, no WHERE, a single table token. Any other
         // statement falls through to the POST below.
-        var selectTablePattern = @"^\s*SELECT\s+TOP\s+\d+\s+\*\s+FROM\s+(?<table>\[[^\]]+\]|[^\s]+)\s*;?$";
+        var selectTablePattern = @"^\s*SELECT\s+TOP\s+(?<top>\d+)\s+\*\s+FROM\s+(?:\[(?<table>[^\]]+)\]|(?<table>[^\s]+))\s*;?$";
         // The trailing semicolon is stripped before matching; a "SELECT TOP n * FROM x" query is
-        // not sent to the query endpoint but turned into a GET of the table token itself, brackets
-        // included, as a relative path.
+        // not sent to the query endpoint but turned into a GET of the table name, without its
+        // brackets, as a relative path, and at most n of the rows it returns are kept.
         var match = Regex.Match(trimmedSql.TrimEnd(';'), selectTablePattern, RegexOptions.IgnoreCase);
         if (match.Success)
         {
             using var tableDoc = await GetJsonAsync(match.Groups["table"].Value).ConfigureAwait(false);
-            return ParseQueryResult(StringTable.QueryResultTableName(), tableDoc.RootElement);
+            var rows = ParseQueryResult(StringTable.QueryResultTableName(), tableDoc.RootElement);
+            if (int.TryParse(match.Groups["top"].Value, out var top)) while (rows.Rows.Count > top) rows.Rows.RemoveAt(top);
+            return rows;
         }
 
         var path = ConfigReader.GetFirstValue(_optionsMap, "QueryPath", "SqlPath", "ExecuteQueryPath") ?? StringTable.DefaultQueryPath();
