@@ -1,3 +1,5 @@
+using DataSourceExplorer.Services;
+
 namespace DataSourceExplorer.App.Tests;
 
 /// <summary>Discovery through the orchestrator with the built-in providers the main window registers.</summary>
@@ -37,6 +39,7 @@ public class DiscoveryTests
         Assert.Equal(folder, root.DisplayName);
         Assert.Contains(Flatten(root.Children), node => node.ConnectionString == "db-orders");
         Assert.Contains(Flatten(root.Children), node => node.ConnectionString == "db-ini");
+        Assert.Contains(await new FileSystemConnector().ListTablesAsync(root.Children[0].ConnectionString!), table => table.Name == "odbc.ini");
     }
 
     [Fact]

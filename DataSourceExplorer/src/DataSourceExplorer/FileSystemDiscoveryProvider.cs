@@ -58,7 +58,7 @@ public sealed class FileSystemDiscoveryProvider : IDataSourceDiscoveryProvider
                 Kind = "Datei.Ordner",
                 Subtitle = "laufende Dateien",
                 Description = target,
-                ConnectionString = "file:///" + target
+                ConnectionString = "folder:" + target
             };
             folderNode.Properties["Pfad"] = target;
             root.Children.Add(folderNode);
@@ -72,7 +72,7 @@ public sealed class FileSystemDiscoveryProvider : IDataSourceDiscoveryProvider
                 Kind = "Datei.Ordner",
                 Subtitle = "direkt ausgewählte Datei",
                 Description = target,
-                ConnectionString = "file:///" + target
+                ConnectionString = "file:" + target
             };
             fileSelectionNode.Properties["Pfad"] = target;
             root.Children.Add(fileSelectionNode);
