@@ -31,7 +31,7 @@ public class DiscoveryTests
     public async Task A_folder_target_lists_the_connection_values_found_in_its_files()
     {
         var folder = Directory.CreateTempSubdirectory("dse-discovery").FullName;
-        File.WriteAllText(Path.Combine(folder, "app.config"), "<add connectionString=\"Server=db-orders;Database=shop\" />");
+        File.WriteAllText(Path.Combine(folder, "app.config"), "<add connectionString=\"Server=db-orders;Database=shop\" />\n<add connectionString=\"Server=myaccount.snowflakecomputing.com\" />");
         File.WriteAllText(Path.Combine(folder, "odbc.ini"), "[shop]\nserver=db-ini\ndatabase=shop\n");
 
         var root = Assert.Single(await CreateOrchestrator().DiscoverAsync(new DiscoveryRequest { Kind = TargetKind.Directory, Target = folder }));
@@ -39,6 +39,7 @@ public class DiscoveryTests
         Assert.Equal(folder, root.DisplayName);
         Assert.Contains(Flatten(root.Children), node => node.ConnectionString == "db-orders");
         Assert.Contains(Flatten(root.Children), node => node.ConnectionString == "db-ini");
+        Assert.Equal(DataSourceType.Snowflake, Assert.Single(Flatten(root.Children), node => node.ConnectionString == "myaccount.snowflakecomputing.com").Type);
         Assert.Contains(await new FileSystemConnector().ListTablesAsync(root.Children[0].ConnectionString!), table => table.Name == "odbc.ini");
     }
 

@@ -402,9 +402,13 @@ public sealed class FileSystemDiscoveryProvider : IDataSourceDiscoveryProvider
                 }
             }
         }
-        if (normalized.Contains("oracle") || normalized.Contains("snowflake"))
+        if (normalized.Contains("oracle"))
         {
             return DataSourceType.Oracle;
+        }
+        if (normalized.Contains("snowflake"))
+        {
+            return DataSourceType.Snowflake;
         }
         if (normalized.Contains("databricks") && normalized.Contains("sql") && normalized.Contains("warehouse"))
         {
