@@ -32,13 +32,15 @@ public class DiscoveryTests
     {
         var folder = Directory.CreateTempSubdirectory("dse-discovery").FullName;
         File.WriteAllText(Path.Combine(folder, "app.config"), "<add connectionString=\"Server=db-orders;Database=shop\" />\n<add connectionString=\"Server=myaccount.snowflakecomputing.com\" />");
-        File.WriteAllText(Path.Combine(folder, "odbc.ini"), "[shop]\nserver=db-ini\ndatabase=shop\n");
+        File.WriteAllText(Path.Combine(folder, "odbc.ini"), "[shop]\nserver=db-ini\ndatabase=shop\nDataSource=dbhost:1521/ORCL\nDataSource=C:\\data\\shop.accdb\n");
 
         var root = Assert.Single(await CreateOrchestrator().DiscoverAsync(new DiscoveryRequest { Kind = TargetKind.Directory, Target = folder }));
 
         Assert.Equal(folder, root.DisplayName);
         Assert.Contains(Flatten(root.Children), node => node.ConnectionString == "db-orders");
         Assert.Contains(Flatten(root.Children), node => node.ConnectionString == "db-ini");
+        Assert.Contains(Flatten(root.Children), node => node.ConnectionString == "dbhost:1521/ORCL");
+        Assert.Contains(Flatten(root.Children), node => node.ConnectionString == @"C:\data\shop.accdb");
         Assert.Equal(DataSourceType.Snowflake, Assert.Single(Flatten(root.Children), node => node.ConnectionString == "myaccount.snowflakecomputing.com").Type);
         Assert.Contains(await new FileSystemConnector().ListTablesAsync(root.Children[0].ConnectionString!), table => table.Name == "odbc.ini");
     }

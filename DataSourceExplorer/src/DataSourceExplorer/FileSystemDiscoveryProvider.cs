@@ -269,8 +269,7 @@ public sealed class FileSystemDiscoveryProvider : IDataSourceDiscoveryProvider
 
     private static IEnumerable<(string key, string value)> ParseOdbcProperties(string text)
     {
-        // Text is split on colons as well as newlines, so each piece is treated as its own line.
-        foreach (var rawLine in text.Split(new[] { ":", "\n" }, StringSplitOptions.RemoveEmptyEntries))
+        foreach (var rawLine in text.Split('\n', StringSplitOptions.RemoveEmptyEntries))
         {
             var line = rawLine.Trim();
             // Lines starting with ';' or '#' are treated as comments.
