@@ -33,6 +33,7 @@ public class DiscoveryTests
         var folder = Directory.CreateTempSubdirectory("dse-discovery").FullName;
         File.WriteAllText(Path.Combine(folder, "app.config"), "<add connectionString=\"Server=db-orders;Database=shop\" />\n<add connectionString=\"Server=myaccount.snowflakecomputing.com\" />");
         File.WriteAllText(Path.Combine(folder, "odbc.ini"), "[shop]\nserver=db-ini\ndatabase=shop\nDataSource=dbhost:1521/ORCL\nDataSource=C:\\data\\shop.accdb\n");
+        File.WriteAllText(Path.Combine(folder, "sales.dsn"), "[ODBC]\nSERVER=sqlprod01\n");
 
         var root = Assert.Single(await CreateOrchestrator().DiscoverAsync(new DiscoveryRequest { Kind = TargetKind.Directory, Target = folder }));
 
@@ -41,6 +42,7 @@ public class DiscoveryTests
         Assert.Contains(Flatten(root.Children), node => node.ConnectionString == "db-ini");
         Assert.Contains(Flatten(root.Children), node => node.ConnectionString == "dbhost:1521/ORCL");
         Assert.Contains(Flatten(root.Children), node => node.ConnectionString == @"C:\data\shop.accdb");
+        Assert.Contains(Flatten(root.Children), node => node.ConnectionString == "sqlprod01");
         Assert.Equal(DataSourceType.Snowflake, Assert.Single(Flatten(root.Children), node => node.ConnectionString == "myaccount.snowflakecomputing.com").Type);
         Assert.Contains(await new FileSystemConnector().ListTablesAsync(root.Children[0].ConnectionString!), table => table.Name == "odbc.ini");
     }

@@ -194,8 +194,8 @@ public sealed class FileSystemDiscoveryProvider : IDataSourceDiscoveryProvider
             return node;
         }
 
-        // A .dsn file is parsed as JSON only. The regex and key=value scans are not applied to it.
-        if (filePath.EndsWith(".dsn", StringComparison.OrdinalIgnoreCase))
+        // A JSON .dsn file is parsed as JSON only; one in INI form goes on to the scans below.
+        if (filePath.EndsWith(".dsn", StringComparison.OrdinalIgnoreCase) && rawText.TrimStart().StartsWith('{'))
         {
             foreach (var keyValue in ParseDsn(rawText))
             {
