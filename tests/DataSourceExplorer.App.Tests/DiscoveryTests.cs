@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using DataSourceExplorer.Services;
 
 namespace DataSourceExplorer.App.Tests;
@@ -45,6 +47,18 @@ public class DiscoveryTests
         Assert.Contains(Flatten(root.Children), node => node.ConnectionString == "sqlprod01");
         Assert.Equal(DataSourceType.Snowflake, Assert.Single(Flatten(root.Children), node => node.ConnectionString == "myaccount.snowflakecomputing.com").Type);
         Assert.Contains(await new FileSystemConnector().ListTablesAsync(root.Children[0].ConnectionString!), table => table.Name == "odbc.ini");
+    }
+
+    [Fact]
+    public async Task The_Oracle_probe_brackets_an_IPv6_host_in_its_data_source()
+    {
+        using var listener = new TcpListener(IPAddress.IPv6Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        var nodes = Flatten(await new OracleProbeDiscoveryProvider().DiscoverAsync(new DiscoveryRequest { Kind = TargetKind.Host, Target = $"[::1]:{port}" }));
+
+        Assert.Contains(nodes, node => node.ConnectionString == $"Data Source=[::1]:{port};");
     }
 
     [Fact]

@@ -191,13 +191,15 @@ public sealed class OracleProbeDiscoveryProvider : IDataSourceDiscoveryProvider
 
     private static DataSourceNode CreateHostTcpNode(string host, int port, string? service)
     {
+        // An IPv6 host is bracketed, as Easy Connect reads it: "[::1]:1521".
+        var endpoint = host.Contains(':') ? $"[{host}]:{port}" : $"{host}:{port}";
         var display = !string.IsNullOrWhiteSpace(service)
-            ? $"{host}:{port}/{service}"
-            : $"{host}:{port}";
+            ? $"{endpoint}/{service}"
+            : endpoint;
 
         var connectionString = !string.IsNullOrWhiteSpace(service)
-            ? $"Data Source={host}:{port}/{service};"
-            : $"Data Source={host}:{port};";
+            ? $"Data Source={endpoint}/{service};"
+            : $"Data Source={endpoint};";
 
         var node = new DataSourceNode
         {
