@@ -10,6 +10,7 @@ using AppUpdates;
 using DataSourceExplorer.Licensing;
 using DataSourceExplorer.Services;
 using DataSourceExplorer.Views;
+using Localization;
 
 namespace DataSourceExplorer;
 
@@ -475,6 +476,22 @@ public sealed class NodeBadgeBackgroundConverter : IValueConverter
         }
 
         return null;
+    }
+
+    /// <summary>
+    /// Endpoint-check statuses, grouped as the status foreground groups them: ok gets light green,
+    /// warning amber and error red. Other statuses give null, so the caller chooses its fallback.
+    /// </summary>
+    internal static Brush? ResolveStatusBrush(string? status)
+    {
+        string token = NormalizeRoleToken(status);
+        return token switch
+        {
+            _ when token == ResourceStrings.ac() || token == ResourceStrings.aD() || token == ResourceStrings.ad() => BrushPk,
+            _ when token == ResourceStrings.af() || token == ResourceStrings.aE() => BrushFk,
+            _ when token == ResourceStrings.aG() || token == ResourceStrings.ae() || token == ResourceStrings.aF() => BrushUnique,
+            _ => null
+        };
     }
 
     private static Brush ResolveBrush(string key, Brush fallback)

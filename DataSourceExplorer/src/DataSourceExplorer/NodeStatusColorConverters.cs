@@ -33,7 +33,7 @@ public sealed class NodeStatusBackgroundConverter : IValueConverter
 
         // Shares the status-to-brush mapping with the badge converter. Statuses it does not know
         // get the default background.
-        return NodeBadgeBackgroundConverter.ResolveBadgeBrush(status) ?? DefaultBackgroundBrush;
+        return NodeBadgeBackgroundConverter.ResolveStatusBrush(status) ?? DefaultBackgroundBrush;
     }
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
