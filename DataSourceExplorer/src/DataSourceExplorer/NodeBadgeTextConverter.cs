@@ -34,9 +34,9 @@ public sealed class NodeBadgeTextConverter : IValueConverter
             return ResourceStrings.ag();
         }
 
-        // An untyped source marked custom gets its own badge. An untyped source not marked custom
-        // falls through to the switch, where None has no case and gets the default.
-        if (vm.Type == DataSourceType.None && vm.IsCustomDataSource)
+        // An untyped or undetected (Unknown) source marked custom gets its own badge. One not marked
+        // custom falls through to the switch, where neither has a case and gets the default.
+        if (vm.Type is DataSourceType.None or DataSourceType.Unknown && vm.IsCustomDataSource)
         {
             return ResourceStrings.aI();
         }
