@@ -4,7 +4,7 @@ using Microsoft.Data.Sqlite;
 
 namespace DataSourceExplorer.App.Tests;
 
-/// <summary>A deployable set generated for a SQLite source routed into PostgreSQL, its package run, and its deployment to a path.</summary>
+/// <summary>A deployable set generated for a SQLite source routed into PostgreSQL and a folder's nested file, its package run, and its deployment to a path.</summary>
 public class DeployableGeneratorTests
 {
     private static readonly string Postgres = Environment.GetEnvironmentVariable("DSE_TEST_POSTGRES") ?? "Host=127.0.0.1;Port=5432;Username=dse;Password=dse;Database=dse";
@@ -54,6 +54,18 @@ public class DeployableGeneratorTests
             }
         };
         var entries = new List<CatalogSelectionItem> { new() { DataSourceName = "Shop", DataSourceType = "SQLite", TableKind = "Table", Name = "orders", Fields = ["customer", "total"] } };
+        // A folder source's nested file beside a same-named root file, selected in the main window as the catalog keeps it.
+        var files = Directory.CreateDirectory(Path.Combine(work, "files", "2024")).Parent!.FullName;
+        File.WriteAllText(Path.Combine(files, "x.csv"), "id\nroot\n");
+        File.WriteAllText(Path.Combine(files, "2024", "x.csv"), "id\nnested\n");
+        var folderName = "Files" + Guid.NewGuid().ToString("N");
+        request.ConnectionStringsByName[folderName] = "folder:" + files;
+        var vm = new MainViewModel();
+        vm.RootNodes.Add(vm.SelectedNode = new DataSourceNodeViewModel(new DataSourceNode { DisplayName = folderName, Type = DataSourceType.FileSystem, Kind = NodeKinds.DataSource, ConnectionString = "folder:" + files }, null));
+        var connector = new ConnectorRegistry().Resolve(DataSourceType.FileSystem, "folder:" + files)!;
+        vm.SelectedTable = Assert.Single(await connector.ListTablesAsync("folder:" + files), table => table.Schema == "2024");
+        vm.SetCatalogSelectionForCurrentObject(await connector.ListColumnsAsync("folder:" + files, vm.SelectedTable));
+        entries.Add(Assert.Single(CatalogStore.Load(), entry => entry.DataSourceName == folderName));
         var progress = new List<DeployableGenerationProgress>();
 
         var result = await new DeployableGenerator().GenerateAsync(request, entries, null, new SyncProgress(progress.Add));
@@ -69,8 +81,9 @@ public class DeployableGeneratorTests
         Assert.Equal(["customer,total", "Ann,10.5", "\"Bo, Jr.\",20", "Cy,30", "Di,40", "Ed,50"], File.ReadAllLines(Path.Combine(results, "Shop_orders.csv")));
         Assert.Contains("\"Rows\": 5", File.ReadAllText(Path.Combine(results, "lineage.json")));
         Assert.Equal("Ann|Bo, Jr.|Cy|Di|Ed", await Routed());
+        Assert.Equal(["id", "nested"], File.ReadAllLines(Path.Combine(results, folderName + "_2024_x_csv.csv")));
         // The run results window lists the run's files with their type and size.
-        Assert.Equal([("CSV", true), ("Excel workbook", true)], new DeployableRunResultsViewModel(results).Files.Select(f => (f.FileType, f.SizeText.EndsWith(" B") || f.SizeText.EndsWith(" KB"))));
+        Assert.Equal([("CSV", true), ("Excel workbook", true), ("CSV", true), ("Excel workbook", true)], new DeployableRunResultsViewModel(results).Files.Select(f => (f.FileType, f.SizeText.EndsWith(" B") || f.SizeText.EndsWith(" KB"))));
         File.WriteAllText(Path.Combine(results, "run.lease"), "left by a killed run");
         var second = RunPackage(linux.OutputPath, results);
         Assert.Equal(0, second.ExitCode);
