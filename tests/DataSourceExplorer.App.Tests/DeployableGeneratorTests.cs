@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using ClosedXML.Excel;
 using DataSourceExplorer.Services;
 using Microsoft.Data.Sqlite;
 
@@ -82,8 +83,14 @@ public class DeployableGeneratorTests
         Assert.Contains("\"Rows\": 5", File.ReadAllText(Path.Combine(results, "lineage.json")));
         Assert.Equal("Ann|Bo, Jr.|Cy|Di|Ed", await Routed());
         Assert.Equal(["id", "nested"], File.ReadAllLines(Path.Combine(results, folderName + "_2024_x_csv.csv")));
-        // The run results window lists the run's files with their type and size.
-        Assert.Equal([("CSV", true), ("Excel workbook", true), ("CSV", true), ("Excel workbook", true)], new DeployableRunResultsViewModel(results).Files.Select(f => (f.FileType, f.SizeText.EndsWith(" B") || f.SizeText.EndsWith(" KB"))));
+        // The run results window lists the run's files with their type and size, and a macro workbook's sheets as a workbook's.
+        using (var workbook = new XLWorkbook(Path.Combine(results, "Shop_orders.xlsx")))
+            workbook.SaveAs(Path.Combine(results, "Shop_orders.xlsm"));
+        var listed = new DeployableRunResultsViewModel(results).Files;
+        Assert.Equal([("CSV", true), ("Excel workbook", true), ("CSV", true), ("Excel macro workbook", true), ("Excel workbook", true)], listed.Select(f => (f.FileType, f.SizeText.EndsWith(" B") || f.SizeText.EndsWith(" KB"))));
+        var macro = listed.Single(f => f.DisplayName == "Shop_orders.xlsm");
+        Assert.Equal(("Shop_orders", 5), (Assert.Single(macro.Sheets).Name, macro.Sheets[0].RowCount));
+        Assert.Contains("Bo, Jr.", macro.PreviewText);
         File.WriteAllText(Path.Combine(results, "run.lease"), "left by a killed run");
         var second = RunPackage(linux.OutputPath, results);
         Assert.Equal(0, second.ExitCode);

@@ -237,12 +237,8 @@ public sealed class DeployableRunResultsViewModel : ViewModelBase
         {
             if (path.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
                 return BuildCsvPreview(path);
-            if (path.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase))
+            if (IsWorkbook(path))
                 return BuildExcelPreview(path);
-            if (path.EndsWith(".xlsm", StringComparison.OrdinalIgnoreCase)
-                || path.EndsWith(".xltm", StringComparison.OrdinalIgnoreCase)
-                || path.EndsWith(".xltx", StringComparison.OrdinalIgnoreCase))
-                return BuildExcelPackagePreview(path);
         }
         catch (Exception ex)
         {
@@ -257,12 +253,6 @@ public sealed class DeployableRunResultsViewModel : ViewModelBase
         var lines = File.ReadLines(path).Take(40);
         return string.Join(Environment.NewLine, lines);
     }
-
-    /// <summary>
-    /// This reads the package as lines of text rather than as a workbook.
-    /// </summary>
-    private static string BuildExcelPackagePreview(string path) =>
-        string.Join(Environment.NewLine, File.ReadLines(path).Take(120));
 
     private static string BuildExcelPreview(string path)
     {
@@ -297,8 +287,8 @@ public sealed class DeployableRunResultsViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Builds one sheet for a CSV and one per worksheet for .xlsx. Other types get no sheets, and
-    /// any read failure also leaves the list empty, so the panel falls back to the text preview.
+    /// Builds one sheet for a CSV and one per worksheet for a workbook (.xlsx, .xlsm, .xltm, .xltx). Other types get no
+    /// sheets, and any read failure also leaves the list empty, so the panel falls back to the text preview.
     /// </summary>
     private static ObservableCollection<DeployableOutputSheetViewModel> LoadSheets(string path)
     {
@@ -315,7 +305,7 @@ public sealed class DeployableRunResultsViewModel : ViewModelBase
                     RowCount = table.Rows.Count
                 });
             }
-            else if (path.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase))
+            else if (IsWorkbook(path))
             {
                 using var workbook = new XLWorkbook(path);
                 foreach (var worksheet in workbook.Worksheets)
@@ -336,6 +326,8 @@ public sealed class DeployableRunResultsViewModel : ViewModelBase
 
         return sheets;
     }
+
+    private static bool IsWorkbook(string path) => Path.GetExtension(path).ToLowerInvariant() is ".xlsx" or ".xlsm" or ".xltm" or ".xltx";
 
     private static DataTable ReadCsvTable(string path)
     {
