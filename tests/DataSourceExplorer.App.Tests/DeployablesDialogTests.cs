@@ -27,13 +27,13 @@ public class DeployablesDialogTests
     public void The_last_confirmed_choices_are_applied_when_the_dialog_opens_again()
     {
         var folder = Directory.CreateTempSubdirectory("dse-job").FullName;
-        var confirmed = new GenerateDeployablesViewModel { OutputFolder = folder, MaxRowsPerObject = 42, GenerateExcel = false, RidLinuxArm64 = true };
+        var confirmed = new GenerateDeployablesViewModel { OutputFolder = folder, MaxRowsPerObject = 42, GenerateExcel = false, RidLinuxArm64 = true, DestinationRoutingEnabled = true, EnableResumeFromCheckpoint = true };
         confirmed.SelectedDestinationPreset = confirmed.AvailableDestinationPresets.Last();
         Services.GenerateDeployablesJobConfigurationStore.Save(confirmed);
 
         var reopened = new GenerateDeployablesViewModel();
         Assert.True(Services.GenerateDeployablesJobConfigurationStore.TryApplySavedConfiguration(reopened));
-        Assert.Equal((folder, 42, false, true), (reopened.OutputFolder, reopened.MaxRowsPerObject, reopened.GenerateExcel, reopened.RidLinuxArm64));
+        Assert.Equal((folder, 42, false, true, true), (reopened.OutputFolder, reopened.MaxRowsPerObject, reopened.GenerateExcel, reopened.RidLinuxArm64, reopened.EnableResumeFromCheckpoint));
         Assert.Equal(confirmed.DestinationTargetSystem, reopened.DestinationTargetSystem);
     }
 }

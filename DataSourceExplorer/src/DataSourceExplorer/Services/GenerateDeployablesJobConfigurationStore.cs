@@ -58,6 +58,8 @@ public static class GenerateDeployablesJobConfigurationStore
             ?? dialog.SelectedDestinationPreset;
         foreach (var (saved, shown) in SharedSettings().Where(pair => pair.Dialog.GetSetMethod() is not null))
             shown.SetValue(dialog, saved.GetValue(settings) ?? shown.GetValue(dialog));
+        // Resume is only kept once routing and its write mode, applied after it above, allow it.
+        dialog.EnableResumeFromCheckpoint = settings.EnableResumeFromCheckpoint;
         if (OperatingSystem.IsWindows())
         {
             dialog.DestinationConnectionString = Unprotect(settings.DestinationConnectionStringProtected);
