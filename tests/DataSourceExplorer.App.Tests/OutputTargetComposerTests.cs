@@ -5,10 +5,10 @@ namespace DataSourceExplorer.App.Tests;
 /// <summary>The composer's duplicate handling and validation over data-catalog fields.</summary>
 public class OutputTargetComposerTests
 {
-    private static MainViewModel.DataCatalogEntry Field(string name) => new()
+    private static MainViewModel.DataCatalogEntry Field(string name, string source = "shop") => new()
     {
-        DataSourceType = nameof(DataSourceType.FileSystem), DataSourceName = "shop", TableOrDocument = "orders", SelectedFieldOrDocument = name, FieldName = name,
-        DataType = "TEXT", Key = new MainViewModel.TableKey(DataSourceType.FileSystem, "shop", "TABLE", string.Empty, "orders")
+        DataSourceType = nameof(DataSourceType.FileSystem), DataSourceName = source, TableOrDocument = "orders", SelectedFieldOrDocument = name, FieldName = name,
+        DataType = "TEXT", Key = new MainViewModel.TableKey(DataSourceType.FileSystem, source, "TABLE", string.Empty, "orders")
     };
 
     [Fact]
@@ -41,5 +41,13 @@ public class OutputTargetComposerTests
         composer.AddTarget();
         composer.SelectedTarget = target;
         Assert.Null(composer.SelectedTargetObject);
+
+        // The same table and field from two data sources map into one object once the second's target field is renamed.
+        var twoSources = new OutputTargetComposerViewModel([Field("id"), Field("id", "west")], []);
+        var merged = twoSources.SelectedTargetObject!;
+        Assert.Equal(2, twoSources.AddMappings(twoSources.AvailableFields, merged, Mode.Skip));
+        merged.Mappings[1].TargetField = "west_id";
+        twoSources.RefreshValidation();
+        Assert.True(twoSources.CanSave, string.Join("; ", twoSources.ValidationIssues));
     }
 }

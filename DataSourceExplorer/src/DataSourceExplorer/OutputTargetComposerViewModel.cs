@@ -776,13 +776,7 @@ public sealed class OutputTargetComposerViewModel : ViewModelBase
                         yield return string.Format(Text(AppSettings.OutputValidationDuplicateMappingTarget), targetLabel, outputObject.Name, targetField);
                     }
 
-                    // The duplicate source check uses table and field only, so the same table and
-                    // field from two data sources is reported as a duplicate here.
-                    var sourceKey = string.Join(AppSettings.Pipe, new[]
-                    {
-                        (mapping.SourceTableOrDocument ?? string.Empty).Trim(),
-                        (mapping.SourceFieldOrDocument ?? string.Empty).Trim()
-                    });
+                    var sourceKey = GetMappingSourceKey(mapping) + AppSettings.Pipe + (mapping.SourceFieldOrDocument ?? string.Empty).Trim();
                     if (!mappingSources.Add(sourceKey))
                     {
                         yield return string.Format(Text(AppSettings.OutputValidationDuplicateMappingSource), targetLabel, outputObject.Name, mapping.SourceTableOrDocument, mapping.SourceFieldOrDocument);
