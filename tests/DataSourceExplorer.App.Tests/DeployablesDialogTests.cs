@@ -16,11 +16,25 @@ public class DeployablesDialogTests
         dialog.UseSavedOutputTarget = true;
         var route = Assert.Single(dialog.DestinationRouteItems);
         Assert.Equal("Orders", route.DestinationObjectName);
+        var heard = new List<string>();
+        dialog.PropertyChanged += (_, e) => heard.Add(e.PropertyName!);
         route.DestinationObjectName = "SalesOrders";
+        Assert.Contains(nameof(dialog.DeployablesReadinessHint), heard);
 
         dialog.SelectedDestinationPreset = dialog.AvailableDestinationPresets.First(p => p != dialog.SelectedDestinationPreset);
 
         Assert.Equal("SalesOrders", Assert.Single(dialog.DestinationRouteItems).DestinationObjectName);
+    }
+
+    [Fact]
+    public void The_readiness_title_and_hint_follow_the_deployment_settings()
+    {
+        var dialog = new GenerateDeployablesViewModel { OutputFolder = Directory.CreateTempSubdirectory("dse-ready").FullName };
+        var heard = new List<string>();
+        dialog.PropertyChanged += (_, e) => heard.Add(e.PropertyName!);
+        dialog.DeployAfterGeneration = true;
+        Assert.False(dialog.CanGenerate);
+        Assert.Subset(heard.ToHashSet(), new HashSet<string> { nameof(dialog.DeployablesReadinessTitle), nameof(dialog.DeployablesReadinessHint) });
     }
 
     [Fact]

@@ -985,6 +985,7 @@ public sealed class GenerateDeployablesViewModel : ViewModelBase
         {
             RaiseSelectionDependentProperties();
             Raise(nameof(CanGenerate));
+            RaiseReadinessProperties();
         }
     }
 
@@ -1095,33 +1096,33 @@ public sealed class GenerateDeployablesViewModel : ViewModelBase
     public bool RidWinArm64 { get => ridWinArm64; set { if (Set(ref ridWinArm64, value, nameof(RidWinArm64))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
     public bool RidLinuxX64 { get => ridLinuxX64; set { if (Set(ref ridLinuxX64, value, nameof(RidLinuxX64))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
     public bool RidLinuxArm64 { get => ridLinuxArm64; set { if (Set(ref ridLinuxArm64, value, nameof(RidLinuxArm64))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
-    public bool DeployAfterGeneration { get => deployAfterGeneration; set { if (Set(ref deployAfterGeneration, value, nameof(DeployAfterGeneration))) { Raise(nameof(DeploymentSummaryText)); Raise(nameof(CanGenerate)); } } }
-    public bool DeployWindowsAfterGeneration { get => deployWindowsAfterGeneration; set { if (Set(ref deployWindowsAfterGeneration, value, nameof(DeployWindowsAfterGeneration))) { Raise(nameof(DeploymentSummaryText)); Raise(nameof(CanGenerate)); } } }
-    public string WindowsDeploymentPath { get => windowsDeploymentPath; set { if (Set(ref windowsDeploymentPath, value ?? string.Empty, nameof(WindowsDeploymentPath))) { Raise(nameof(DeploymentSummaryText)); Raise(nameof(CanGenerate)); } } }
-    public bool DeployLinuxAfterGeneration { get => deployLinuxAfterGeneration; set { if (Set(ref deployLinuxAfterGeneration, value, nameof(DeployLinuxAfterGeneration))) { Raise(nameof(DeploymentSummaryText)); Raise(nameof(CanGenerate)); } } }
-    public string LinuxDeploymentHost { get => linuxDeploymentHost; set { if (Set(ref linuxDeploymentHost, value ?? string.Empty, nameof(LinuxDeploymentHost))) Raise(nameof(CanGenerate)); } }
-    public string LinuxDeploymentUser { get => linuxDeploymentUser; set { if (Set(ref linuxDeploymentUser, value ?? string.Empty, nameof(LinuxDeploymentUser))) Raise(nameof(CanGenerate)); } }
+    public bool DeployAfterGeneration { get => deployAfterGeneration; set { if (Set(ref deployAfterGeneration, value, nameof(DeployAfterGeneration))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public bool DeployWindowsAfterGeneration { get => deployWindowsAfterGeneration; set { if (Set(ref deployWindowsAfterGeneration, value, nameof(DeployWindowsAfterGeneration))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string WindowsDeploymentPath { get => windowsDeploymentPath; set { if (Set(ref windowsDeploymentPath, value ?? string.Empty, nameof(WindowsDeploymentPath))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public bool DeployLinuxAfterGeneration { get => deployLinuxAfterGeneration; set { if (Set(ref deployLinuxAfterGeneration, value, nameof(DeployLinuxAfterGeneration))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string LinuxDeploymentHost { get => linuxDeploymentHost; set { if (Set(ref linuxDeploymentHost, value ?? string.Empty, nameof(LinuxDeploymentHost))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string LinuxDeploymentUser { get => linuxDeploymentUser; set { if (Set(ref linuxDeploymentUser, value ?? string.Empty, nameof(LinuxDeploymentUser))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
     /// <summary>
     /// The SSH port is clamped to 1–65535, so 0 is stored as 1 and 70000 as 65535.
     /// </summary>
-    public int LinuxDeploymentPort { get => linuxDeploymentPort; set { if (Set(ref linuxDeploymentPort, Math.Clamp(value, 1, 65535), nameof(LinuxDeploymentPort))) Raise(nameof(CanGenerate)); } }
-    public string LinuxDeploymentPath { get => linuxDeploymentPath; set { if (Set(ref linuxDeploymentPath, value ?? string.Empty, nameof(LinuxDeploymentPath))) Raise(nameof(CanGenerate)); } }
+    public int LinuxDeploymentPort { get => linuxDeploymentPort; set { if (Set(ref linuxDeploymentPort, Math.Clamp(value, 1, 65535), nameof(LinuxDeploymentPort))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string LinuxDeploymentPath { get => linuxDeploymentPath; set { if (Set(ref linuxDeploymentPath, value ?? string.Empty, nameof(LinuxDeploymentPath))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
     public string LinuxDeploymentIdentityFile { get => linuxDeploymentIdentityFile; set => Set(ref linuxDeploymentIdentityFile, value ?? string.Empty, nameof(LinuxDeploymentIdentityFile)); }
-    public bool DeployAwsAfterGeneration { get => deployAwsAfterGeneration; set { if (Set(ref deployAwsAfterGeneration, value, nameof(DeployAwsAfterGeneration))) { Raise(nameof(DeploymentSummaryText)); Raise(nameof(CanGenerate)); } } }
-    public string AwsRegion { get => awsRegion; set { if (Set(ref awsRegion, value ?? string.Empty, nameof(AwsRegion))) Raise(nameof(CanGenerate)); } }
-    public string AwsAccountId { get => awsAccountId; set { if (Set(ref awsAccountId, value ?? string.Empty, nameof(AwsAccountId))) Raise(nameof(CanGenerate)); } }
-    public string AwsEcrRepository { get => awsEcrRepository; set { if (Set(ref awsEcrRepository, value ?? string.Empty, nameof(AwsEcrRepository))) Raise(nameof(CanGenerate)); } }
-    public string AwsEcsCluster { get => awsEcsCluster; set { if (Set(ref awsEcsCluster, value ?? string.Empty, nameof(AwsEcsCluster))) Raise(nameof(CanGenerate)); } }
-    public string AwsSubnets { get => awsSubnets; set { if (Set(ref awsSubnets, value ?? string.Empty, nameof(AwsSubnets))) Raise(nameof(CanGenerate)); } }
-    public string AwsSecurityGroups { get => awsSecurityGroups; set { if (Set(ref awsSecurityGroups, value ?? string.Empty, nameof(AwsSecurityGroups))) Raise(nameof(CanGenerate)); } }
-    public string AwsExecutionRoleArn { get => awsExecutionRoleArn; set { if (Set(ref awsExecutionRoleArn, value ?? string.Empty, nameof(AwsExecutionRoleArn))) Raise(nameof(CanGenerate)); } }
+    public bool DeployAwsAfterGeneration { get => deployAwsAfterGeneration; set { if (Set(ref deployAwsAfterGeneration, value, nameof(DeployAwsAfterGeneration))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string AwsRegion { get => awsRegion; set { if (Set(ref awsRegion, value ?? string.Empty, nameof(AwsRegion))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string AwsAccountId { get => awsAccountId; set { if (Set(ref awsAccountId, value ?? string.Empty, nameof(AwsAccountId))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string AwsEcrRepository { get => awsEcrRepository; set { if (Set(ref awsEcrRepository, value ?? string.Empty, nameof(AwsEcrRepository))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string AwsEcsCluster { get => awsEcsCluster; set { if (Set(ref awsEcsCluster, value ?? string.Empty, nameof(AwsEcsCluster))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string AwsSubnets { get => awsSubnets; set { if (Set(ref awsSubnets, value ?? string.Empty, nameof(AwsSubnets))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string AwsSecurityGroups { get => awsSecurityGroups; set { if (Set(ref awsSecurityGroups, value ?? string.Empty, nameof(AwsSecurityGroups))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string AwsExecutionRoleArn { get => awsExecutionRoleArn; set { if (Set(ref awsExecutionRoleArn, value ?? string.Empty, nameof(AwsExecutionRoleArn))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
     public string AwsTaskRoleArn { get => awsTaskRoleArn; set => Set(ref awsTaskRoleArn, value ?? string.Empty, nameof(AwsTaskRoleArn)); }
-    public bool DeployAzureAfterGeneration { get => deployAzureAfterGeneration; set { if (Set(ref deployAzureAfterGeneration, value, nameof(DeployAzureAfterGeneration))) { Raise(nameof(DeploymentSummaryText)); Raise(nameof(CanGenerate)); } } }
-    public string AzureResourceGroup { get => azureResourceGroup; set { if (Set(ref azureResourceGroup, value ?? string.Empty, nameof(AzureResourceGroup))) Raise(nameof(CanGenerate)); } }
-    public string AzureLocation { get => azureLocation; set { if (Set(ref azureLocation, value ?? string.Empty, nameof(AzureLocation))) Raise(nameof(CanGenerate)); } }
-    public string AzureEnvironment { get => azureEnvironment; set { if (Set(ref azureEnvironment, value ?? string.Empty, nameof(AzureEnvironment))) Raise(nameof(CanGenerate)); } }
-    public string AzureApp { get => azureApp; set { if (Set(ref azureApp, value ?? string.Empty, nameof(AzureApp))) Raise(nameof(CanGenerate)); } }
-    public string AzureAcrName { get => azureAcrName; set { if (Set(ref azureAcrName, value ?? string.Empty, nameof(AzureAcrName))) Raise(nameof(CanGenerate)); } }
+    public bool DeployAzureAfterGeneration { get => deployAzureAfterGeneration; set { if (Set(ref deployAzureAfterGeneration, value, nameof(DeployAzureAfterGeneration))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string AzureResourceGroup { get => azureResourceGroup; set { if (Set(ref azureResourceGroup, value ?? string.Empty, nameof(AzureResourceGroup))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string AzureLocation { get => azureLocation; set { if (Set(ref azureLocation, value ?? string.Empty, nameof(AzureLocation))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string AzureEnvironment { get => azureEnvironment; set { if (Set(ref azureEnvironment, value ?? string.Empty, nameof(AzureEnvironment))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string AzureApp { get => azureApp; set { if (Set(ref azureApp, value ?? string.Empty, nameof(AzureApp))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
+    public string AzureAcrName { get => azureAcrName; set { if (Set(ref azureAcrName, value ?? string.Empty, nameof(AzureAcrName))) { Raise(nameof(CanGenerate)); RaiseReadinessProperties(); } } }
     /// <summary>
     /// Always true when deploy is off. When on, each chosen destination needs its platform targeted
     /// and its required fields filled, and at least one destination must be chosen.
