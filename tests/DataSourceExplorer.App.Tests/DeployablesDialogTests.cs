@@ -27,7 +27,7 @@ public class DeployablesDialogTests
     }
 
     [Fact]
-    public void The_readiness_title_and_hint_follow_the_deployment_settings()
+    public void The_readiness_title_and_hint_name_what_is_missing_and_follow_the_deployment_settings()
     {
         var dialog = new GenerateDeployablesViewModel { OutputFolder = Directory.CreateTempSubdirectory("dse-ready").FullName };
         var heard = new List<string>();
@@ -35,6 +35,12 @@ public class DeployablesDialogTests
         dialog.DeployAfterGeneration = true;
         Assert.False(dialog.CanGenerate);
         Assert.Subset(heard.ToHashSet(), new HashSet<string> { nameof(dialog.DeployablesReadinessTitle), nameof(dialog.DeployablesReadinessHint) });
+
+        dialog.DeployAfterGeneration = dialog.TargetWindows = dialog.TargetLinux = false;
+        Assert.Contains("platform", dialog.DeployablesReadinessHint);
+        dialog.TargetLinux = true;
+        dialog.RidLinuxX64 = false;
+        Assert.Contains("runtime", dialog.DeployablesReadinessHint);
     }
 
     [Fact]
