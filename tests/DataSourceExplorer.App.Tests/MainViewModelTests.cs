@@ -32,6 +32,11 @@ public class MainViewModelTests
 
         await ((AsyncRelayCommand)vm.TestConnectionCommand).ExecuteAsync();
         Assert.Equal(AppTextKeys.Connected, source.LocalEndpointStatus);
+        // Expanding a listed table starts its column load past the "click to view structure" child; the load then yields to
+        // WPF's dispatcher, which cannot load here, so the test sees that child replaced by the loading one.
+        var listed = new DataSourceNodeViewModel(new DataSourceNode { DisplayName = "orders.csv", Type = DataSourceType.FileSystem, Kind = NodeKinds.Table, Children = { new DataSourceNode { DisplayName = "structure", Type = DataSourceType.Unknown, Kind = Localization.ResourceStrings.QueryKind } } }, source);
+        await vm.ExpandNodeAsync(listed);
+        Assert.NotEqual(Localization.ResourceStrings.QueryKind, Assert.Single(listed.Children).Kind);
         // Loading tables and the preview pass through the workbook-lock prompt, a WPF message box, so the test takes the
         // table and its columns from the connector itself and selects them as the columns grid does.
         var connector = new ConnectorRegistry().Resolve(DataSourceType.FileSystem, source.ConnectionString!)!;

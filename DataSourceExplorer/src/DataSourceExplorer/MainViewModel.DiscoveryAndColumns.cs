@@ -122,7 +122,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
         // A table whose children are all placeholders still loads; any real child means columns
         // are already shown, so the query is skipped.
-        if (node.Children.Count > 0 && !node.Children.All(child => IsPlaceholderNode(child.Model)))
+        if (node.Children.Count > 0 && !node.Children.All(child => IsPlaceholderNode(child.Model) || child.Kind == Localization.ResourceStrings.QueryKind))
         {
             return;
         }

@@ -577,7 +577,7 @@ public sealed partial class MainViewModel : ViewModelBase
             }
 
             return node.Children.Count == 0
-                || node.Children.All(child => child.Model.Kind == ResourceStrings.PlaceholderKind());
+                || node.Children.All(child => child.Model.Kind == ResourceStrings.PlaceholderKind() || child.Model.Kind == ResourceStrings.QueryKind);
         }
 
         return false;
