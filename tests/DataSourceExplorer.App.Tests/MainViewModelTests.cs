@@ -106,5 +106,9 @@ public class MainViewModelTests
         Assert.Equal("order_id", Assert.Single(reopened.OutputTargets).Objects[0].Mappings[0].TargetField);
         Assert.Contains(name, reopened.TargetHistory);
         Assert.Equal((path, false), (reopened.CurrentWorkspacePath, reopened.HasUnsavedWorkspaceChanges));
+        // Saved in turn under two more names, the three workspaces lead the recent list, newest first.
+        var (second, third) = (path + ".2" + Path.GetExtension(path), path + ".3" + Path.GetExtension(path));
+        Assert.True(reopened.SaveWorkspaceTo(second) && reopened.SaveWorkspaceTo(third));
+        Assert.Equal([third, second, path], reopened.RecentWorkspaces.Take(3).Select(item => item.FullPath));
     }
 }

@@ -289,7 +289,7 @@ public sealed partial class MainViewModel
         pendingStatus = path;
         lastWorkspacePath = path;
         hasUnsavedChanges = false;
-        RebuildRecentWorkspaces(RecentWorkspaces.Select(item => item.FullPath).Prepend(path));
+        RebuildRecentWorkspaces(RecentWorkspaces.Select(item => item.FullPath).Prepend(path).ToList());
         SetWorkspaceStatus(path);
         Raise(nameof(HasWorkspacePath));
         Raise(nameof(CurrentWorkspacePath));
