@@ -348,10 +348,9 @@ public sealed partial class MainViewModel : ViewModelBase
             }
         }
 
-        // This second cleanup removes the "reading" node added before the await, so only the
-        // finished root remains.
-        RemoveStalePlaceholders(node);
-        node.AddChild(root);
+        // The finished root replaces the "reading" node added before the await and any earlier
+        // tree, so only it remains.
+        node.SetChildren(new[] { root });
 
         // Excel-backed ODBC sources also get a workbook node. It is added only when the path can
         // be extracted and the file exists on disk right now.
