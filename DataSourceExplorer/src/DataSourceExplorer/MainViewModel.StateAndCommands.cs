@@ -328,6 +328,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
     private void PopulateTargetKinds()
     {
+        var selectedKind = SelectedTargetKind?.Kind;
         TargetKinds.Clear();
         TargetKinds.Add(new TargetKindOption { Kind = TargetKind.LocalMachine, Display = LocalizationManager.Instance["TargetKind_LocalMachine"] });
         TargetKinds.Add(new TargetKindOption { Kind = TargetKind.RemoteSqlServer, Display = LocalizationManager.Instance["TargetKind_RemoteSqlServer"] });
@@ -336,9 +337,8 @@ public sealed partial class MainViewModel : ViewModelBase
         TargetKinds.Add(new TargetKindOption { Kind = TargetKind.Domain, Display = LocalizationManager.Instance["TargetKind_Domain"] });
         TargetKinds.Add(new TargetKindOption { Kind = TargetKind.IPv4Network, Display = LocalizationManager.Instance["TargetKind_IPv4Network"] });
         TargetKinds.Add(new TargetKindOption { Kind = TargetKind.EnvironmentVariables, Display = LocalizationManager.Instance["TargetKind_EnvironmentVariables"] });
-        // The existing selection is kept when it is not null, so after a language change it may
-        // still point to an option from the old, cleared list.
-        SelectedTargetKind ??= TargetKinds.First();
+        // The option of the kind selected before is selected again in the new list, else the first.
+        SelectedTargetKind = TargetKinds.FirstOrDefault(option => option.Kind == selectedKind) ?? TargetKinds.First();
     }
 
     private void PopulateRefreshIntervals(int selectedSeconds = 5)
