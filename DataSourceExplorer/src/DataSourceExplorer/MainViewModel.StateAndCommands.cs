@@ -202,7 +202,7 @@ public sealed partial class MainViewModel : ViewModelBase
         var root = FindFirstRootNode();
         if (root is not null)
         {
-            root.UpdateDisplayName(Localize("WorkspaceRootDisplayName"));
+            root.UpdateDisplayName(Localize(AppTextKeys.CustomDataSource));
             UpdateRootClassification(root);
         }
 
