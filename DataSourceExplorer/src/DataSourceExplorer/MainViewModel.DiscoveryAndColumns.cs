@@ -100,7 +100,7 @@ public sealed partial class MainViewModel : ViewModelBase
         var rootVm = UpsertRootNode(root);
         RemoveDuplicateRoots();
         ExpandNodeForSelection(rootVm);
-        RecordTargetHistory(root.DisplayName);
+        RecordTargetHistory(target);
         var nodeCount = CountNodes(root);
         // Endpoint checks run after the tree is built so they see the new nodes.
         await CheckEndpointsAsync(CancellationToken.None);
