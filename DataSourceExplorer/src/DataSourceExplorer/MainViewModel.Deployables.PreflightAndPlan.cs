@@ -406,8 +406,6 @@ namespace DataSourceExplorer
                         map[key] = fields;
                     }
 
-                    // Fields are collected per key but not copied into the result; only the
-                    // distinct keys become selection items.
                     fields.Add(m.SourceFieldOrDocument);
                 }
             }
@@ -419,7 +417,8 @@ namespace DataSourceExplorer
                     DataSourceName = kvp.Key.Name,
                     TableKind = kvp.Key.Kind,
                     Schema = kvp.Key.Schema,
-                    Name = kvp.Key.Table
+                    Name = kvp.Key.Table,
+                    Fields = kvp.Value.ToList()
                 })
                 .ToList();
         }
