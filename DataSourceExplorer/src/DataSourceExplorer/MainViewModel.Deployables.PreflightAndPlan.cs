@@ -757,7 +757,7 @@ namespace DataSourceExplorer
                 DataSourceType.MongoDB => 27017,
                 DataSourceType.Redis => 6379,
                 DataSourceType.Elasticsearch => 9200,
-                DataSourceType.OpenSearch => 9201,
+                DataSourceType.OpenSearch => 9200,
                 DataSourceType.Neo4j => 7687,
                 DataSourceType.CouchDB => 5984,
                 DataSourceType.ArangoDB => 8529,
