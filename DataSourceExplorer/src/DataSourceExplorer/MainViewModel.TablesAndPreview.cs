@@ -204,7 +204,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 EnableResumeFromCheckpoint = generateVm.EnableResumeFromCheckpoint,
                 TransientRetryCount = generateVm.TransientRetryCount,
                 TransientRetryDelayMs = generateVm.TransientRetryDelayMs,
-                ConnectionStringsByName = includeConnectionStrings ? effectiveConnectionStringsByName : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase),
+                ConnectionStringsByName = effectiveConnectionStringsByName,
                 DestinationRoute = destinationRoute
             };
 
