@@ -537,7 +537,7 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             var kind0 = table.Kind ?? string.Empty;
             if (kind0.IndexOf("View", StringComparison.OrdinalIgnoreCase) >= 0)
-                return "SELECT * FROM [" + (table.Name ?? string.Empty).Replace("]", "]]") + "];";
+                return "SELECT * FROM `" + (table.Name ?? string.Empty).Replace("`", "``") + "`;";
         }
 
         // Null or blank column names are dropped before the qualified query is built. The query is
