@@ -206,9 +206,9 @@ public sealed partial class MainViewModel : ViewModelBase
                 case DataSourceType.Db2:
                 case DataSourceType.SqlServer:
                 case DataSourceType.AzureSql:
-                    // Columns go through the SqlServer quoting helper for all four types, while
-                    // the table quoting below escapes schema and name separately.
-                    quotedColumns = string.Join(Localization.ResourceStrings.gr(), columns.Select(IdentifierUtility.QuoteSqlServerName));
+                    // Columns are bracketed for SQL Server and Azure SQL and double-quoted for Oracle
+                    // and Db2, while the table quoting below escapes schema and name separately.
+                    quotedColumns = string.Join(Localization.ResourceStrings.gr(), columns.Select(column => type is DataSourceType.Oracle or DataSourceType.Db2 ? "\"" + column.Replace("\"", "\"\"") + "\"" : IdentifierUtility.QuoteSqlServerName(column)));
 
                     quotedTable = string.IsNullOrWhiteSpace(table.Schema)
                         ? Localization.ResourceStrings.DF() + table.Name.Replace(Localization.ResourceStrings.Df(), Localization.ResourceStrings.acI()) + Localization.ResourceStrings.Df()
