@@ -175,7 +175,7 @@ namespace DataSourceExplorer.Views
                 // Unknown and Custom are excluded as user choices, and the rest are sorted by
                 // name.
                 TypeOptions.Add(new TypeOption { Type = null, Display = LocalizationManager.Instance["CustomSourceAutoDetect"] });
-                foreach (var type in Enum.GetValues<DataSourceType>()
+                foreach (var type in Enum.GetValues<DataSourceType>().Distinct()
                     .Where(t => t != DataSourceType.Unknown && t != DataSourceType.Custom)
                     .OrderBy(t => t.ToString(), StringComparer.OrdinalIgnoreCase))
                 {
