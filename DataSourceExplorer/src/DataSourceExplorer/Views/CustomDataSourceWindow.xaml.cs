@@ -275,7 +275,8 @@ namespace DataSourceExplorer.Views
                     SelectedTypeOption = TypeOptions[0];
                 }
 
-                if (node.Model.Properties.TryGetValue("CustomSourceDetectedType", out var detectedType) &&
+                if ((node.Model.Properties.TryGetValue(AppTextKeys.DetectedNamedDetectedType, out var detectedType) ||
+                     node.Model.Properties.TryGetValue("CustomSourceDetectedType", out detectedType)) &&
                     !string.IsNullOrWhiteSpace(detectedType))
                 {
                     DetectedTypeDisplay = detectedType;
