@@ -33,6 +33,22 @@ public class DataIntelligenceProfilerTests
         Assert.Equal([1, 2], result.Architecture.Destinations.Select(d => d.Rank));
         Assert.Contains(result.MigrationSteps, s => s.StartsWith("Resolve 1 highest-confidence overlap"));
     }
+
+    [Fact]
+    public async Task A_source_with_no_connection_is_profiled_with_the_flags_its_loaded_columns_carry()
+    {
+        // Column nodes as the main window writes them when a table's columns load: Nullable, PK and FK as Yes or No.
+        DataSourceNode Column(string name, string nullable, string pk, string fk) => new()
+            { DisplayName = name, Type = DataSourceType.PostgreSql, Kind = "Column", Properties = { ["DataType"] = "int", ["Nullable"] = nullable, ["PK"] = pk, ["FK"] = fk } };
+        var columns = new DataSourceNode { DisplayName = "Columns", Type = DataSourceType.PostgreSql, Kind = "ColumnGroup", Children = { Column("id", "No", "Yes", "No"), Column("customer_id", "Yes", "No", "Yes") } };
+        var orders = new DataSourceNode { DisplayName = "orders", Type = DataSourceType.PostgreSql, Kind = NodeKinds.Table, Children = { columns } };
+        var sales = new DataSourceNodeViewModel(new DataSourceNode { DisplayName = "Sales", Type = DataSourceType.PostgreSql, Children = { orders } }, null);
+
+        var result = await new DataIntelligenceProfiler(new ConnectorRegistry()).AnalyzeAsync([sales]);
+
+        var fields = Assert.Single(Assert.Single(result.Sources).Objects).Fields;
+        Assert.Equal([(false, true, false), (true, false, true)], fields.Select(f => (f.IsNullable, f.IsPrimaryKey, f.IsForeignKey)));
+    }
 }
 
 internal static class ProgressExtensions

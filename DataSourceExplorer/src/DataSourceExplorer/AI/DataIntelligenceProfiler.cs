@@ -188,9 +188,9 @@ public sealed class DataIntelligenceProfiler
                 {
                     Name = field.DisplayName,
                     DataType = GetProperty(field, "DataType", field.Subtitle),
-                    IsNullable = GetBool(field, "IsNullable"),
-                    IsPrimaryKey = GetBool(field, "IsPrimaryKey"),
-                    IsForeignKey = GetBool(field, "IsForeignKey"),
+                    IsNullable = GetBool(field, "Nullable"),
+                    IsPrimaryKey = GetBool(field, "PK"),
+                    IsForeignKey = GetBool(field, "FK"),
                     References = BuildReference(field)
                 })
                 .ToList();
@@ -212,10 +212,10 @@ public sealed class DataIntelligenceProfiler
 
     private static bool GetBool(DataSourceNode node, string key)
     {
-        // Only "true" (any case) or "1" counts as true. Any other value, or a missing key, is
-        // false.
+        // Only "Yes" (as the tree writes it), "true" or "1", in any case, counts as true. Any
+        // other value, or a missing key, is false.
         return node.Properties.TryGetValue(key, out var value)
-               && (string.Equals(value, "true", StringComparison.OrdinalIgnoreCase) || string.Equals(value, "1", StringComparison.OrdinalIgnoreCase));
+               && (string.Equals(value, "Yes", StringComparison.OrdinalIgnoreCase) || string.Equals(value, "true", StringComparison.OrdinalIgnoreCase) || string.Equals(value, "1", StringComparison.OrdinalIgnoreCase));
     }
 
     private static string BuildReference(DataSourceNode node)
