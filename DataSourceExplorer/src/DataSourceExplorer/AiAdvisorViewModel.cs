@@ -530,6 +530,10 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
         SelectedDestination = null;
         AiStatusText = string.Empty;
         FullReportText = string.Empty;
+        StatsText = string.Empty;
+        LogicalModel = "Not analyzed";
+        ConfidenceText = "0%";
+        SummaryText = ArchitectureReasoning = MigrationPlanDisplayText = AiNarrativeDisplayText = LocalizationManager.Instance[LocalizationKeys.AiAdvisorNotAnalyzed];
 
         try
         {
