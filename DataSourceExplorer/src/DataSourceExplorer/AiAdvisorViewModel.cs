@@ -380,11 +380,10 @@ public sealed partial class AiAdvisorViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// This builds a new list on every read. Options therefore compare by reference only within one
-    /// read, and the lazily chosen default in SelectedRelationalNormalizationMode keeps the
-    /// instance from its own read.
+    /// The list is built once, so the default chosen in SelectedRelationalNormalizationMode is one
+    /// of the items the combo box shows.
     /// </summary>
-    public IReadOnlyList<RelationalNormalizationModeOption> RelationalNormalizationModes =>
+    public IReadOnlyList<RelationalNormalizationModeOption> RelationalNormalizationModes { get; } =
     [
         new RelationalNormalizationModeOption(
             NormalizationMode.Raw,
