@@ -1,5 +1,8 @@
+using System.Net;
 using System.Reflection;
+using System.Text.Json.Nodes;
 using DataSourceExplorer.AI;
+using Res = Localization.ResourceStrings;
 
 namespace DataSourceExplorer.App.Tests;
 
@@ -62,5 +65,26 @@ public class AiAdvisorTests
         Assert.Equal(["Load CRM first"], narrative.MigrationSteps);
         Assert.Empty(narrative.DestinationReasoning);
         Assert.Equal("No JSON today.", AiDataIntelligenceAgent.ParseNarrative("No JSON today.").ExecutiveSummary);
+    }
+
+    /// <summary>
+    /// A provider stands here as a handler giving one reply, keyed as the client reads it. A completion
+    /// cannot be sent here: the request's content type is a hidden string (README).
+    /// </summary>
+    [Fact]
+    public async Task The_endpoint_suffix_and_the_model_prefix_are_cut_whole()
+    {
+        Assert.Equal(AiProviderClient.BuildEndpoint(AiProviderKind.OpenAI, "http://localhost/v1"), AiProviderClient.BuildEndpoint(AiProviderKind.OpenAI, "http://localhost/v1" + Res.SV()));
+
+        var reply = new JsonObject { [Res.ahz()] = new JsonArray(new JsonObject { [Res.IH()] = Res.ahO() + "flash" }) };
+        var agent = new AiDataIntelligenceAgent(new AiProviderClient(new HttpClient(new Provider(reply.ToJsonString()))));
+        var gemini = new AiProviderConnection { Provider = AiProviderKind.GoogleGemini, Endpoint = "http://localhost", ApiKey = "key" };
+        Assert.Equal(["flash"], await agent.ListModelsAsync(gemini));
+    }
+
+    private sealed class Provider(string reply) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(reply) });
     }
 }

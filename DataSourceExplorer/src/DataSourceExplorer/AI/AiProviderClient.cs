@@ -152,11 +152,10 @@ public sealed class AiProviderClient
         var value = string.IsNullOrWhiteSpace(endpoint) ? option.DefaultEndpoint : endpoint.Trim();
         value = value.TrimEnd('/');
 
-        // Only for OpenAI, a trailing suffix is removed by slicing off four characters, so the
-        // matched resource string must stay four characters long. This runs after the trailing
-        // slash trim, so a value ending with that suffix and then a slash is also handled.
+        // Only for OpenAI, a trailing suffix is removed. This runs after the trailing slash trim, so
+        // a value ending with that suffix and then a slash is also handled.
         if (provider == AiProviderKind.OpenAI && value.EndsWith(Res.SV(), StringComparison.OrdinalIgnoreCase))
-            value = value[..^4];
+            value = value[..^Res.SV().Length];
 
         if (!Uri.TryCreate(value, UriKind.Absolute, out var uri))
             throw new InvalidOperationException(Res.Sv());
@@ -341,7 +340,7 @@ public sealed class AiProviderClient
                 {
                     var text = name.GetString()!;
                     if (text.StartsWith(Res.ahO(), StringComparison.OrdinalIgnoreCase))
-                        text = text[7..];
+                        text = text[Res.ahO().Length..];
                     ids.Add(text);
                 }
         }
@@ -512,11 +511,10 @@ public sealed class AiProviderClient
         CancellationToken cancellationToken)
     {
         var modelName = model.Trim();
-        // The prefix is matched by length 7, so its resource string must stay exactly seven
-        // characters long. The model list strips the same prefix, so a name copied from that list
-        // and a fully qualified name both resolve the same way.
+        // The model list strips the same prefix, so a name copied from that list and a fully
+        // qualified name both resolve the same way.
         if (modelName.StartsWith(Res.ahO(), StringComparison.OrdinalIgnoreCase))
-            modelName = modelName[7..];
+            modelName = modelName[Res.ahO().Length..];
 
         var payload = new JsonObject
         {
