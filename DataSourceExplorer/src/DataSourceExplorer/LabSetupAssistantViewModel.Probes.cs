@@ -361,7 +361,7 @@ public sealed partial class LabSetupAssistantViewModel
             + $"Invoke-Command -Session $session -ScriptBlock {{ Set-Location {Quote(remoteRoot)}; Expand-Archive -Force -Path {Quote(Path.GetFileName(bundlePath))} -DestinationPath .\n"
             + "  $compose = Get-ChildItem -Recurse -Filter docker-compose.yml | Select-Object -First 1\n"
             + "  if (-not $compose) { throw 'The lab has no docker-compose.yml.' }\n"
-            + "  Set-Location $compose.DirectoryName; docker compose up -d; if ($LASTEXITCODE -ne 0) { throw 'docker compose up failed.' } }\n"
+            + "  Set-Location $compose.DirectoryName; $out = docker compose up -d 2>&1 | Out-String; if ($LASTEXITCODE -ne 0) { throw \"docker compose up failed: $out\" } }\n"
             + "Remove-PSSession $session", user, password, 30 * 60_000),
             $"The lab was deployed to {remoteRoot} at {host} and its core Docker lab started.");
 }
