@@ -46,6 +46,28 @@ public class LabSetupAssistantTests
         Assert.Equal(LabSetupStepStatus.Failed, vm.Steps[0].Status);
         Assert.All(vm.Steps.Skip(1), s => Assert.Equal(LabSetupStepStatus.Skipped, s.Status));
     }
+
+    [Fact]
+    public async Task WSL_2_is_the_default_only_when_the_default_version_line_says_so()
+    {
+        // A wsl.exe ahead on the path answers --status as WSL does when version 1 is the default.
+        var bin = Directory.CreateTempSubdirectory("dse-wsl").FullName;
+        var wsl = Path.Combine(bin, "wsl.exe");
+        File.WriteAllText(wsl, "#!/bin/sh\nprintf 'Default Distribution: Ubuntu\\nDefault Version: 1\\n\\nKernel version: 5.10.102.1\\n'\n");
+        File.SetUnixFileMode(wsl, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        try
+        {
+            var vm = await RunAsync();
+            Assert.Equal(LabSetupStepStatus.Passed, vm.Steps.Single(s => s.Name == ResourceStrings.aJj()).Status);
+            Assert.Equal(LabSetupStepStatus.Failed, vm.Steps.Single(s => s.Name == ResourceStrings.aJr()).Status);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
 }
 
 public class LabGuideTests

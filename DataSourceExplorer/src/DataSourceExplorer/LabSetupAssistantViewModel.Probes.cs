@@ -133,7 +133,7 @@ public sealed partial class LabSetupAssistantViewModel
     private async Task<string> FindFirstMatchingLine()
     {
         var result = await RunCommandAsync("wsl.exe --status", string.Empty, 30_000);
-        var line = result.StdOut.Replace("\0", string.Empty).Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Contains('2') && l.Contains("version", StringComparison.OrdinalIgnoreCase));
+        var line = result.StdOut.Replace("\0", string.Empty).Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("Default Version", StringComparison.OrdinalIgnoreCase) && l.EndsWith('2'));
         return line ?? throw new InvalidOperationException("WSL 2 is not the default version: " + result.Text);
     }
 
