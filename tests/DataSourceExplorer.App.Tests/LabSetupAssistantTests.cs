@@ -68,6 +68,15 @@ public class LabSetupAssistantTests
             Environment.SetEnvironmentVariable("PATH", path);
         }
     }
+
+    [Fact]
+    public void Clear_credentials_is_offered_once_a_username_or_a_password_is_entered()
+    {
+        var vm = new LabSetupAssistantViewModel { RemoteUsername = "", RemotePassword = "" };
+        Assert.False(vm.ClearRemoteCredentialsCommand.CanExecute(null));
+        vm.RemotePassword = "secret";
+        Assert.True(vm.ClearRemoteCredentialsCommand.CanExecute(null));
+    }
 }
 
 public class LabGuideTests

@@ -55,7 +55,7 @@ public sealed partial class LabSetupAssistantViewModel
 
     private bool CanRunRemoteTest() => !IsRunning && IsRemoteHostTarget && HasRemoteCredentials;
 
-    private bool CanUseRemoteCredentials() => !IsRunning && (HasRemoteCredentials || !string.IsNullOrEmpty(RemoteUsername));
+    private bool CanUseRemoteCredentials() => !IsRunning && (!string.IsNullOrEmpty(RemoteUsername) || !string.IsNullOrEmpty(RemotePassword));
 
     private async Task TestRemoteCredentialsAsync()
     {
