@@ -23,6 +23,10 @@ public class HelpSearchTests
         Assert.Contains("connection", hits[0].Excerpt);
         Assert.InRange(hits.Count, 2, 5);
         Assert.StartsWith("## Connect to a data source", search.BuildAiContext(hits));
+        // A topic's intro and the list after it are two paragraphs: the excerpt is the list that names the question.
+        var stopped = search.Search("Is the service stopped?", new CultureInfo("en-US"), null, 5)[0];
+        Assert.Equal(HelpContentService.LognRnDsNichtGefundenTopicId, stopped.TopicId);
+        Assert.Contains("The service is stopped: start it", stopped.Excerpt);
         Assert.Empty(search.Search("?!", CultureInfo.InvariantCulture, null, 5));
     }
 }

@@ -54,7 +54,7 @@ public sealed class HelpContentService
     {
         var text = Regex.Replace(markdown ?? string.Empty, @"```.*?```", " ", RegexOptions.Singleline);
         text = Regex.Replace(text, @"!?\[([^\]]*)\]\([^)]*\)", "$1");
-        text = Regex.Replace(text, @"^\s*(#{1,6}|[-*+]|\d+\.|>)\s+", string.Empty, RegexOptions.Multiline);
+        text = Regex.Replace(text, @"^[ \t]*(#{1,6}|[-*+]|\d+\.|>)[ \t]+", string.Empty, RegexOptions.Multiline);
         text = Regex.Replace(text, @"^\s*\|?[\s:|-]+\|?\s*$", string.Empty, RegexOptions.Multiline);
         text = Regex.Replace(text, @"[`*_|]", " ");
         return Regex.Replace(text, @"[ \t]+", " ").Replace(" \n", "\n").Trim();
