@@ -51,7 +51,7 @@ public partial class SupportChatWindow : Window
         ChatScroll.ScrollToEnd();
     }
 
-    private void QuestionTextBox_KeyDown(object sender, KeyEventArgs e)
+    private void QuestionTextBox_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key != Key.Enter) return;
         // Shift+Enter falls through to the TextBox, which accepts returns, and inserts a newline
