@@ -22,17 +22,19 @@ public class ChartTests
             sheet.Cell("A1").Value = "Month";
             sheet.Cell("A2").Value = "Jan";
             sheet.Cell("A3").Value = "Feb";
+            sheet.Cell("A5").Value = "Apr";
             workbook.SaveAs(path);
         }
 
-        string Numbers(params double[] values) => "<c:numRef><c:numCache>" + string.Concat(values.Select((v, i) => $"<c:pt idx=\"{i}\"><c:v>{v}</c:v></c:pt>")) + "</c:numCache></c:numRef>";
+        // A blank point is left out of the cache, as Excel stores it.
+        string Numbers(params double?[] values) => "<c:numRef><c:numCache>" + string.Concat(values.Select((v, i) => v is null ? "" : $"<c:pt idx=\"{i}\"><c:v>{v}</c:v></c:pt>")) + "</c:numCache></c:numRef>";
         string Chart(string title, string plot) => $"""<c:chartSpace xmlns:c="{ChartNs}" xmlns:a="http://schemas.openxmlformats.org/drawingml/2006/main"><c:chart>{title}<c:plotArea>{plot}</c:plotArea></c:chart></c:chartSpace>""";
         var charts = new[]
         {
-            // A rich-text title, an unnamed series and categories read from the cells.
+            // A rich-text title, an unnamed series and categories read from the cells, March blank.
             Chart("<c:title><c:tx><c:rich><a:p><a:r><a:t>Sales Title</a:t></a:r></a:p></c:rich></c:tx></c:title>",
-                "<c:barChart><c:ser><c:idx val=\"0\"/><c:cat><c:strRef><c:f>Sales!$A$2:$A$3</c:f></c:strRef></c:cat><c:val>" + Numbers(5, 7) + "</c:val></c:ser></c:barChart>"),
-            Chart("", "<c:scatterChart><c:ser><c:idx val=\"0\"/><c:tx><c:v>Points</c:v></c:tx><c:xVal>" + Numbers(10, 20, 30) + "</c:xVal><c:yVal>" + Numbers(1, 2, 3) + "</c:yVal></c:ser></c:scatterChart>"),
+                "<c:barChart><c:ser><c:idx val=\"0\"/><c:cat><c:strRef><c:f>Sales!$A$2:$A$5</c:f></c:strRef></c:cat><c:val>" + Numbers(5, 7, null, 9) + "</c:val></c:ser></c:barChart>"),
+            Chart("", "<c:scatterChart><c:ser><c:idx val=\"0\"/><c:tx><c:v>Points</c:v></c:tx><c:xVal>" + Numbers(10, null, 30) + "</c:xVal><c:yVal>" + Numbers(1, 2, 3) + "</c:yVal></c:ser></c:scatterChart>"),
             Chart("", "<c:pieChart><c:ser><c:idx val=\"0\"/><c:tx><c:v>Share</c:v></c:tx><c:val>" + Numbers(4) + "</c:val></c:ser></c:pieChart>"),
             Chart("", "<c:lineChart><c:ser><c:idx val=\"0\"/><c:tx><c:v>Rate</c:v></c:tx><c:val>" + Numbers(0.2, 0.5) + "</c:val></c:ser></c:lineChart>")
         };
@@ -86,10 +88,11 @@ public class ChartTests
         var bar = ChartSvgExporter.LoadChartData(workbook, "xl/charts/chart1.xml");
         Assert.Equal("Sales Title", bar.Title);
         Assert.Equal("Series 1", Assert.Single(bar.Series).Name);
-        Assert.Equal(["Jan", "Feb"], bar.Categories);
+        Assert.Equal(["Jan", "Feb", "", "Apr"], bar.Categories);
+        Assert.Equal([5.0, 7.0, null, 9.0], bar.Series[0].Values);
 
         var scatter = ChartSvgExporter.LoadChartData(workbook, "xl/charts/chart2.xml");
-        Assert.Equal(["10", "20", "30"], scatter.Categories);
+        Assert.Equal(["10", "", "30"], scatter.Categories);
         Assert.Equal([1.0, 2.0, 3.0], scatter.Series[0].Values);
     }
 

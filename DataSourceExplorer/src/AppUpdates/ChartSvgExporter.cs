@@ -639,19 +639,19 @@ internal static class ChartSvgExporter
             return direct.Trim();
         }
 
-        var cache = GetCachedText(element);
-        if (cache.Count > 0)
+        var cache = GetCachedText(element).FirstOrDefault(text => text.Length > 0);
+        if (cache is not null)
         {
-            return cache[0];
+            return cache;
         }
 
         var refNode = element.Descendants(C + "f").Select(e => e.Value).FirstOrDefault(text => !string.IsNullOrWhiteSpace(text));
         if (!string.IsNullOrWhiteSpace(refNode))
         {
-            var values = GetWorkbookValues(workbook, refNode);
-            if (values.Count > 0)
+            var value = GetWorkbookValues(workbook, refNode).FirstOrDefault(text => text.Length > 0);
+            if (value is not null)
             {
-                return values[0];
+                return value;
             }
         }
 
@@ -659,42 +659,42 @@ internal static class ChartSvgExporter
     }
 
     /// <summary>
-    /// Points without a parsable idx sort last. Blank points are dropped, so the result is
-    /// compacted and list positions no longer match idx gaps.
+    /// Each point is placed at its idx, so a blank or missing point stays an empty label. Points
+    /// without a parsable idx are left out.
     /// </summary>
     private static List<string> GetCachedText(XElement element)
     {
-        return element
+        return PlaceByIdx(element
             .Descendants(C + "pt")
             .Select(point => new
             {
-                Idx = ParseInt(point.Attribute("idx")?.Value) ?? int.MaxValue,
+                Idx = ParseInt(point.Attribute("idx")?.Value) ?? -1,
                 Value = point.Element(C + "v")?.Value
             })
-            .Where(item => !string.IsNullOrWhiteSpace(item.Value))
-            .OrderBy(item => item.Idx)
-            .Select(item => item.Value!.Trim())
-            .ToList();
+            .Where(item => item.Idx >= 0 && !string.IsNullOrWhiteSpace(item.Value))
+            .ToLookup(item => item.Idx, item => item.Value!.Trim()), string.Empty);
     }
 
     /// <summary>
-    /// Unparsable cached values are dropped rather than kept as null. Later points therefore shift
-    /// left by one position for each dropped value.
+    /// Each point is placed at its idx, so a blank, missing or unparsable point stays a gap (null)
+    /// that the renderers skip. Points without a parsable idx are left out.
     /// </summary>
     private static List<double?> GetCachedNumbers(XElement element)
     {
-        return element
+        return PlaceByIdx(element
             .Descendants(C + "pt")
             .Select(point => new
             {
-                Idx = ParseInt(point.Attribute("idx")?.Value) ?? int.MaxValue,
+                Idx = ParseInt(point.Attribute("idx")?.Value) ?? -1,
                 Value = ParseDouble(point.Element(C + "v")?.Value)
             })
-            .Where(item => item.Value.HasValue)
-            .OrderBy(item => item.Idx)
-            .Select(item => item.Value)
-            .ToList();
+            .Where(item => item.Idx >= 0 && item.Value.HasValue)
+            .ToLookup(item => item.Idx, item => item.Value), null);
     }
+
+    /// <summary>The points from idx 0 up to the last one with a value; an idx with none gets the gap.</summary>
+    private static List<T> PlaceByIdx<T>(ILookup<int, T> points, T gap) =>
+        Enumerable.Range(0, points.Count == 0 ? 0 : points.Max(group => group.Key) + 1).Select(idx => points[idx].DefaultIfEmpty(gap).First()).ToList();
 
     private static List<string> GetWorkbookValues(XLWorkbook? workbook, string reference)
     {
@@ -715,7 +715,6 @@ internal static class ChartSvgExporter
 
                 return (text ?? string.Empty).Trim();
             })
-            .Where(text => !string.IsNullOrWhiteSpace(text))
             .ToList();
     }
 
@@ -731,7 +730,7 @@ internal static class ChartSvgExporter
         foreach (var cell in cells)
         {
             // Cells read from the sheet keep their position. A non-numeric cell becomes a null
-            // entry instead of being removed, unlike the cached-point path.
+            // entry instead of being removed.
             if (cell.TryGetValue<double>(out var numeric))
             {
                 values.Add(numeric);
