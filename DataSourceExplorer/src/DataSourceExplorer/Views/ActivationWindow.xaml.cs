@@ -13,7 +13,8 @@ public partial class ActivationWindow : Window
     public ActivationWindow(LicenseVerificationResult currentStatus)
     {
         InitializeComponent();
-        StatusTextBlock.Text = string.IsNullOrWhiteSpace(currentStatus?.ErrorMessage)
+        StatusTextBlock.Text = currentStatus?.IsValid == true ? LocalizationManager.Instance["ActivationStatusRegistered"]
+            : string.IsNullOrWhiteSpace(currentStatus?.ErrorMessage)
             ? LocalizationManager.Instance["ActivationStatusMissing"]
             : currentStatus.ErrorMessage;
         MachineCodeTextBox.Text = ActivationService.Instance.CurrentMachineCode;
