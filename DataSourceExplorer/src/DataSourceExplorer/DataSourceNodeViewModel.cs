@@ -47,6 +47,12 @@ public sealed class DataSourceNodeViewModel : ViewModelBase
 
     public string Subtitle => Model.Subtitle;
 
+    /// <summary>
+    /// This node, for the tree's icon, badge and subtitle converters, which read several of its
+    /// properties. It is raised whenever those change, so the converters run again.
+    /// </summary>
+    public DataSourceNodeViewModel Presentation => this;
+
     public string? ConnectionString
     {
         get => Model.ConnectionString;
@@ -130,6 +136,7 @@ public sealed class DataSourceNodeViewModel : ViewModelBase
     {
         Model.DisplayName = displayName;
         Raise(nameof(DisplayName));
+        Raise(nameof(Presentation));
     }
 
     public void UpdateClassification(DataSourceType newType, string subtitle, string description)
@@ -139,6 +146,7 @@ public sealed class DataSourceNodeViewModel : ViewModelBase
         Model.Description = description;
         Raise(nameof(Type));
         Raise(nameof(Subtitle));
+        Raise(nameof(Presentation));
     }
 
     public void SetLocalEndpointStatus(string status, string? detail, DateTimeOffset checkedAt)
@@ -166,6 +174,7 @@ public sealed class DataSourceNodeViewModel : ViewModelBase
         Raise(nameof(DisplayName));
         Raise(nameof(Subtitle));
         Raise(nameof(Type));
+        Raise(nameof(Presentation));
         RaiseEndpointStatus();
         if (!childrenMaterialized) return;
         foreach (var child in children) child.RefreshLocalizedPresentationRecursive();
