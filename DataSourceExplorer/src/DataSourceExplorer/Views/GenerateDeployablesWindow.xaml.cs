@@ -31,7 +31,7 @@ public partial class GenerateDeployablesWindow : Window
             return;
         await viewModel.SetDestinationConnectionTestResultAsync(async () =>
         {
-            var (success, message) = await main.TestTargetDestinationConnectionAsync(preset.TargetSystem, viewModel.DestinationConnectionString, null,
+            var (success, message) = await main.TestTargetDestinationConnectionAsync(preset.TargetSystem, viewModel.DestinationConnectionString, viewModel.DestinationInstanceName,
                 viewModel.DestinationHost, viewModel.DestinationPort, viewModel.DestinationDatabase, viewModel.DestinationUsername, viewModel.DestinationPassword);
             return (success, success ? null : message);
         });
