@@ -148,7 +148,9 @@ namespace DataSourceExplorer
 
         private void TreeViewItem_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
-            if (sender is not TreeViewItem tvi)
+            // The event tunnels through every ancestor item first. Only the item that was itself
+            // clicked should be selected, not the discovery root above it.
+            if (sender is not TreeViewItem tvi || ItemsControl.ContainerFromElement(tvi, (DependencyObject)e.OriginalSource) != null)
                 return;
 
             // A right click selects and focuses the item before its context menu opens, so the
