@@ -25,6 +25,20 @@ public class CommandTests
     }
 
     [Fact]
+    public void A_full_log_still_reports_new_lines_so_the_log_window_scrolls_to_them()
+    {
+        var store = new InMemoryLogStore();
+        for (var i = 0; i <= 5000; i++) store.Add("line " + i);
+        Assert.True(store.FlushPending());
+        Assert.False(store.FlushPending());
+
+        store.Add("newest");
+        Assert.True(store.FlushPending());
+        Assert.Equal(5000, store.Entries.Count);
+        Assert.Equal("newest", store.Entries[^1]);
+    }
+
+    [Fact]
     public void Can_execute_follows_the_predicate_and_a_wrong_parameter_type_arrives_as_default()
     {
         var enabled = false;

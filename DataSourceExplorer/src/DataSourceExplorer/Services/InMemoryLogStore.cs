@@ -25,12 +25,16 @@ public sealed class InMemoryLogStore
         }
     }
 
-    public void FlushPending()
+    /// <returns>Whether new lines were moved, also when the list is full and its count stays the same.</returns>
+    public bool FlushPending()
     {
+        var moved = false;
         while (_pending.TryDequeue(out var line))
         {
             Entries.Add(line);
             if (Entries.Count > MaxEntries) Entries.RemoveAt(0);
+            moved = true;
         }
+        return moved;
     }
 }

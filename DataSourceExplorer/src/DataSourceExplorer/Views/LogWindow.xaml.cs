@@ -20,9 +20,7 @@ public partial class LogWindow : Window
         LogFilePathTextBlock.Text = AppLog.LogFilePath;
         flushTimer.Tick += (_, _) =>
         {
-            var count = InMemoryLogStore.Instance.Entries.Count;
-            InMemoryLogStore.Instance.FlushPending();
-            if (InMemoryLogStore.Instance.Entries.Count != count && InMemoryLogStore.Instance.Entries.Count > 0)
+            if (InMemoryLogStore.Instance.FlushPending())
                 EntriesListBox.ScrollIntoView(InMemoryLogStore.Instance.Entries[^1]);
         };
         flushTimer.Start();
