@@ -41,6 +41,15 @@ public class DeployablesDialogTests
         dialog.TargetLinux = true;
         dialog.RidLinuxX64 = false;
         Assert.Contains("runtime", dialog.DeployablesReadinessHint);
+        dialog.RidLinuxX64 = true;
+        dialog.HasSchemaCatalogSelections = false;
+        Assert.Contains("catalog objects", dialog.DeployablesReadinessHint);
+
+        dialog.DestinationRoutingEnabled = true;
+        dialog.SelectedDestinationPreset = dialog.AvailableDestinationPresets.First(p => !p.IsExecutable);
+        Assert.All([dialog.DeployablesReadinessHint, dialog.DestinationRouteCapabilityHelpText], text => Assert.Contains("turn routing off", text));
+        dialog.SelectedDestinationPreset = dialog.AvailableDestinationPresets.First(p => p.IsExecutable);
+        Assert.Contains("field mapping", dialog.DeployablesReadinessHint);
     }
 
     [Fact]

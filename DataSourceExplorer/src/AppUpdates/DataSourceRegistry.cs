@@ -246,7 +246,7 @@ namespace AppUpdates
 
         /// <summary>
         /// A generated package writes straight into native, ODBC and file destinations; the other
-        /// technologies get a draft route only.
+        /// technologies get nothing generated for a route into them.
         /// </summary>
         public static bool IsExecutableDeploymentTarget(string targetSystem)
         {
