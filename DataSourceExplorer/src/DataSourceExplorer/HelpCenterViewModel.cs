@@ -558,7 +558,7 @@ public sealed class HelpCenterViewModel : ViewModelBase
             return;
         }
 
-        // A missing or failed narration still plays the video, with a subtitle-only status.
+        // A missing or failed narration still plays the video, with a no-narration status.
         if (narration?.Success == true)
         {
             VideoStatusText = string.Format(
