@@ -648,10 +648,10 @@ public sealed class FileSystemConnector : IDataSourceConnector
 
     /// <summary>
     /// Used for data rows too, not only the header. The delimiter is ';' only when semicolons
-    /// outnumber commas in this line, so a tie picks ','. Because each row is checked on its own,
-    /// rows can split differently.
+    /// outnumber commas in delimiterLine (the header, for data rows; else this line), so a tie
+    /// picks ','. Data rows split as their header does, so decimal commas stay in their cells.
     /// </summary>
-    private static List<string> ReadHeaderAsCsv(string headerLine)
+    private static List<string> ReadHeaderAsCsv(string headerLine, string? delimiterLine = null)
     {
         var fields = new List<string>();
         if (string.IsNullOrEmpty(headerLine))
@@ -660,8 +660,8 @@ public sealed class FileSystemConnector : IDataSourceConnector
         }
 
         var delimiter = ',';
-        var commaCount = headerLine.Count(c => c == ',');
-        var semicolonCount = headerLine.Count(c => c == ';');
+        var commaCount = (delimiterLine ?? headerLine).Count(c => c == ',');
+        var semicolonCount = (delimiterLine ?? headerLine).Count(c => c == ';');
 
         if (semicolonCount > commaCount)
         {
@@ -770,7 +770,7 @@ public sealed class FileSystemConnector : IDataSourceConnector
                     break;
                 }
 
-                var fields = ReadHeaderAsCsv(line);
+                var fields = ReadHeaderAsCsv(line, headerLine);
 
                 // Rows are padded or cut to the header width, because DataRowCollection.Add throws
                 // if given more values than there are columns.

@@ -145,6 +145,8 @@ public class ConnectorJobsTests
         Assert.Equal(["key", "count"], config.Select(c => c.Name));
         var configRows = await connector.QueryAsync(cs, connector.GetSampleQuery(tables.Single(t => t.Name == "config.json"))!);
         Assert.Equal(["key", "count"], configRows.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+        File.WriteAllText(Path.Combine(root, "prices.csv"), "item;price\nTea;1,5\n");
+        Assert.Equal("1,5", (await connector.QueryAsync(cs, "PREVIEW \"prices.csv\"")).Rows[0]["price"]);
         var text = await connector.QueryAsync(cs, "PREVIEW \"notes.txt\"");
         Assert.Equal("second", text.Rows[1]["Text"]);
         var listing = await connector.QueryAsync(cs, "LIST \"sub\"");

@@ -543,7 +543,7 @@ public sealed class FileSystemConnector : IDataSourceConnector
         }
     }
 
-    private static List<string> SplitCsvLine(string line)
+    private static List<string> SplitCsvLine(string line, string? delimiterLine = null)
     {
         var cols = new List<string>();
         // An empty line yields no cells. Any other line yields at least one.
@@ -552,11 +552,10 @@ public sealed class FileSystemConnector : IDataSourceConnector
         // ultra-simple CSV split that respects quotes. Good enough for preview purposes.
         char delim = ',';
         // if it looks like semicolon-delimited, prefer ';'
-        var commaCount = line.Count(c => c == ',');
-        // Counts include characters inside quotes, and a tie goes to ','. The choice is made per
-        // line, so the header and data rows can split differently. Example: x;"1,5" has one of
-        // each, so ',' wins and the quoted comma keeps it whole, giving the single cell x;1,5.
-        var semiCount = line.Count(c => c == ';');
+        var commaCount = (delimiterLine ?? line).Count(c => c == ',');
+        // Counts include characters inside quotes, and a tie goes to ','. Data rows are counted on
+        // their header (delimiterLine), so they split as it does and decimal commas stay in cells.
+        var semiCount = (delimiterLine ?? line).Count(c => c == ';');
         if (semiCount > commaCount) delim = ';';
 
         var sb = new StringBuilder();
@@ -647,7 +646,7 @@ public sealed class FileSystemConnector : IDataSourceConnector
                 var line = sr.ReadLine();
                 if (line is null) break;
 
-                var cells = SplitCsvLine(line);
+                var cells = SplitCsvLine(line, headerLine);
                 // pad/truncate to header length
                 while (cells.Count < dt.Columns.Count) cells.Add("");
                 // Rows.Add rejects more values than there are columns, so short rows are padded
