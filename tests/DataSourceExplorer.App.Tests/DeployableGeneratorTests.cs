@@ -86,11 +86,18 @@ public class DeployableGeneratorTests
         // The run results window lists the run's files with their type and size, and a macro workbook's sheets as a workbook's.
         using (var workbook = new XLWorkbook(Path.Combine(results, "Shop_orders.xlsx")))
             workbook.SaveAs(Path.Combine(results, "Shop_orders.xlsm"));
-        var listed = new DeployableRunResultsViewModel(results).Files;
+        var resultsView = new DeployableRunResultsViewModel(results);
+        var listed = resultsView.Files;
         Assert.Equal([("CSV", true), ("Excel workbook", true), ("CSV", true), ("Excel macro workbook", true), ("Excel workbook", true)], listed.Select(f => (f.FileType, f.SizeText.EndsWith(" B") || f.SizeText.EndsWith(" KB"))));
         var macro = listed.Single(f => f.DisplayName == "Shop_orders.xlsm");
         Assert.Equal(("Shop_orders", 5), (Assert.Single(macro.Sheets).Name, macro.Sheets[0].RowCount));
         Assert.Contains("Bo, Jr.", macro.PreviewText);
+        var raised = new List<string?>();
+        resultsView.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        File.Delete(macro.FilePath);
+        resultsView.LoadFiles();
+        Assert.Contains(nameof(resultsView.ResultFilesCountText), raised);
+        Assert.Contains(nameof(resultsView.ResultTypesCountText), raised);
         File.WriteAllText(Path.Combine(results, "run.lease"), "left by a killed run");
         var second = RunPackage(linux.OutputPath, results);
         Assert.Equal(0, second.ExitCode);

@@ -197,6 +197,8 @@ public sealed class DeployableRunResultsViewModel : ViewModelBase
         Raise(nameof(PreviewCapabilityText));
         Raise("Subtitle");
         Raise(nameof(GraphCapabilityText));
+        Raise(nameof(ResultFilesCountText));
+        Raise(nameof(ResultTypesCountText));
     }
 
     private static string GetDisplayName(string extension)
