@@ -371,11 +371,11 @@ public sealed partial class MainViewModel : ViewModelBase
             };
 
             DataSourceExplorer.Services.PreparedGatewayTarget preparedTarget = await DataSourceExplorer.Services.GatewayTargetPreparationService.prepareForConnectionTestAsync(request).ConfigureAwait(false);
-            // The strategy is chosen from the prepared target's SourceType, but the original
-            // request, not the prepared one, is what gets tested.
+            // The strategy is chosen from the prepared target's SourceType, and the prepared
+            // target's connection string is what gets tested.
             DataSourceExplorer.Services.IGatewayConnectorStrategy strategy = DataSourceExplorer.Services.GatewayConnectorFactory.create(preparedTarget.SourceType, connectorRegistry);
 
-            DataSourceExplorer.Services.GatewayConnectionResult result = strategy.setGatewayRequest(request).test();
+            DataSourceExplorer.Services.GatewayConnectionResult result = strategy.setGatewayRequest(new DataSourceExplorer.Services.GatewayConnectionRequest { SourceType = preparedTarget.SourceType, ConnectionString = preparedTarget.ConnectionString }).test();
             return (result.Success, result.Message);
         }
 
