@@ -99,18 +99,26 @@ public sealed class RemoteWindowsOdbcDiscoveryProvider : IDataSourceDiscoveryPro
             // users hive are skipped.
             foreach (var userHiveKeyName in remoteUsers.GetSubKeyNames().Where(IsConcreteUserHiveKey))
             {
-                // The base path is kept apart from the list subkey, because each source's
-                // definition key is opened below this base path and not below the list.
-                var odbcInitPath = userHiveKeyName + Localization.ResourceStrings.li();
-                using var odbcInit = remoteUsers.OpenSubKey(odbcInitPath + Localization.ResourceStrings.lJ());
-                if (odbcInit is null)
+                // A user hive that cannot be read (for example, access denied) is skipped, so
+                // the other users' sources are still listed.
+                try
                 {
-                    continue;
-                }
+                    // The base path is kept apart from the list subkey, because each source's
+                    // definition key is opened below this base path and not below the list.
+                    var odbcInitPath = userHiveKeyName + Localization.ResourceStrings.li();
+                    using var odbcInit = remoteUsers.OpenSubKey(odbcInitPath + Localization.ResourceStrings.lJ());
+                    if (odbcInit is null)
+                    {
+                        continue;
+                    }
 
-                foreach (var entry in EnumerateRegistryOdbcSources(host, view, Localization.ResourceStrings.lj() + userHiveKeyName, remoteUsers, odbcInitPath, odbcInit))
+                    foreach (var entry in EnumerateRegistryOdbcSources(host, view, Localization.ResourceStrings.lj() + userHiveKeyName, remoteUsers, odbcInitPath, odbcInit))
+                    {
+                        target.Add(entry);
+                    }
+                }
+                catch
                 {
-                    target.Add(entry);
                 }
             }
         }
